@@ -1,0 +1,35 @@
+using System.Xml.Schema;
+using System.Xml.Serialization;
+using System.Windows.Forms;
+
+using RALMEDEX.DAS.Concepts;
+using RALMEDEX.DAS.Concepts.Diagnostics;
+using RALMEDEX.DAS.Concepts.Exceptions;
+using RALMEDEX.DAS.Concepts.Attributes;
+using RALMEDEX.DAS.Concepts.Connections;
+using RALMEDEX.DAS.Concepts.EngineeringValues;
+using RALMEDEX.DAS.Concepts.Files;
+using RALMEDEX.DAS.Concepts.Records;
+using RALMEDEX.DAS.Concepts.Test;
+using RALMEDEX.DAS.Concepts.Values;
+using RALMEDEX.DAS.Concepts.Band;
+using RALMEDEX.DAS.Concepts.Events;
+using RALMEDEX.DAS.Concepts.Packet;
+using RALMEDEX.DAS.Concepts.Profiles;
+using RALMEDEX.DASLib.Communication;
+using RALMEDEX.DASLib.Command;
+
+namespace RALMEDEX.DASLib.Service
+{
+    /// <summary>
+    /// Progress of a flash erase, with the last command status reported.
+    /// </summary>
+    public class FlashEraseStatus
+    {
+        public RALMEDEX.DASLib.Command.CommandPacketBase.CommandStatus LastError { get; set; }
+        /// <summary>
+        /// 0.0 - 100.0. 100 means done
+        /// </summary>
+        public float PercentComplete { get; set; }
+    }
+}

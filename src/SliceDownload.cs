@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Concurrent;
+
+using RALMEDEX.DASLib.Command;
+using RALMEDEX.DASLib.Command.SLICE;
+using RALMEDEX.DASLib.Command.SLICECommand;
+using RALMEDEX.DASLib.Communication;
+using RALMEDEX.DASLib.Command.ADL102;
+using RALMEDEX.DASLib.DASResource;
+using RALMEDEX.DAS.Concepts;
+using RALMEDEX.DAS.Concepts.Test.Channel;
+using RALMEDEX.DAS.Concepts.Runtime;
+
+using RALMEDEX.Utilities.Logging;
+
+namespace RALMEDEX.DASLib.Service
+{
+    partial class Slice<T>
+    {
+        /// <summary>
+        /// Per-download state: the request, a running sample count and the active command, which is
+        /// null until the download starts.
+        /// </summary>
+        protected class SliceDownloadState : SliceServiceAsyncInfo
+        {
+            public DownloadRequest Request;
+            public UInt64 SamplesDownloaded;
+            public QueryEventDataBase DownloadCommand;
+
+            public SliceDownloadState(ServiceCallback cb, object cbObj, DownloadRequest _Request)
+                : base(cb, cbObj)
+            {
+                this.Request = _Request;
+                this.SamplesDownloaded = 0;
+                this.DownloadCommand = null;
+            }
+        }
+
+        /// <summary>
+        /// Reports progress in tenths of a percent, from 0 to 1000. The constructor reports the
+        /// initial step straight away.
+        /// </summary>
+        public class QueryDownloadProgress
+        {
+            private readonly SliceServiceAsyncInfo info;
+            private readonly int TotalNumberOfSteps;
+            private int CurrentStep;
+            public QueryDownloadProgress(SliceServiceAsyncInfo _info, int steps, int initialStep) 
+            {
+                this.info = _info;
+                TotalNumberOfSteps = steps;
+                CurrentStep = initialStep;
+                report();
+            }
+
+            private void report()
+            {
+                // With zero steps, or after stepping past the total, progress reports 1000, so the
+                // value never goes above 1000 and there is no division by zero. For example, 3 of
+                // 8 steps gives 375.
+                if (CurrentStep <= TotalNumberOfSteps && TotalNumberOfSteps > 0)
+                {
+                    int pct = (int)(((double)(CurrentStep) / (double)(TotalNumberOfSteps)) * 1000);
+                    info.Progress(pct);
+                }
+                else
+                    info.Progress(1000);
+            }
+
+            public void Step()
+            {
+                CurrentStep++;
+                report();
+            }
+        }
+
+        private partial class QueryDownloadAsyncInfo : SliceServiceAsyncInfo
+        {
+            public int EventIndex { get; set; }
+        }
+    }
+}
