@@ -6,7 +6,7 @@ using System.Text;
 using System.Xml;
 using RALMEDEX.DAS.Concepts;
 using RALMEDEX.DAS.Concepts.DAS.Channel;
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
+using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using LinearizationFormula = RALMEDEX.DAS.Concepts.LinearizationFormula;
 
 namespace RALMEDEX.DASLib.Service

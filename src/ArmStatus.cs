@@ -4,19 +4,7 @@ using System.Xml.Serialization;
 using System.Windows.Forms;
 
 using RALMEDEX.DAS.Concepts;
-using RALMEDEX.DAS.Concepts.Diagnostics;
-using RALMEDEX.DAS.Concepts.Exceptions;
-using RALMEDEX.DAS.Concepts.Attributes;
-using RALMEDEX.DAS.Concepts.Connections;
-using RALMEDEX.DAS.Concepts.EngineeringValues;
-using RALMEDEX.DAS.Concepts.Files;
-using RALMEDEX.DAS.Concepts.Records;
 using RALMEDEX.DAS.Concepts.Test;
-using RALMEDEX.DAS.Concepts.Values;
-using RALMEDEX.DAS.Concepts.Band;
-using RALMEDEX.DAS.Concepts.Events;
-using RALMEDEX.DAS.Concepts.Packet;
-using RALMEDEX.DAS.Concepts.Profiles;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Utility;
 

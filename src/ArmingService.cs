@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using RALMEDEX.Common.Interface;
-using RALMEDEX.Common.Utilities;
 using System;
 
 namespace RALMEDEX.DASLib.Service

@@ -10,7 +10,7 @@ namespace RALMEDEX.DASLib.Service
     using RALMEDEX.DAS.Concepts.Test.Module;
     using RALMEDEX.DASLib.Command;
     using RALMEDEX.DASLib.Command.SLICE;
-    using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+    using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
     using RALMEDEX.DASLib.Communication;
     using RALMEDEX.DASLib.Connection;
     using RALMEDEX.DASLib.DASResource;

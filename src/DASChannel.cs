@@ -24,7 +24,9 @@ namespace RALMEDEX.DASLib.Service
             Clock,
             UART,
             StreamOut,
-            StreamIn
+            StreamIn,
+            Unknown,
+            NotConfigured = Unknown
         };
         #endregion
 

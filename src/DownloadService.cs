@@ -1,9 +1,7 @@
 using RALMEDEX.DASLib.Command;
-using RALMEDEX.DASLib.Command.RIBEYE;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Command.TDAS;
 using RALMEDEX.DASLib.Communication;
-using RALMEDEX.DASLib.Concepts;
 using System;
 using System.Collections.Generic;
 using System.Linq;

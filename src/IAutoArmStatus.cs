@@ -1,4 +1,4 @@
-using RALMEDEX.DASLib.Command.CommandPacketBase;
+using static RALMEDEX.DASLib.Command.CommandPacketBase;
 
 namespace RALMEDEX.DASLib.Service
 {

@@ -1,4 +1,4 @@
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 
 namespace RALMEDEX.DASLib.Service
 {

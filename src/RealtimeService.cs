@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RALMEDEX.DASLib.Connection;
-using RALMEDEX.Common.Utilities;
 using RALMEDEX.Common.Interface;
 
 

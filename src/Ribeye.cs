@@ -9,8 +9,7 @@ using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.Ribeye;
 using RALMEDEX.DASLib.Communication;
-using RALMEDEX.DASLib.Communication.ProtocolLimited;
-using RALMEDEX.DASLib.Service.Constants;
+using static RALMEDEX.DASLib.Communication.ProtocolLimited;
 using RALMEDEX.DASLib.Utility;
 using AttributeTypes = RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 using EID = RALMEDEX.DASLib.Command.SLICE.AttributeTypes.EID;
@@ -21,7 +20,7 @@ namespace RALMEDEX.DASLib.Service
     /// <summary>
     /// A prototype of a service for the RibEye DAS, an ultralight version of SLICE.
     /// </summary>
-    public partial class Ribeye<T> : Communication<T>, IConfigurationActions, IDiagnosticsActions, IRealTimeActions, IArmActions, IDownloadActions, IDisposable
+    public partial class Ribeye<T> : Communication<T>, IDASCommunication, IConfigurationActions, IDiagnosticsActions, IRealTimeActions, IArmActions, IDownloadActions, IDisposable
            where T : IConnection, new()
     {
         private const float RibeyeSampleRate = 10000;
@@ -57,6 +56,11 @@ namespace RALMEDEX.DASLib.Service
         {
             IsFirstUseDateSupported = false;
             FirstUseDate = null;
+        }
+
+        public void SetFirstUseDate(DateTime date)
+        {
+            throw new NotSupportedException("Not supported for Ribeye");
         }
 
         public DateTime? FirstUseDate { get; set; }
@@ -1163,6 +1167,18 @@ namespace RALMEDEX.DASLib.Service
             info.Success();
         }
 
+        void IArmActions.AutoArmNow(ServiceCallback callback, object userData, Guid eventGuid, int armNowTimeout, bool testingMode, ushort autoArmErrorChecking, uint diagnosticsDelayMs, ushort autoDiagLevel, int maxNumberEvents)
+        {
+            RibeyeServiceAsyncInfo info = new RibeyeServiceAsyncInfo(callback, userData);
+            info.Error("AutoArm not supported on Ribeye");
+        }
+
+        void IArmActions.DisAutoArm(ServiceCallback callback, object userData)
+        {
+            RibeyeServiceAsyncInfo info = new RibeyeServiceAsyncInfo(callback, userData);
+            info.Error("AutoArm not supported on Ribeye");
+        }
+
         void IArmActions.EnterLowPowerMode(ServiceCallback callback, object userData)
         {
             RibeyeServiceAsyncInfo info = new RibeyeServiceAsyncInfo(callback, userData);
@@ -1254,6 +1270,52 @@ namespace RALMEDEX.DASLib.Service
             LaunchAsyncWorker("Slice.Download", Download, state);
         }
 
+        /// <summary>
+        /// Downloads the requested samples of one channel, or of every channel, in blocks of
+        /// DownloadBlockSamples, handing each block on with NewData.
+        /// </summary>
+        private void Download(object asyncInfo)
+        {
+            RibeyeDownloadState state = asyncInfo as RibeyeDownloadState;
+            try
+            {
+                int channels = 3 * this.DASInfo.Modules.Length;
+                bool all = state.Request.DASChannelNumber == DownloadRequest.ALL_CHANNELS;
+                ulong total = state.Request.EndSample - state.Request.StartSample + 1UL;
+                while (state.SamplesDownloaded < total)
+                {
+                    short[][] block = new short[all ? channels : 1][];
+                    for (int c = 0; c < block.Length; c++)
+                    {
+                        state.DownloadCommand = new DownloadTestData(this, 60000);
+                        state.DownloadCommand.Channel = all ? (byte)c : state.Request.DASChannelNumber;
+                        state.DownloadCommand.FirstSample = state.Request.StartSample + state.SamplesDownloaded;
+                        state.DownloadCommand.Count = (uint)Math.Min(DownloadBlockSamples, total - state.SamplesDownloaded);
+                        state.DownloadCommand.SyncExecute();
+                        block[c] = state.DownloadCommand.Data;
+                    }
+                    if (block[0].Length == 0)
+                    {
+                        break;
+                    }
+                    state.NewData(block, state.Request.StartSample + state.SamplesDownloaded);
+                    state.SamplesDownloaded += (ulong)block[0].Length;
+                    state.Progress((int)(100.0 * state.SamplesDownloaded / total));
+                }
+                state.Success();
+            }
+            catch (CanceledException)
+            {
+                state.Cancel();
+            }
+            catch (Exception ex)
+            {
+                state.Error(ex.Message, ex);
+            }
+        }
+
+        private const uint DownloadBlockSamples = 10000;
+
         private class RibeyeDownloadState : RibeyeServiceAsyncInfo
         {
             public DownloadRequest Request;
@@ -1332,7 +1394,6 @@ namespace RALMEDEX.DASLib.Service
                     if (config.Dictionary.ContainsKey(KEY_TEST_GUID))
                     {
                         eventInfo.TestGUID = (Guid)config.Dictionary[KEY_TEST_GUID];
-                        eventInfo.FaultFlags = (UInt16)config.Dictionary[KEY_FAULT_FLAGS];
                         eventInfo.FaultFlags = 0;
                     }
                     this.EventGuids[EventNum] = eventInfo.TestGUID;

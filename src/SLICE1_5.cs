@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RALMEDEX.DAS.Concepts;
-using RALMEDEX.DAS.Concepts.Diagnostics;
-using RALMEDEX.DAS.Concepts.Settings;
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
+using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Connection;
-using RALMEDEX.DASLib.Service.Info;
-using RALMEDEX.DASLib.Utilities;
 using RALMEDEX.Utilities.Logging;
 using Module = RALMEDEX.DASLib.Service.InfoResult.Module;
 

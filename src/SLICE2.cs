@@ -2,7 +2,7 @@ namespace RALMEDEX.DASLib.Service
 {
     using RALMEDEX.DASLib.Command;
     using RALMEDEX.DASLib.Command.SLICE;
-    using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+    using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
     using System;
 
     public class SLICE2<T> : SLICE2_Base<T>, IDASReconfigure where T: RALMEDEX.DASLib.Connection.IConnection, new()

@@ -1,11 +1,11 @@
 using System;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.Utilities.Logging;
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
+using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Command;
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 using RALMEDEX.DASLib.Utility;
 using SystemAttributes = RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SystemAttributes;
 using System.IO.Compression;

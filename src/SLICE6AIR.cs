@@ -1,5 +1,5 @@
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 using RALMEDEX.DASLib.Connection;
 using System;
 using System.Collections.Generic;

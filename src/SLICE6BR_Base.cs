@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 
 using RALMEDEX;
-using RALMEDEX.DAS.Concepts.Interfaces;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Connection;

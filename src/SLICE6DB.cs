@@ -1,16 +1,11 @@
 using RALMEDEX.DAS.Concepts;
-using RALMEDEX.DAS.Concepts.Diagnostics;
-using RALMEDEX.DAS.Concepts.Settings;
 using RALMEDEX.DAS.Concepts.Test.Module.Channel;
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Settings;
+using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Service;
-using RALMEDEX.DASLib.Service.Info;
-using RALMEDEX.DASLib.Utilities;
 using RALMEDEX.Utilities.Logging;
 using System;
 using Module = RALMEDEX.DASLib.Service.InfoResult.Module;

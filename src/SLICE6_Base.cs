@@ -1,8 +1,7 @@
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
-using RALMEDEX.DASLib.CalibrationService;
+using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Utility;

@@ -4,15 +4,11 @@ using System.Linq;
 using System.Threading;
 using RALMEDEX.DASLib;
 using RALMEDEX.Utilities.Logging;
-using RALMEDEX.DASLib.Protocol.TDAS;
 using System.Windows.Forms;
 using RALMEDEX.Utilities;
 using RALMEDEX.DASLib.Command;
-using RALMEDEX.DASLib.Protocol.SLICE;
 using System.Diagnostics;
-using RALMEDEX.DASLib.Commands;
 using DCIConvertExceptionCode = RALMEDEX.DASLib.DASResource.Strings;
-using RALMEDEX.DASLib.ThreadHandling;
 
 namespace RALMEDEX.DASLib.Service
 {

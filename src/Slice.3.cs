@@ -2,7 +2,7 @@ using System;
 
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 
 namespace RALMEDEX.DASLib.Service
 {

@@ -1,7 +1,7 @@
 namespace RALMEDEX.DASLib.Service
 {
-    using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
-    using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
+    using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+    using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
     using RALMEDEX.Utilities.Logging;
     using System;
     using System.Linq;

@@ -9,12 +9,11 @@ using System.Windows.Forms;
 using RALMEDEX.DAS.Concepts.Test.Module;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 using RALMEDEX.DASLib.Connection;
-using RALMEDEX.DASLib.Communication.ProtocolLimited;
+using static RALMEDEX.DASLib.Communication.ProtocolLimited;
 using RALMEDEX.DASLib.DASResource;
 using RALMEDEX.Utilities.Logging;
-using RibEyeCommands;
 
 namespace RALMEDEX.DASLib.Service
 {

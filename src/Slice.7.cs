@@ -1,13 +1,11 @@
 using RALMEDEX.DAS.Concepts.Test;
 using RALMEDEX.DASLib.Command;
-using RALMEDEX.DASLib.Command.CommandPacketBase;
-using RALMEDEX.DASLib.Command.FileSystem;
+using static RALMEDEX.DASLib.Command.CommandPacketBase;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Communication;
-using RALMEDEX.DASLib.Communication.ProtocolLimited;
+using static RALMEDEX.DASLib.Communication.ProtocolLimited;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.DASResource;
-using RALMEDEX.DASLib.Service.DASCommunicationMethod;
 using RALMEDEX.Utilities.Logging;
 using System;
 using System.Collections.Generic;

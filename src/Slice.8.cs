@@ -1,20 +1,13 @@
-using RALMEDEX.DAS.Concepts.Documents;
 using System;
 using System.Threading;
-using RALMEDEX.DASLib.Service.Info;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DAS.Concepts;
 using RALMEDEX.DASLib.Connection;
-using DASResource.UtilsLib.Logger;
-using DASResource;
 using RALMEDEX.DAS.Concepts.Test.Module.DigitalInput;
-using RALMEDEX.DAS.Concepts.Settings;
-using RALMEDEX.DASLib.Service.InfoResult;
-using RALMEDEX.DAS.Concepts.Diagnostics;
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
-using RALMEDEX.DASLib.Command.SLICE.Trigger;
+using static RALMEDEX.DASLib.Service.InfoResult;
+using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.Utilities.Logging;
 using Module = RALMEDEX.DASLib.Service.InfoResult.Module;
 

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
+using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.Utilities.Logging;

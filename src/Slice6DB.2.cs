@@ -1,9 +1,8 @@
-using RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
+using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Connection;
-using RALMEDEX.DASLib.Service.Enums;
 using RALMEDEX.Utilities.Logging;
 using System;
 using System.Collections.Generic;

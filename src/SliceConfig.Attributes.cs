@@ -1,14 +1,12 @@
 namespace RALMEDEX.DASLib.Service
 {
     using RALMEDEX.DASLib.Command.SLICE;
-    using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
-    using RALMEDEX.DAS.Concepts.Exceptions;
+    using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
     using RALMEDEX.DAS.Concepts;
     using System;
     using System.Dynamic;
     using RALMEDEX.DAS.Concepts.Test.Module;
     using System.ComponentModel;
-    using DASResource;
     using RALMEDEX.DASLib.Communication;
     using RALMEDEX.Utilities.Logging;
     using RALMEDEX.DASLib.Command.Ribeye;

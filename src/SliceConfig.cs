@@ -5,32 +5,21 @@ namespace RALMEDEX.DASLib.Service
     using System.Windows.Forms;
 
     using RALMEDEX.DAS.Concepts;
-    using RALMEDEX.DAS.Concepts.Exceptions;
-    using RALMEDEX.DAS.Concepts.Test.Channel;
-    using RALMEDEX.DAS.Concepts.Runtime;
-    using RALMEDEX.DAS.Concepts.Runtime.Data;
-    using RALMEDEX.DAS.Concepts.Test.Classes;
     using RALMEDEX.DAS.Concepts.Test.Module;
-    using RALMEDEX.DAS.Concepts.Values;
     using RALMEDEX.DASLib.Command.SLICE;
     using RALMEDEX.DASLib.Communication;
-    using RALMEDEX.DASLib.Communication.ProtocolLimited;
+    using static RALMEDEX.DASLib.Communication.ProtocolLimited;
     using RALMEDEX.DASLib.Connection;
     using RALMEDEX.Utilities;
-    using RALMEDEX.Utilities.Extensions;
 
     using IConnection = RALMEDEX.DASLib.Communication.IConnection;
     using ICommunication = RALMEDEX.DASLib.Communication.ICommunication;
 
-    using RALMEDEX.DAS.Concepts.Streaming;
-    using RALMEDEX.DASLib.Command.SLICECommand;
     using static IService.Update;
     using RALMEDEX.DASLib.Command.Ribeye;
-    using RALMEDEX.DASLib.Service.Bridge;
     using RALMEDEX.DASLib.Command;
     using RALMEDEX.DASLib.DASResource;
     using RALMEDEX.Utilities.Logging;
-    using RALMEDEX.DASLib.Command.UpdateCommand;
     using System.Runtime.CompilerServices;
 
     partial class Slice<T>

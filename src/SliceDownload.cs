@@ -3,13 +3,9 @@ using System.Collections.Concurrent;
 
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.DASLib.Command.SLICECommand;
 using RALMEDEX.DASLib.Communication;
-using RALMEDEX.DASLib.Command.ADL102;
 using RALMEDEX.DASLib.DASResource;
 using RALMEDEX.DAS.Concepts;
-using RALMEDEX.DAS.Concepts.Test.Channel;
-using RALMEDEX.DAS.Concepts.Runtime;
 
 using RALMEDEX.Utilities.Logging;
 

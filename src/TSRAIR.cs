@@ -6,9 +6,6 @@ using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib;
 using RALMEDEX.DAS.Concepts;
-using RALMEDEX.DAS.Concepts.Attributes;
-using RALMEDEX.DAS.Concepts.Interfaces;
-using RALMEDEX.DAS.Concepts.Values.SLICE;
 using RALMEDEX.Utilities.Logging;
 
 namespace RALMEDEX.DASLib.Service

@@ -1,7 +1,6 @@
 using RALMEDEX.Common.Interface;
 using System;
 using System.Collections.Generic;
-using RALMEDEX.Common.Utilities;
 
 namespace RALMEDEX.DASLib.Service
 {

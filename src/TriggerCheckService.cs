@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Connection;
-using RALMEDEX.DASLib.Ribeye;
-using RALMEDEX.Common.Utilities;
 
 namespace RALMEDEX.DASLib.Service
 {

@@ -29,5 +29,33 @@ namespace RALMEDEX.DASLib.Command.SLICE
             Array = 0x80,
             BinaryData = Array | UInt8
         }
+
+        /// <summary>
+        /// The user attributes a unit keeps for its host.
+        /// </summary>
+        public enum SliceUserAttributes : ushort
+        {
+            DASDisplayOrder = 1,
+            DASDisplayOrderId = DASDisplayOrder,
+            ChannelDisplayOrder = 2,
+            ChannelDisplayOrderId = ChannelDisplayOrder,
+            FirstUseDate = 3,
+            RecordingOrder = 4,
+            UnitDisplayOrder = 5
+        }
+
+        /// <summary>
+        /// Named by an alias in Ribeye.cs, which Service.EID shadows.
+        /// </summary>
+        public class EID
+        {
+        }
+
+        /// <summary>
+        /// Named by an alias in Ribeye.cs, which Service.InfoResult shadows.
+        /// </summary>
+        public class InfoResult
+        {
+        }
     }
 }
