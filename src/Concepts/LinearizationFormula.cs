@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.Linq;
 
@@ -6,6 +7,7 @@ namespace RALMEDEX.DAS.Concepts
     /// <summary>
     /// The polynomial a channel's values pass through: Coefficients[i] multiplies x^i.
     /// </summary>
+    [Serializable]
     public class LinearizationFormula
     {
         public double[] Coefficients { get; set; } = new double[] { 0.0, 1.0 };

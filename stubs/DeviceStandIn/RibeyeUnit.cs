@@ -20,8 +20,8 @@ namespace DeviceStandIn
         private DateTime _triggerTime;
         private uint _stopMS;
         private uint _postMS;
-        private int _preTriggerMS;
-        private int _postTriggerMS;
+        private double _preTriggerMS;
+        private double _postTriggerMS;
 
         public RibeyeUnit(string serialNumber, int numberOfLEDs)
         {
@@ -79,7 +79,7 @@ namespace DeviceStandIn
                     answer.Write(_triggered);
                     break;
                 case Codes.QueryDataAvailable:
-                    answer.Write((double)(_preTriggerMS + _postTriggerMS));
+                    answer.Write(_preTriggerMS + _postTriggerMS);
                     answer.Write(_preTriggerMS);
                     answer.Write(_postTriggerMS);
                     break;
@@ -87,7 +87,7 @@ namespace DeviceStandIn
                     int channel = parameters.ReadByte();
                     ulong first = parameters.ReadUInt64();
                     uint count = parameters.ReadUInt32();
-                    ulong total = (ulong)((_preTriggerMS + _postTriggerMS) * SamplesPerMS);
+                    ulong total = (ulong)Math.Round((_preTriggerMS + _postTriggerMS) * SamplesPerMS);
                     if (channel >= Modules.Length * 3 || first > total)
                     {
                         throw Refuse("no such samples");
@@ -114,8 +114,8 @@ namespace DeviceStandIn
             {
                 _armed = false;
                 double before = (_triggerTime - _armTime).TotalMilliseconds;
-                _preTriggerMS = (int)(_stopMS > 0 ? Math.Min(before, _stopMS - _postMS) : before);
-                _postTriggerMS = (int)_postMS;
+                _preTriggerMS = Math.Round(_stopMS > 0 ? Math.Min(before, _stopMS - _postMS) : before);
+                _postTriggerMS = _postMS;
             }
         }
     }

@@ -157,16 +157,16 @@ namespace RALMEDEX.DASLib.Command.Ribeye
 
         public double TotalMS { get; set; }
 
-        public int PreTriggerMS { get; set; }
+        public double PreTriggerMS { get; set; }
 
-        public int PostTriggerMS { get; set; }
+        public double PostTriggerMS { get; set; }
 
         protected override CommandReceiveAction WholePackage()
         {
             BinaryReader reader = ResponseReader();
             TotalMS = reader.ReadDouble();
-            PreTriggerMS = reader.ReadInt32();
-            PostTriggerMS = reader.ReadInt32();
+            PreTriggerMS = reader.ReadDouble();
+            PostTriggerMS = reader.ReadDouble();
             return CommandReceiveAction.Done;
         }
     }

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using RALMEDEX.Common.Interface.DASFactory;
+using RALMEDEX.DAS.Concepts.Test.Module.Channel;
+using RALMEDEX.DASLib.Service;
+using static RALMEDEX.DASLib.Service.ServiceBase;
+
+namespace Example
+{
+    /// <summary>
+    /// Connects to the units given as host:port and runs the main flow through the services:
+    /// read the setup, send it back, diagnostics, arm, trigger, arm status, find the events and
+    /// download one channel of the first.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("usage: Example host:port ...");
+                return 2;
+            }
+            List<IDASCommunication> units = args.Select(DASFactory.Connect).ToList();
+            foreach (IDASCommunication unit in units)
+            {
+                Console.WriteLine("{0} {1}, firmware {2}, {3} modules", unit.GetType().Name, unit.SerialNumber, unit.FirmwareVersion, unit.DASInfo.Modules.Length);
+            }
+
+            Run("read the setup", cb => new ConfigurationService().GetConfiguration(units, cb, null));
+            foreach (IDASCommunication unit in units)
+            {
+                unit.ConfigData.TestID = "Example";
+                foreach (DASModule module in unit.ConfigData.Modules)
+                {
+                    module.PreTriggerSeconds = 0.1;
+                    module.PostTriggerSeconds = 0.1;
+                    foreach (AnalogInputDASChannel channel in module.Channels.OfType<AnalogInputDASChannel>())
+                    {
+                        channel.EngineeringUnits = "mm";
+                        if (unit is EthernetRibeye)
+                        {
+                            channel.TypeOfBridge = Sensor.BridgeType.Quarter;
+                            channel.IsProportionalToExcitation = false;
+                            channel.Excitation = Sensor.ExcitationVoltageOption.Electrical;
+                            channel.ZeroMethod = Sensor.ZeroMethodType.None;
+                            channel.ShuntIsEnabled = false;
+                            channel.VoltageInsertionCheckEnabled = false;
+                        }
+                    }
+                }
+            }
+            Run("send the setup", cb => new ConfigurationService().SetConfiguration(units, true, false, cb, null));
+
+            DiagnosticsService diagnostics = new DiagnosticsService();
+            Run("prepare diagnostics", cb => diagnostics.PrepareForDiagnostics(units, 10000, 2500, cb, null));
+            foreach (IDASCommunication unit in units)
+            {
+                unit.ChannelDiagnostics = Enumerable.Range(0, unit.NumberOfChannels()).Select(c => new DiagnosticsActions { DASChannelNumber = c, MeasureOffset = true }).ToArray();
+            }
+            Run("diagnostics", cb => diagnostics.Diagnos(units, cb, null));
+            foreach (IDASCommunication unit in units)
+            {
+                Console.WriteLine("  {0} offsets: {1}", unit.SerialNumber, string.Join(" ", unit.ChannelDiagnosticsResults.Select(r => r.MeasuredOffsetMilliVolts)));
+            }
+
+            ArmingService arming = new ArmingService();
+            Run("arm", cb => arming.ArmNow(units, cb, null, 5000, false, 1, 0, Guid.NewGuid()));
+            Run("trigger", cb => arming.Trigger(units, cb, null));
+            Thread.Sleep(500);
+            Run("arm status", cb => arming.GetArmStatus(units, cb, null, 0));
+            foreach (IDASCommunication unit in units)
+            {
+                Console.WriteLine("  {0} armed {1}, recording {2}, triggered {3}", unit.SerialNumber, unit.DASArmStatus.IsArmed, unit.DASArmStatus.IsRecording, unit.DASArmStatus.IsTriggered);
+            }
+
+            DownloadService download = new DownloadService();
+            Run("find events", cb => download.QueryDownload(units, cb, null, 0));
+            foreach (IDASCommunication unit in units)
+            {
+                DASModule recorded = unit.EventInfo.Events[0].Modules[0];
+                Console.WriteLine("  {0} event 0: {1} samples, trigger at sample {2}", unit.SerialNumber, recorded.NumberOfSamples, recorded.TriggerSampleNumbers[0]);
+                unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = 0, StartSample = 0, EndSample = recorded.NumberOfSamples - 1 };
+            }
+            List<short> samples = new List<short>();
+            Run("download channel 0", cb => download.Download(units, data =>
+            {
+                if (data.Status == CallbackData.CallbackStatus.NewData)
+                {
+                    samples.AddRange(data.Data.SelectMany(block => block.Data[0]));
+                }
+                cb(data);
+            }, null));
+            Console.WriteLine("  {0} samples downloaded, the first ten: {1}", samples.Count, string.Join(" ", samples.Take(10)));
+            units.ForEach(u => u.Dispose());
+            return 0;
+        }
+
+        /// <summary>
+        /// Runs one service call to its end, printing each unit's outcome.
+        /// </summary>
+        private static void Run(string what, Action<Callback> start)
+        {
+            ManualResetEvent finished = new ManualResetEvent(false);
+            Console.WriteLine(what);
+            start(data =>
+            {
+                if (data.Status == CallbackData.CallbackStatus.AllFinished)
+                {
+                    finished.Set();
+                }
+                else if (data.Status == CallbackData.CallbackStatus.Failure)
+                {
+                    Console.WriteLine("  failed: {0}", data.ErrorMessage);
+                }
+            });
+            finished.WaitOne(60000);
+        }
+    }
+}
