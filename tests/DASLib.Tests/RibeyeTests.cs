@@ -104,5 +104,17 @@ namespace DASLib.Tests
             Assert.Equal((int)samples, received.Count);
             Assert.Equal(Unit.Sample(4, 25), received[25]);
         }
+
+        [Fact]
+        public void FlashEraseDisarmAndDownloadedStatusAnswerDirectly()
+        {
+            ArmingService arming = new ArmingService();
+            RunOk(cb => arming.BeginFlashErase(_units, cb, null));
+            RunOk(cb => arming.GetFlashEraseStatus(_units, cb, null));
+            Assert.Equal(100, ((EthernetRibeye)_unit).DASFlashEraseStatus.PercentComplete);
+            RunOk(cb => arming.Disarm(_units, cb, null));
+            RunOk(cb => new DownloadService().QueryDownloadedStatus(_units, cb, null));
+            Assert.True(_unit.EventDownloadedStatus[0]);
+        }
     }
 }
