@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace RALMEDEX.DASLib.Command
 {
@@ -25,20 +26,17 @@ namespace RALMEDEX.DASLib.Command
             CommandNotSupported = 3,
             UnknownAttribute = 4,
             NoSlices = 5,
-            ShuntDacBaseInputOverflow = 6,
-            CalDacBaseInputOverflow = 7,
             STATUS_EXEC_SOFT_CTRLR_FAILED = 8,
-            InvalidState = 9
+            InvalidState = 9,
+            ShuntDacBaseInputOverflow = 0xB7,
+            CalDacBaseInputOverflow = 0xC0
         }
 
         /// <summary>
         /// Readable names of the statuses, indexed by value.
         /// </summary>
-        public static string[] StatusLabels = new string[]
-        {
-            "Success", "Failure", "Unsupported for level of protocol", "Command not supported", "Unknown attribute",
-            "No slices", "Shunt DAC base input overflow", "Cal DAC base input overflow", "Soft controller failed", "Invalid state"
-        };
+        public static string[] StatusLabels = Enumerable.Range(0, 256)
+            .Select(i => Enum.GetName(typeof(CommandStatus), (ushort)i) ?? "Status 0x" + i.ToString("X2")).ToArray();
 
         public ushort Code { get; set; }
 
