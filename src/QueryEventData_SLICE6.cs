@@ -151,7 +151,7 @@ namespace RALMEDEX.DASLib.Service
             _data = new ushort[_samplesDownloaded + (ulong)tempData.LongLength];
             tempData.CopyTo(_data, 0);
             for (int i = 0; i < (int)_samplesDownloaded; i++)
-                response.GetParameter((2 * i), out _data[i + tempData.Length]);
+                response.GetParameter((2 * i), ref _data[i + tempData.Length]);
 
             return CommandReceiveAction.DONTCARE;
         }

@@ -6,6 +6,7 @@ using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Connection;
+using RALMEDEX.DASLib.Communication;
 using RALMEDEX.Utilities.Logging;
 using Module = RALMEDEX.DASLib.Service.InfoResult.Module;
 

@@ -621,13 +621,13 @@ namespace RALMEDEX.DASLib.Service
 
                 switch (infoModule.TypeOfModule)
                 {
-                    case InfoResult.Module.ModuleType.RALMEDEX_ZSERIES_MODULE:
-                    case InfoResult.Module.ModuleType.RALMEDEX_ZEPHYR_ZSERIES_MODULE:
+                    case InfoResult.Module.ModuleType.SliceIEPE2High:
+                    case InfoResult.Module.ModuleType.SliceIEPE2Low:
                         channel.IEPEChannel = true;
                         break;
 
-                    case InfoResult.Module.ModuleType.RALMEDEX_BRIDGE_MODULE:
-                    case InfoResult.Module.ModuleType.RALMEDEX_ZEPHYR_BRIDGE_MODULE:
+                    case InfoResult.Module.ModuleType.SliceBridge2High:
+                    case InfoResult.Module.ModuleType.SliceBridge2Low:
                         channel.IEPEChannel = false;
                         break;
                 }

@@ -28,7 +28,7 @@ namespace RALMEDEX.DASLib.Service
             {
                 if (DASInfo != null && DASInfo.Modules != null && DASInfo.Modules.Length > 0)
                 {
-                    DisablePowerSupply((RALMEDEX.DAS.Concepts.Test.Module.DigitalInput.ModuleType)DASInfo.Modules[0].TypeOfModule);
+                    DisablePowerSupply(DASInfo.Modules[0].TypeOfModule, 1);
                 }
                 SetSystemAttributeSLICE2 cmd = new SetSystemAttributeSLICE2(this);
                 // The count is cast to a byte, so values above 255 wrap.

@@ -363,7 +363,7 @@ namespace RALMEDEX.DASLib.Service
 
                     //Get the state we are in
                     QuerySystemAttribute querySystem = new QuerySystemAttribute(com);
-                    querySystem.Key = SystemAttributes.SystemState;
+                    querySystem.Key = AttributeTypes.SystemAttributes.SystemState;
                     // The state value is read but not checked.
                     querySystem.SyncExecute();
 

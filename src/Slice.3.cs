@@ -474,6 +474,11 @@ namespace RALMEDEX.DASLib.Service
         /// This unit always reports that first-use date is not supported and clears any earlier
         /// value.
         /// </summary>
+        public virtual void SetFirstUseDate(DateTime date)
+        {
+            throw new NotSupportedException("Not supported for SLICE");
+        }
+
         public virtual void ReadFirstUseDate()
         {
             IsFirstUseDateSupported = false;

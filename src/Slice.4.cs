@@ -464,7 +464,7 @@ namespace RALMEDEX.DASLib.Service
             try
             {
 
-                Slice<T>.ConfigAttributes confattrib = Slice<T>.GetConfigAttributes(this);
+                Slice<T>.ConfigAttributes confattrib = this.GetConfigAttributes(this);
                 try
                 {
                     string configstr = confattrib.RetrieveXMLConfig( false );

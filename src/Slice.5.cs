@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Communication;
@@ -241,6 +242,63 @@ namespace RALMEDEX.DASLib.Service
         {
             var configAsyncInfo = new SliceConfigServiceAsyncInfo(callback, userData, EventConfig);
             LaunchAsyncWorker("Slice.Configure", new WaitCallback(this.AsyncConfigure), configAsyncInfo);
+        }
+
+        /// <summary>
+        /// Sends the setup: clears the arm attributes, writes the first module's rate, filter,
+        /// trigger lengths and recording mode, the test's identity, each channel's range, bridge
+        /// and bridge resistance and the level triggers, then stores the setup's XML on the unit.
+        /// </summary>
+        private void AsyncConfigure(object configAsyncInfo)
+        {
+            var info = configAsyncInfo as SliceConfigServiceAsyncInfo;
+            try
+            {
+                const double ProgressSteps = 100.0;
+                Slice<T>.ConfigAttributes attributes = this.GetConfigAttributes(this);
+                attributes.PurgeStaleData(this);
+                info.Progress(5);
+
+                DASModule first = this.ConfigData.Modules[0];
+                attributes.SampleRate = first.SampleRateHz;
+                attributes.AAFilter = first.AAFilterRateHz;
+                attributes.TestID = this.ConfigData.TestID;
+                attributes.TestDescription = this.ConfigData.Description ?? string.Empty;
+                attributes.PreTriggerSamples = (ulong)Math.Round(first.PreTriggerSeconds * first.SampleRateHz);
+                attributes.PostTriggerSamples = (ulong)Math.Round(first.PostTriggerSeconds * first.SampleRateHz);
+                attributes.TestType = first.RecordingMode;
+                info.Progress(12);
+
+                AnalogInputDASChannel[] channels = this.ConfigData.Modules.SelectMany(m => m.Channels).OfType<AnalogInputDASChannel>().ToArray();
+                attributes.ConfigureRange(channels.Select(c =>
+                {
+                    double wanted = c.DesiredRangeWithHeadroomEU * GetMvPerEu(c);
+                    double[] nominal = GetNominalRanges(c.TypeOfBridge);
+                    return (float)nominal.Where(r => r >= wanted).DefaultIfEmpty(nominal.Max()).Min();
+                }).ToArray());
+                attributes.ConfigureBridge(channels.Select(c => (byte)c.TypeOfBridge).ToArray());
+                attributes.ConfigureBridgeResistance(channels.Select(c => (ushort)c.BridgeResistanceOhms).ToArray());
+                ConfigureLevelTriggers(
+                    channels.Select(c => c.TriggerBelowThresholdEu.HasValue).ToArray(),
+                    channels.Select(c => c.TriggerAboveThresholdEu.HasValue).ToArray(),
+                    channels.Select(c => c.TriggerBelowThresholdEu.HasValue ? GetLevelTriggerThreshold(c, c.Diagnostics, c.TriggerBelowThresholdEu.Value, GetMvPerEu(c)) : 0f).ToArray(),
+                    channels.Select(c => c.TriggerAboveThresholdEu.HasValue ? GetLevelTriggerThreshold(c, c.Diagnostics, c.TriggerAboveThresholdEu.Value, GetMvPerEu(c)) : 0f).ToArray(),
+                    channels.Select(c => c.QualificationSamples).ToArray());
+                info.Progress(52);
+
+                attributes.StoreXMLConfig(ConfigurationData.Serialize(this.ConfigData), info, ProgressSteps, info.EventConfig);
+                this.ConfigureHasBeenRun = true;
+                info.Progress(100);
+                info.Success();
+            }
+            catch (RALMEDEX.DASLib.Communication.CanceledException)
+            {
+                info.Cancel();
+            }
+            catch (Exception ex)
+            {
+                info.Error(ex.Message, ex);
+            }
         }
 
         private void AsyncCheckSafetyState(object configAsyncInfo)

@@ -811,7 +811,7 @@ namespace RALMEDEX.DASLib.Service
         {
             try
             {
-                return GetConfigAttributes(this).RetrieveEventXMLConfig(eventIdx);
+                return GetConfigAttributes(this).RetrieveEventXMLConfig(eventIdx, null);
             }
             catch 
             {

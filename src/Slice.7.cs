@@ -608,7 +608,7 @@ namespace RALMEDEX.DASLib.Service
                 rtSamples.LogCommands = false;
                 // The channel count is summed from DASInfo, so DASInfo must be set before
                 // real-time starts.
-                rtSamples.Channels = (ushort)DASInfo.Modules.Sum(m => m.ChannelCount);
+                rtSamples.Channels = (ushort)DASInfo.Modules.Sum(m => m.NumberOfChannels);
 
                 // The loop never exits normally. It ends only on an exception: CanceledException
                 // reports cancel and any other exception reports an error.
@@ -1282,8 +1282,8 @@ namespace RALMEDEX.DASLib.Service
 
                         // Modes other than record-on-trigger always start recording at sample 0.
                         one_module.StartRecordSampleNumber = 0;
-                        if (one_module.RecordingMode == Module.RecordingMode.RecordOnTrigger ||
-                            one_module.RecordingMode == Module.RecordingMode.RecordOnTriggerWithPrecaptureSamples)
+                        if (one_module.RecordingMode == RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.RecordOnTrigger ||
+                            one_module.RecordingMode == RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.RecordOnTriggerWithPrecaptureSamples)
                         {
                             // Samples before the trigger that the module keeps, plus one: 0.5 s
                             // pre-trigger at 10,000 Hz gives 5001. Math.Abs makes a negative

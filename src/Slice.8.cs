@@ -5,7 +5,6 @@ using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DAS.Concepts;
 using RALMEDEX.DASLib.Connection;
-using RALMEDEX.DAS.Concepts.Test.Module.DigitalInput;
 using static RALMEDEX.DASLib.Service.InfoResult;
 using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.Utilities.Logging;

@@ -45,14 +45,6 @@ namespace RALMEDEX.DASLib.Service
         private const ulong ReservedFlashSpace = 1382023168UL;
         private CommandPacketBase.CommandStatus _AutoArmStatus;
 
-        public DiagnosticsActions[] ChannelDiagnostics { get; set; }
-
-        public FlashEraseStatus DASFlashEraseStatus { get; set; }
-
-        public DownloadReport EventInfo { get; set; }
-
-        public Dictionary<ushort, object> SystemAttributes { get; set; }
-
         /// <summary>
         /// SLICE Specific.  Get and set the first use date for the DAS
         /// </summary>

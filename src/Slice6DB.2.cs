@@ -1,6 +1,7 @@
 using static RALMEDEX.DAS.Concepts.Test.Module.Channel.Sensor;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.SLICE;
+using SLICE = RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.Utilities.Logging;

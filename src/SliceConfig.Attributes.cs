@@ -1,5 +1,6 @@
 namespace RALMEDEX.DASLib.Service
 {
+    using RALMEDEX.DASLib.Command;
     using RALMEDEX.DASLib.Command.SLICE;
     using static RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
     using RALMEDEX.DAS.Concepts;
@@ -15,7 +16,7 @@ namespace RALMEDEX.DASLib.Service
     {
         protected partial class ConfigAttributes
         {
-            public enum FileStore { Diagnostic, Event, UserAttributes=4 };
+            public enum FileStore { Diagnostic, Event, UserAttributes=4, EventConfig = Event, FileConfig = Diagnostic };
 
             /// <summary>
             /// Reads the arm-time scale factors in one query; the result is null when the device
@@ -516,7 +517,7 @@ namespace RALMEDEX.DASLib.Service
             {
                 try
                 {
-                    byte[] xmlConfig = RetrieveEventXMLConfig(eventNum, null);
+                    string xmlConfig = RetrieveEventXMLConfig(eventNum, null);
                     return ConfigurationData.DeserializeFromString(xmlConfig).TestID;
                 }
                 catch (Exception)

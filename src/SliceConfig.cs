@@ -12,10 +12,9 @@ namespace RALMEDEX.DASLib.Service
     using RALMEDEX.DASLib.Connection;
     using RALMEDEX.Utilities;
 
-    using IConnection = RALMEDEX.DASLib.Communication.IConnection;
+    using IConnection = RALMEDEX.DASLib.Connection.IConnection;
     using ICommunication = RALMEDEX.DASLib.Communication.ICommunication;
 
-    using static IService.Update;
     using RALMEDEX.DASLib.Command.Ribeye;
     using RALMEDEX.DASLib.Command;
     using RALMEDEX.DASLib.DASResource;
