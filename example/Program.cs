@@ -42,6 +42,7 @@ namespace Example
                         channel.EngineeringUnits = "mm";
                         if (unit is EthernetRibeye)
                         {
+                            module.RecordingMode = RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.Set_HighSpeed_Mode;
                             channel.TypeOfBridge = Sensor.BridgeType.Quarter;
                             channel.IsProportionalToExcitation = false;
                             channel.Excitation = Sensor.ExcitationVoltageOption.Electrical;

@@ -113,7 +113,7 @@ namespace RALMEDEX.DASLib.DASResource
 
         public static string Slice_VerifyConfig_Err5 => "Module {0} is out of order.";
 
-        public static string Slice_VerifyConfig_Err7 => "Module {0} asks for a filter the unit does not support.";
+        public static string Slice_VerifyConfig_Err7 => "Module {0} asks for a mode or filter the unit does not support.";
 
         public static string Slice_VerifyConfig_Err8 => "Module {0}: the sample rate is above the maximum of {1} Hz.";
 

@@ -40,6 +40,7 @@ namespace DASLib.Tests
             {
                 module.PreTriggerSeconds = 0.05;
                 module.PostTriggerSeconds = 0.05;
+                module.RecordingMode = RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.Set_HighSpeed_Mode;
                 foreach (AnalogInputDASChannel channel in module.Channels)
                 {
                     channel.TypeOfBridge = Sensor.BridgeType.Quarter;
