@@ -70,11 +70,8 @@ namespace RALMEDEX.DASLib.Service
                 {
                     //Allow any channel to have a Level Trig t0 adjustment
                     IEnumerable<DASChannel> filteredChannels = Channels.Where((c) => c.LevelTriggerT0AdjustmentSamples.HasValue);
-                    // The result of this Max is discarded. The value returned below is the first
-                    // channel's adjustment, not the maximum.
-                    filteredChannels.Max((c) => c.LevelTriggerT0AdjustmentSamples);
-
-                    ret = filteredChannels.Count() > 0 ? filteredChannels.First().LevelTriggerT0AdjustmentSamples.Value : 0;
+                    // The largest adjustment of those channels wins.
+                    ret = filteredChannels.Count() > 0 ? filteredChannels.Max((c) => c.LevelTriggerT0AdjustmentSamples).Value : 0;
                 }
             }
             catch (Exception ex)

@@ -47,14 +47,14 @@ namespace RALMEDEX.DASLib.Service
         }
 
         /// <summary>
-        /// Only the Ethernet SLICE6 recorder carries a requested start. Any other recorder makes
-        /// download post-processing throw.
+        /// Every Ethernet recorder of the SLICE2 family carries a requested start. Any other
+        /// recorder makes download post-processing throw.
         /// </summary>
         private ulong GetRequestedStartSpot()
         {
-            if (recorder is SLICE6<EthernetConnection>)
+            if (recorder is SLICE2_Base<EthernetConnection>)
             {
-                return (((SLICE6<EthernetConnection>)recorder).WhatToDownload as WhatToDownloadSlice2).RequestedStartSport;
+                return (((SLICE2_Base<EthernetConnection>)recorder).WhatToDownload as WhatToDownloadSlice2).RequestedStartSport;
             }
             else
             {
@@ -66,9 +66,9 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         private void PushLeftOverData(ushort[] daters)
         {
-            if (recorder is SLICE6<EthernetConnection>)
+            if (recorder is SLICE2_Base<EthernetConnection>)
             {
-                ((SLICE6<EthernetConnection>)recorder).PushLeftOverData(daters);
+                ((SLICE2_Base<EthernetConnection>)recorder).PushLeftOverData(daters);
             }
 
         }
@@ -128,9 +128,9 @@ namespace RALMEDEX.DASLib.Service
         }
         private ushort[] PopLeftOverData()
         {
-            if (recorder is SLICE6<EthernetConnection>)
+            if (recorder is SLICE2_Base<EthernetConnection>)
             {
-               return ((SLICE6<EthernetConnection>)recorder).PopLeftOverData();
+               return ((SLICE2_Base<EthernetConnection>)recorder).PopLeftOverData();
             }
             else
             {

@@ -195,15 +195,15 @@ namespace RALMEDEX.DASLib.Service
 
         private void AsyncQueryTime(object info)
         {
-            // The time is delivered through NewData before Success, so a caller can rely on
-            // getting the value first.
+            // The time is kept in SystemBaseTime before Success, so a caller can read it there
+            // once the query succeeds.
             SliceServiceAsyncInfo data = info as SliceServiceAsyncInfo;
 
             try
             {
                 QueryBaseSystemTime query = new QueryBaseSystemTime(this);
                 query.SyncExecute();
-                data.NewData(query.SystemTime);
+                _systemDateTime = query.SystemTime;
             }
             catch (Exception exception)
             {
@@ -935,10 +935,10 @@ namespace RALMEDEX.DASLib.Service
         {
             try
             {
-                // No SyncExecute is called here, so Value comes from a query that never ran. Any
-                // exception gives -1.
+                // Any exception gives -1.
                 var query = new QuerySystemAttributeSLICE2(this);
                 query.Key = AttributeTypes.SystemAttributesSLICE2.BaseType;
+                query.SyncExecute();
                 _baseType = Convert.ToInt32(query.Value);
                 return Convert.ToInt32(query.Value);
             }

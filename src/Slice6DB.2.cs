@@ -568,10 +568,10 @@ namespace RALMEDEX.DASLib.Service
 
         private ulong GetRequestedStartSpot()
         {
-            // Start alignment and leftover carrying only work for an Ethernet SLICE6 recorder. The
-            // pop and start lookups throw for any other recorder, while the push is silently
-            // skipped.
-            var s6 = recorder as SLICE6<EthernetConnection>;
+            // Start alignment and leftover carrying work for every Ethernet recorder of the SLICE2
+            // family, which keeps both. The pop and start lookups throw for any other recorder,
+            // while the push is silently skipped.
+            var s6 = recorder as SLICE2_Base<EthernetConnection>;
             if (s6 != null)
             {
                 var what = s6.WhatToDownload as WhatToDownloadSlice2;
@@ -582,7 +582,7 @@ namespace RALMEDEX.DASLib.Service
 
         private void PushLeftOverData(ushort[] daters)
         {
-            var s6 = recorder as SLICE6<EthernetConnection>;
+            var s6 = recorder as SLICE2_Base<EthernetConnection>;
             if (s6 != null)
             {
                 s6.PushLeftOverData(daters);
@@ -642,7 +642,7 @@ namespace RALMEDEX.DASLib.Service
 
         private ushort[] PopLeftOverData()
         {
-            var s6 = recorder as SLICE6<EthernetConnection>;
+            var s6 = recorder as SLICE2_Base<EthernetConnection>;
             if (s6 != null)
             {
                 return s6.PopLeftOverData();

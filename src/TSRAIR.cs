@@ -29,6 +29,14 @@ namespace RALMEDEX.DASLib.Service
         private readonly Dictionary<RALMEDEX.DASLib.Communication.ProtocolLimited.Commands, byte> TSRAIR_MinimumProtocols = new Dictionary<RALMEDEX.DASLib.Communication.ProtocolLimited.Commands, byte>();
 
         /// <summary>
+        /// Event data of a TSR AIR goes through its own decoder.
+        /// </summary>
+        protected override QueryEventDataBase GetQueryEventData()
+        {
+            return new QueryEventData_TSRAIR(this, 120000);
+        }
+
+        /// <summary>
         /// Initialize a dictionary of minimum protocol versions required for commands.
         /// </summary>
         public override void InitMinProto()

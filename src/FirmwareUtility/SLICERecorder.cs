@@ -1148,7 +1148,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
 
             QueryEventDataBase cmd = GetQueryEventData(unit);
             cmd.EventNumber = EventNumberFromZero;
-            // LastSample stays fixed. Each pass below only moves FirstSample to the count received
+            // LastSample stays fixed. Each pass below moves FirstSample past the samples received
             // so far.
             cmd.LastSample = LastSample;
             cmd.ChannelsDownloaded = TotalChannels;
@@ -1160,7 +1160,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
             // whole range is filled. Each pass appends at offset useme.
             while (useme < TotalSamplesTransfered)
             {
-                cmd.FirstSample = useme;
+                cmd.FirstSample = FirstSample + useme;
                 cmd.SyncExecute();
 
                 ulong samplesRecieved = 0;
