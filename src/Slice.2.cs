@@ -746,9 +746,8 @@ namespace RALMEDEX.DASLib.Service
       QueryArmAttribute getscalefactormv = new QueryArmAttribute(this);
       getscalefactormv.Key = ArmAndEventAttributes.ChannelScaleFactorMilliVoltsPerADC;
       getscalefactormv.SyncExecute();
-      // The channel scale factors must be reported as Double, even though the value is then read
-      // as float[].
-      if (getscalefactormv.DataType != AttributeDataTypes.Double)
+      // The channel scale factors must come back as a float array, as they are read below.
+      if (!(getscalefactormv.Value is float[]))
       {
         throw new Exception(
           "DiagnosticsService.GetScaleFactorMVForChannel: Found type " +

@@ -12,11 +12,11 @@ namespace RALMEDEX.DASLib.Command
     public static class AttributeValue
     {
         /// <summary>
-        /// The tag a value of this .NET type travels under.
+        /// The tag a value of this .NET type travels under; characters travel as text.
         /// </summary>
         public static AttributeDataTypes TypeOf(object value)
         {
-            if (value is string)
+            if (value is string || value is char[])
             {
                 return AttributeDataTypes.String;
             }
@@ -30,6 +30,7 @@ namespace RALMEDEX.DASLib.Command
         /// </summary>
         public static void Write(BinaryWriter writer, object value, AttributeDataTypes type)
         {
+            value = value is char[] ? new string((char[])value) : value;
             writer.Write((byte)type);
             if ((type & AttributeDataTypes.Array) != 0)
             {
