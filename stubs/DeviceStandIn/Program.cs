@@ -40,6 +40,19 @@ namespace DeviceStandIn
             {
                 case "Ribeye":
                     return new RibeyeUnit(serialNumber, modules);
+                case "Slice":
+                case "Slice1_5":
+                case "Slice2":
+                case "Slice6":
+                case "Slice6Air":
+                case "Slice6ABR":
+                case "Slice6DB":
+                case "Slice6DB3":
+                case "SliceProDB":
+                case "SliceTC":
+                case "PowerPro":
+                case "TSRAIR":
+                    return new SliceUnit(model, serialNumber, modules);
                 default:
                     throw new ArgumentException("No stand-in for model " + model);
             }
