@@ -121,7 +121,8 @@ namespace DeviceStandIn
                     // belonged to the last one.
                     RequireIdle("prepare");
                     PowerUp();
-                    foreach (ushort key in new[] { (ushort)ArmAndEventAttributes.EventGuid }.Concat(Enumerable.Range(61, 10).Select(k => (ushort)k)))
+                    int results = ArmAndEventAttributes.NoisePercentFullScale - ArmAndEventAttributes.ExpectedExcitations + 1;
+                    foreach (ushort key in Enumerable.Range((int)ArmAndEventAttributes.ExpectedExcitations, results).Select(k => (ushort)k).Concat(new[] { (ushort)ArmAndEventAttributes.EventGuid }))
                     {
                         _attributes.Remove((Store.Arm, 0, key));
                     }
