@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Connection;
@@ -41,6 +42,7 @@ namespace RALMEDEX.Common.Interface.DASFactory
                 OwningDAS = das,
                 MaxNumberOfModules = (uint)identity.Modules.Length,
                 MaxEventStorageSpaceInBytes = identity.StorageBytes,
+                NumberOfBytesPerSampleClock = (uint)identity.Modules.Sum(m => 2 * m.NumberOfChannels),
                 Modules = new InfoResult.Module[identity.Modules.Length]
             };
             for (int i = 0; i < identity.Modules.Length; i++)
@@ -58,6 +60,10 @@ namespace RALMEDEX.Common.Interface.DASFactory
                     NumberOfBytesPerSampleClock = 2u * module.NumberOfChannels,
                     MaxRecordingSamples = module.StorageBytes / (2.0 * module.NumberOfChannels)
                 };
+            }
+            if (identity.Modules.Length > 0)
+            {
+                info.NumberOfBridgeChannels = identity.Modules.Max(m => m.NumberOfChannels);
             }
             das.DASInfo = info;
             return das;
