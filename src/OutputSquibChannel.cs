@@ -23,6 +23,9 @@ namespace RALMEDEX.DASLib.Service
 			CAP,
 			CONSTANT,
 			AC,
+			FIREACTIVE,
+			FIRE1,
+			FIRE2,
 		}
 
 		public enum SquibMeasurementType
@@ -31,6 +34,7 @@ namespace RALMEDEX.DASLib.Service
 			CURRENT,
 			INIT_SIGNAL,
 			VOLTAGE,
+			INSERTION,
 		}
 
 		

@@ -970,8 +970,8 @@ namespace RALMEDEX.DASLib.Service
                                     // results are written to ii and ii+1. This relies on the
                                     // current channel directly following the voltage channel in
                                     // ChannelDiagnostics.
-                                    RALMEDEX.DAS.Concepts.Test.Module.Channel.OutputSquibChannel ch = ConfigData.Modules[moduleArrayIndex].Channels[(ChNum * 2) + 1] as OutputSquibChannel;
-                                    RALMEDEX.DAS.Concepts.Test.Module.Channel.OutputSquibChannel ch2 = ConfigData.Modules[moduleArrayIndex].Channels[(ChNum * 2)] as OutputSquibChannel;
+                                    OutputSquibChannel ch = ConfigData.Modules[moduleArrayIndex].Channels[(ChNum * 2) + 1] as OutputSquibChannel;
+                                    OutputSquibChannel ch2 = ConfigData.Modules[moduleArrayIndex].Channels[(ChNum * 2)] as OutputSquibChannel;
                                     TestSquibChannelRead cmdCurrent = new TestSquibChannelRead(this);
                                     cmdCurrent.ModuleIndex = ModuleNumber;
                                     // TestSquibChannelRead is indexed by squib pair starting at 1,
@@ -1110,15 +1110,15 @@ namespace RALMEDEX.DASLib.Service
                         if (ConfigData.Modules[meow].Channels[woof].ConfigurationMode == DASChannel.ConfigMode.Normal)
                         {
                             //handle squib channels specially
-                            if (ConfigData.Modules[meow].Channels[woof] is RALMEDEX.DAS.Concepts.Test.Module.Channel.OutputSquibChannel)
+                            if (ConfigData.Modules[meow].Channels[woof] is OutputSquibChannel)
                             {
-                                RALMEDEX.DAS.Concepts.Test.Module.Channel.OutputSquibChannel sqch = ConfigData.Modules[meow].Channels[woof] as RALMEDEX.DAS.Concepts.Test.Module.Channel.OutputSquibChannel;
-                                if (sqch.ConfigurationMode != RALMEDEX.DAS.Concepts.Test.Module.Channel.DASChannel.ConfigMode.Normal)
+                                OutputSquibChannel sqch = ConfigData.Modules[meow].Channels[woof] as OutputSquibChannel;
+                                if (sqch.ConfigurationMode != DASChannel.ConfigMode.Normal)
                                     continue;
                                 // Current halves of squib pairs are skipped, because the voltage
                                 // half's read also yields the current result (ret2) at channel
                                 // number + 1.
-                                if (sqch.MeasurementType == RALMEDEX.DAS.Concepts.Test.Module.Channel.OutputSquibChannel.SquibMeasurementType.CURRENT)
+                                if (sqch.MeasurementType == OutputSquibChannel.SquibMeasurementType.CURRENT)
                                 {   // skip 
                                     ret = null;
                                     continue;
@@ -1151,7 +1151,7 @@ namespace RALMEDEX.DASLib.Service
                                 //squib data has 1 bridge channel and 1 num channel
                                 ret2.DASChannelNumber = ret.DASChannelNumber + 1;
                             }
-                            else if (!(ConfigData.Modules[meow].Channels[woof] is RALMEDEX.DAS.Concepts.Test.Module.Channel.OutputTOMDigitalChannel))
+                            else if (!(ConfigData.Modules[meow].Channels[woof] is OutputTOMDigitalChannel))
                             {
                                 // Digital TOM outputs are not read, yet still get an entry with
                                 // only the channel and event number set.
@@ -1397,7 +1397,7 @@ namespace RALMEDEX.DASLib.Service
                                             cmdC.ChannelIndex = 1 + Convert.ToInt32(Math.Floor((double)channel.ModuleChannelNumber / 2));
                                             cmdC.SyncExecute();
                                         }
-                                        Download cmd = new Download(this);
+                                        RALMEDEX.DASLib.Command.TDAS.Download cmd = new RALMEDEX.DASLib.Command.TDAS.Download(this);
                                         cmd.ModuleIndex = module.ModuleArrayIndex;
                                         cmd.DoCurrentDownload = true;
                                         cmd.DoVoltageOrInsertionDownload = false;
@@ -1768,7 +1768,7 @@ namespace RALMEDEX.DASLib.Service
                     {
                         throw new ArgumentException("No Diagnostics mode support in TDAS");
                     }
-                    if (chan.ConfigurationMode != DASChannel.ConfigMode.ChannelDisabled)
+                    if (chan.ConfigurationMode != DASChannel.ConfigMode.Disabled)
                     {
                         //make sure the channel is properly configured
                         if (chan.OwningModule != mod)
@@ -1777,9 +1777,9 @@ namespace RALMEDEX.DASLib.Service
                             throw new ArgumentException(string.Format(RALMEDEX.DASLib.DASResource.Strings.Slice_VerifyConfig_Err12, module, channel));
                         if (chan.ConfigurationMode != DASChannel.ConfigMode.Normal &&
                             chan.ConfigurationMode != DASChannel.ConfigMode.DummyArm &&
-                            chan.ConfigurationMode != DASChannel.ConfigMode.ChannelDisabled)
+                            chan.ConfigurationMode != DASChannel.ConfigMode.Disabled)
                             throw new ArgumentException(string.Format(RALMEDEX.DASLib.DASResource.Strings.Slice_VerifyConfig_Err13, module, channel));
-                        AnalogInputDASChannel AnalogChannel = chan as RALMEDEX.DAS.Concepts.Test.Module.Channel.AnalogInputDASChannel;
+                        AnalogInputDASChannel AnalogChannel = chan as AnalogInputDASChannel;
                         if (AnalogChannel != null)
                         {
                             //make sure the analog chanel is a bridge device.
@@ -1869,7 +1869,7 @@ namespace RALMEDEX.DASLib.Service
             {
                 //long thing, doing it now because T-DAS doesn't support config only
                 ConfigData = new ConfigurationData();
-                ConfigData.Modules = new RALMEDEX.DAS.Concepts.Test.Module.DASModule[DASInfo.Modules.Length];
+                ConfigData.Modules = new DASModule[DASInfo.Modules.Length];
                 for (int modIdx = 0; modIdx < DASInfo.Modules.Length; modIdx++)
                 {
                     //keep the attributes set at test run
@@ -1877,12 +1877,12 @@ namespace RALMEDEX.DASLib.Service
                     {
                         TDASModuleConfig lrg = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
                         //initialize the config to keep pre-test non-settable attributes
-                        ConfigData.Modules[modIdx] = new RALMEDEX.DAS.Concepts.Test.Module.DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
-                        ConfigData.Modules[modIdx].Channels = new RALMEDEX.DAS.Concepts.Test.Module.Channel.DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
+                        ConfigData.Modules[modIdx] = new DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
+                        ConfigData.Modules[modIdx].Channels = new DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
                         for (int chIdx = 0; chIdx < ConfigData.Modules[modIdx].Channels.Length; chIdx++)
                         {
-                            RALMEDEX.DAS.Concepts.Test.Module.Channel.AnalogInputDASChannel ch =
-                                new DAS.Concepts.Test.Module.Channel.AnalogInputDASChannel(ConfigData.Modules[modIdx],
+                            AnalogInputDASChannel ch =
+                                new AnalogInputDASChannel(ConfigData.Modules[modIdx],
                                 (int)DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(modIdx, chIdx));
                             ch.ModuleChannelNumber = chIdx;
                             ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(ch);
@@ -1911,8 +1911,8 @@ namespace RALMEDEX.DASLib.Service
 
                         TDASModuleConfig lrg = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
                         //initialize the config to keep pre-test non-settable attributes
-                        ConfigData.Modules[modIdx] = new RALMEDEX.DAS.Concepts.Test.Module.DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
-                        ConfigData.Modules[modIdx].Channels = new RALMEDEX.DAS.Concepts.Test.Module.Channel.DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
+                        ConfigData.Modules[modIdx] = new DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
+                        ConfigData.Modules[modIdx].Channels = new DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
                         for (int chIdx = 0; chIdx < ConfigData.Modules[modIdx].Channels.Length; chIdx++)
                         {
                             if (IsTom(ConfigData.Modules[modIdx]))
@@ -1956,7 +1956,7 @@ namespace RALMEDEX.DASLib.Service
                 }
                 if (ConfigData.Modules != null)
                 {
-                    foreach (RALMEDEX.DAS.Concepts.Test.Module.DASModule Module in ConfigData.Modules)
+                    foreach (DASModule Module in ConfigData.Modules)
                     {
                         if (DASInfo.Modules[Module.ModuleArrayIndex].TypeOfModule != InfoResult.Module.ModuleType.EMPTYBANK)
                         {
@@ -2024,6 +2024,44 @@ namespace RALMEDEX.DASLib.Service
             LaunchAsyncWorker("TDAS.Configure", new WaitCallback(AsyncConfigure), packet);
         }
 
+        /// <summary>
+        /// T-DAS keeps no channel setup of its own: each module's channels, with the test id and
+        /// description, are written to "module serial".xml, the file QueryConfiguration and
+        /// QueryDownload read back.
+        /// </summary>
+        private void AsyncConfigure(object configAsyncInfo)
+        {
+            TDASServiceAsyncInfo packet = configAsyncInfo as TDASServiceAsyncInfo;
+            try
+            {
+                foreach (DASModule module in ConfigData.Modules)
+                {
+                    TDASModuleConfig moduleConfig = new TDASModuleConfig(DASInfo.Modules[module.ModuleArrayIndex].SerialNumber + ".xml");
+                    moduleConfig.TestId = ConfigData.TestID ?? "";
+                    moduleConfig.TestDescription = ConfigData.Description ?? "";
+                    foreach (DASChannel channel in module.Channels)
+                    {
+                        if (channel is OutputSquibChannel)
+                            moduleConfig.SetChannel(channel as OutputSquibChannel);
+                        else if (channel is OutputTOMDigitalChannel)
+                            moduleConfig.SetChannel(channel as OutputTOMDigitalChannel);
+                        else if (channel is AnalogInputDASChannel)
+                            moduleConfig.SetChannel(channel as AnalogInputDASChannel);
+                    }
+                    using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(moduleConfig.FileName))
+                    {
+                        moduleConfig.WriteXml(writer);
+                    }
+                }
+                ConfigureHasBeenRun = true;
+                packet.Success();
+            }
+            catch (Exception ex)
+            {
+                packet.Error(ex.Message, ex);
+            }
+        }
+
         private double[] GetNominalRanges(Sensor.BridgeType bridgeType)
         {
             return (bridgeType == Sensor.BridgeType.IEPEBridge ? Slice<WINUSBConnection>.StaticDASIEPEInfo.NominalRanges
@@ -2039,7 +2077,7 @@ namespace RALMEDEX.DASLib.Service
             }
             // functionData carries the expected arm state from CheckSafetyState.
             bool armed = (bool)packet.functionData;
-            foreach (RALMEDEX.DAS.Concepts.Test.Module.DASModule module in ConfigData.Modules)
+            foreach (DASModule module in ConfigData.Modules)
             {
                 if (IsTom(module))
                 {
@@ -2116,7 +2154,7 @@ namespace RALMEDEX.DASLib.Service
             {
                 if (ConfigData.Modules != null)
                 {
-                    foreach (RALMEDEX.DAS.Concepts.Test.Module.DASModule Module in ConfigData.Modules)
+                    foreach (DASModule Module in ConfigData.Modules)
                     {
                         EID[] eids = EIDReader.RetriveEIDs(this, Module.ModuleArrayIndex);
 
@@ -2133,9 +2171,9 @@ namespace RALMEDEX.DASLib.Service
                                 if (IsTom(Module))
                                     offset = ii * 2;
                                 if (eids[ii].IsValid())
-                                    Module.Channels[offset].IDs = new RALMEDEX.DAS.Concepts.Test.Module.Channel.EID[1] { eids[ii] };
+                                    Module.Channels[offset].IDs = new EID[1] { eids[ii] };
                                 else
-                                    Module.Channels[offset].IDs = new RALMEDEX.DAS.Concepts.Test.Module.Channel.EID[1] { new EID("") };
+                                    Module.Channels[offset].IDs = new EID[1] { new EID("") };
                             }
                             else
                             {
@@ -2253,7 +2291,7 @@ namespace RALMEDEX.DASLib.Service
                                 continue;
 
                             DASModule module = eventModules[modIdx];
-                            Download cmd = new Download(this);
+                            RALMEDEX.DASLib.Command.TDAS.Download cmd = new RALMEDEX.DASLib.Command.TDAS.Download(this);
                             if (IsTom(module))
                             {
                                 OutputSquibChannel squib = module.Channels[chIdx] as OutputSquibChannel;
@@ -2459,7 +2497,7 @@ namespace RALMEDEX.DASLib.Service
                                         continue;
                                     try
                                     {
-                                        guids.Add(new Guid("11111111111111111111111111111111"));
+                                        guids.Add(new Guid(testGuidText));
                                     }
                                     catch (Exception ex)
                                     {

@@ -40,6 +40,8 @@ namespace DeviceStandIn
             {
                 case "Ribeye":
                     return new RibeyeUnit(serialNumber, modules);
+                case "TDAS":
+                    return new TdasUnit(serialNumber, modules);
                 default:
                     throw new ArgumentException("No stand-in for model " + model);
             }
