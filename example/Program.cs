@@ -11,8 +11,8 @@ namespace Example
 {
     /// <summary>
     /// Connects to the units given as host:port and runs the main flow through the services:
-    /// read the setup, send it back, diagnostics, arm, trigger, arm status, find the events and
-    /// download one channel of the first.
+    /// read the setup, send it back, diagnostics, ready for arm, arm, trigger, arm status, find
+    /// the events and download one channel of the first.
     /// </summary>
     public static class Program
     {
@@ -37,6 +37,11 @@ namespace Example
                 {
                     module.PreTriggerSeconds = 0.1;
                     module.PostTriggerSeconds = 0.1;
+                    if (unit is EthernetTDAS)
+                    {
+                        module.RecordingMode = RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.TriggerStop;
+                        module.AAFilterRateHz = 2000;
+                    }
                     foreach (AnalogInputDASChannel channel in module.Channels.OfType<AnalogInputDASChannel>())
                     {
                         channel.EngineeringUnits = "mm";
@@ -49,6 +54,12 @@ namespace Example
                             channel.ZeroMethod = Sensor.ZeroMethodType.None;
                             channel.ShuntIsEnabled = false;
                             channel.VoltageInsertionCheckEnabled = false;
+                        }
+                        if (unit is EthernetTDAS)
+                        {
+                            channel.TypeOfBridge = Sensor.BridgeType.FullBridge;
+                            channel.Excitation = Sensor.ExcitationVoltageOption.FiveVolt;
+                            channel.ZeroMethod = Sensor.ZeroMethodType.AverageAtEnd;
                         }
                     }
                 }
@@ -68,6 +79,7 @@ namespace Example
             }
 
             ArmingService arming = new ArmingService();
+            Run("ready for arm", cb => arming.ReadyForArm(units, cb, null, 5000, false, 1, 0, Guid.NewGuid()));
             Run("arm", cb => arming.ArmNow(units, cb, null, 5000, false, 1, 0, Guid.NewGuid()));
             Run("trigger", cb => arming.Trigger(units, cb, null));
             Thread.Sleep(500);
