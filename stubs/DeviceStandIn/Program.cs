@@ -40,6 +40,8 @@ namespace DeviceStandIn
             {
                 case "Ribeye":
                     return new RibeyeUnit(serialNumber, modules);
+                case "SliceDB":
+                    return new SliceDBUnit(serialNumber, modules);
                 default:
                     throw new ArgumentException("No stand-in for model " + model);
             }
