@@ -42,6 +42,8 @@ namespace DeviceStandIn
                     return new RibeyeUnit(serialNumber, modules);
                 case "TDAS":
                     return new TdasUnit(serialNumber, modules);
+                case "SliceDB":
+                    return new SliceDBUnit(serialNumber, modules);
                 default:
                     throw new ArgumentException("No stand-in for model " + model);
             }
