@@ -91,22 +91,33 @@ namespace Example
 
             DownloadService download = new DownloadService();
             Run("find events", cb => download.QueryDownload(units, cb, null, 0));
-            foreach (IDASCommunication unit in units)
+            List<IDASCommunication> recordedUnits = units.Where(u => u.EventInfo != null && u.EventInfo.Events != null && u.EventInfo.Events.Length > 0).ToList();
+            foreach (IDASCommunication unit in units.Except(recordedUnits))
+            {
+                Console.WriteLine("  {0}: no events to download", unit.SerialNumber);
+            }
+            foreach (IDASCommunication unit in recordedUnits)
             {
                 DASModule recorded = unit.EventInfo.Events[0].Modules[0];
                 Console.WriteLine("  {0} event 0: {1} samples, trigger at sample {2}", unit.SerialNumber, recorded.NumberOfSamples, recorded.TriggerSampleNumbers[0]);
                 unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = 0, StartSample = 0, EndSample = recorded.NumberOfSamples - 1 };
             }
-            List<short> samples = new List<short>();
-            Run("download channel 0", cb => download.Download(units, data =>
+            Dictionary<string, List<short>> samples = recordedUnits.ToDictionary(u => u.SerialNumber, u => new List<short>());
+            if (recordedUnits.Count > 0)
             {
-                if (data.Status == CallbackData.CallbackStatus.NewData)
+                Run("download channel 0", cb => download.Download(recordedUnits, data =>
                 {
-                    samples.AddRange(data.Data.SelectMany(block => block.Data[0]));
-                }
-                cb(data);
-            }, null));
-            Console.WriteLine("  {0} samples downloaded, the first ten: {1}", samples.Count, string.Join(" ", samples.Take(10)));
+                    if (data.Status == CallbackData.CallbackStatus.NewData)
+                    {
+                        samples[data.Target.SerialNumber].AddRange(data.Data.SelectMany(block => block.Data[0]));
+                    }
+                    cb(data);
+                }, null));
+            }
+            foreach (KeyValuePair<string, List<short>> unitSamples in samples)
+            {
+                Console.WriteLine("  {0}: {1} samples downloaded, the first ten: {2}", unitSamples.Key, unitSamples.Value.Count, string.Join(" ", unitSamples.Value.Take(10)));
+            }
             units.ForEach(u => u.Dispose());
             return 0;
         }
