@@ -53,6 +53,10 @@ namespace DeviceStandIn
                 case "PowerPro":
                 case "TSRAIR":
                     return new SliceUnit(model, serialNumber, modules);
+                case "TDAS":
+                    return new TdasUnit(serialNumber, modules);
+                case "SliceDB":
+                    return new SliceDBUnit(serialNumber, modules);
                 default:
                     throw new ArgumentException("No stand-in for model " + model);
             }
