@@ -621,13 +621,13 @@ namespace RALMEDEX.DASLib.Service
 
                 switch (infoModule.TypeOfModule)
                 {
+                    case InfoResult.Module.ModuleType.SLICEIEPE:
                     case InfoResult.Module.ModuleType.SliceIEPE2High:
-                    case InfoResult.Module.ModuleType.SliceIEPE2Low:
                         channel.IEPEChannel = true;
                         break;
 
+                    case InfoResult.Module.ModuleType.SliceBridge:
                     case InfoResult.Module.ModuleType.SliceBridge2High:
-                    case InfoResult.Module.ModuleType.SliceBridge2Low:
                         channel.IEPEChannel = false;
                         break;
                 }

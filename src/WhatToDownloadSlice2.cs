@@ -44,9 +44,9 @@ namespace RALMEDEX.DASLib.Service
                 _numberOfChannels = (ulong) numberOfChannels;
                 _pageSize = pageSize;
                 DASChannelNumber = dr.DASChannelNumber;
-                // The end is inclusive, so it becomes the port just past the last sample. For
-                // example, EndSample 4 with 4 channels gives 20.
-                base.EndSample = (dr.EndSample + 1)*_numberOfChannels;
+                // The end is inclusive, so it becomes the last port of the last sample. For
+                // example, EndSample 4 with 4 channels gives 19.
+                base.EndSample = (dr.EndSample + 1)*_numberOfChannels - 1;
                 EventNumber = dr.EventNumber;
                 SamplesToSkip = dr.SamplesToSkip;
                 // The start port is rounded down to a whole page. For example, StartSample 10 with
@@ -63,7 +63,7 @@ namespace RALMEDEX.DASLib.Service
             get { return base.EndSample; }
             // The setter scales by channel count like the constructor does, so assign a sample
             // number, not a port number; the getter returns the scaled port value.
-            set { base.EndSample = (value + 1)*_numberOfChannels; }
+            set { base.EndSample = (value + 1)*_numberOfChannels - 1; }
         }
 
         public override ulong StartSample

@@ -18,11 +18,11 @@ namespace RALMEDEX.DASLib.Command
         }
 
         /// <summary>
-        /// Sets the value, typed by its .NET type, without overwriting a value already stored.
+        /// Sets the value, typed by its .NET type, over any value already stored.
         /// </summary>
         public void SetValue(TKey key, object value)
         {
-            SetValue(key, value, false);
+            SetValue(key, value, true);
         }
 
         public void SetValue(TKey key, object value, bool overwrite)

@@ -918,7 +918,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                 return;
             }
 
-            EventDescription = (string)cmd.Value;
+            EventDescription = cmd.Value is byte[] ? System.Text.Encoding.UTF8.GetString((byte[])cmd.Value) : (string)cmd.Value;
         }
 
         public void QueryEventID(ushort EventNumberFromZero, out string EventID)
@@ -940,7 +940,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                 return;
             }
 
-            EventID = (string)cmd.Value;
+            EventID = cmd.Value is byte[] ? System.Text.Encoding.UTF8.GetString((byte[])cmd.Value) : (string)cmd.Value;
         }
 
         public void QueryEventSampleRate(ushort EventNumberFromZero, out uint SampleRate)
