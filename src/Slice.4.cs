@@ -487,29 +487,17 @@ namespace RALMEDEX.DASLib.Service
                     }
                     else
                     {
-                        // SupportedBridges is rebuilt from the module type rather than taken from
-                        // the stored setup. Only the SLICEIEPE type gets the IEPE half bridge.
+                        // SupportedBridges is rebuilt from the module type, as this unit class
+                        // builds a new setup, rather than taken from the stored setup.
                         for (int i = 0; (i < this.ConfigData.Modules.Length) && (i < this.DASInfo.Modules.Length); i++)
                         {
-                            bool isIEPE = false;
-
-                            if (this.DASInfo.Modules[i].TypeOfModule == InfoResult.Module.ModuleType.SLICEIEPE)
-                            {
-                                isIEPE = true;
-                            }
+                            DASChannel[] made = this.MakeConfigModuleFromInfoModule(this.DASInfo.Modules[i]).Channels;
                             
                             DASChannel[] channels = this.ConfigData.Modules[i].Channels;
                             for (int j = 0; j < channels.Length; j++)
                             { 
                                 DASChannel mc = channels[j];
-                                if (isIEPE)
-                                {
-                                    ((AnalogInputDASChannel)mc).SupportedBridges = new BridgeType[] { BridgeType.HalfBridge_IEPE };
-                                }
-                                else
-                                {
-                                    ((AnalogInputDASChannel)mc).SupportedBridges = new BridgeType[] { BridgeType.FullBridge_Differential, BridgeType.HalfBridge_Differential };
-                                }
+                                ((AnalogInputDASChannel)mc).SupportedBridges = ((AnalogInputDASChannel)made[j]).SupportedBridges;
                             }
                         }
                     }

@@ -8,7 +8,8 @@ namespace RALMEDEX.Utilities
 {
     /// <summary>
     /// A dictionary XmlSerializer can write and read: each entry is an item element with its
-    /// value's type, the key and the value; values keep their types on the way back.
+    /// value's type, the key and the value; values keep their types on the way back. Written to
+    /// an empty writer it is a document of its own, its items in a dictionary element.
     /// </summary>
     public class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue>, IXmlSerializable
     {
@@ -20,6 +21,7 @@ namespace RALMEDEX.Utilities
         public void ReadXml(XmlReader reader)
         {
             XmlSerializer keySerializer = new XmlSerializer(typeof(TKey));
+            reader.MoveToContent();
             bool empty = reader.IsEmptyElement;
             reader.Read();
             if (empty)
@@ -43,12 +45,21 @@ namespace RALMEDEX.Utilities
         public void WriteXml(XmlWriter writer)
         {
             XmlSerializer keySerializer = new XmlSerializer(typeof(TKey));
+            bool document = writer.WriteState == WriteState.Start;
+            if (document)
+            {
+                writer.WriteStartElement("dictionary");
+            }
             foreach (KeyValuePair<TKey, TValue> entry in this)
             {
                 writer.WriteStartElement("item");
                 writer.WriteAttributeString("type", entry.Value.GetType().AssemblyQualifiedName);
                 keySerializer.Serialize(writer, entry.Key);
                 new XmlSerializer(entry.Value.GetType()).Serialize(writer, entry.Value);
+                writer.WriteEndElement();
+            }
+            if (document)
+            {
                 writer.WriteEndElement();
             }
         }

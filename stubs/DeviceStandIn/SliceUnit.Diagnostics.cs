@@ -157,7 +157,9 @@ namespace DeviceStandIn
             Put(Store.Arm, 0, ArmAndEventAttributes.MeasuredOffsets, measuredOffsets);
             Put(Store.Arm, 0, ArmAndEventAttributes.OffsetsAfterRemove, _offsets.ToArray());
             Put(Store.Arm, 0, ArmAndEventAttributes.FinalOffsets, _offsets.ToArray());
-            Put(Store.Arm, 0, ArmAndEventAttributes.NoisePercentFullScale, channels.Select(c => (float)(100 * Noise(c, false) / FullScaleCounts)).ToArray());
+            // The noise is kept as its standard deviation in ADC counts, as the noise statistic
+            // reports it; the reader scales it to a percentage of full scale.
+            Put(Store.Arm, 0, ArmAndEventAttributes.NoisePercentFullScale, channels.Select(c => (float)Noise(c, false)).ToArray());
         }
 
         private int ModuleIndex(int channel)

@@ -365,6 +365,17 @@ namespace DeviceStandIn
             _attributes[(store, device, Convert.ToUInt16(key))] = (AttributeValue.TypeOf(value), value);
         }
 
+        /// <summary>
+        /// The value a recorded event keeps under the key (null: none).
+        /// </summary>
+        public object EventAttribute(int eventNumber, ArmAndEventAttributes key)
+        {
+            lock (this)
+            {
+                return Get(Store.Event, eventNumber, key);
+            }
+        }
+
         private object Get(Store store, int device, Enum key)
         {
             return _attributes.TryGetValue((store, device, Convert.ToUInt16(key)), out var stored) ? stored.Value : null;
@@ -394,7 +405,10 @@ namespace DeviceStandIn
             return IsIEPEModule(module) ? (byte)3 : (byte)5;
         }
 
-        private bool Supplied(int module)
+        /// <summary>
+        /// Whether the module's supply is on.
+        /// </summary>
+        public bool Supplied(int module)
         {
             return !_switches.TryGetValue((module + 1, SupplySwitch(module)), out byte setting) || setting != 0;
         }

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DeviceStandIn;
+using RALMEDEX.DAS.Concepts.Test.Module.Channel;
+using RALMEDEX.DASLib.Service;
+using Xunit;
+using static DASLib.Tests.ServiceRunner;
+using static RALMEDEX.DASLib.Service.ServiceBase;
+
+namespace DASLib.Tests
+{
+    /// <summary>
+    /// What the SLICE variants do their own way, against the in-process stand-in.
+    /// </summary>
+    public class SliceVariantsTests
+    {
+        /// <summary>
+        /// Records an event of more than one answer's worth of words and downloads all of it;
+        /// every channel holds the unit's waveform.
+        /// </summary>
+        private static void DownloadEqualsTheRecording(string model)
+        {
+            using (StandIn standIn = new StandIn(new SliceUnit(model, "V" + model, 2)))
+            using (IDASCommunication unit = Connect(standIn))
+            {
+                List<IDASCommunication> units = new List<IDASCommunication> { unit };
+                SliceTests.ReadSetup(unit, Sensor.BridgeType.FullBridge, true);
+                SliceTests.ArmAndTrigger(unit);
+                DownloadService download = new DownloadService();
+                RunOk(cb => download.QueryDownload(units, cb, null, -1));
+                ulong samples = unit.EventInfo.Events[0].Modules[0].NumberOfSamples;
+                unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 0, EndSample = samples - 1 };
+                List<short>[] received = Enumerable.Range(0, 6).Select(c => new List<short>()).ToArray();
+                RunOk(cb => download.Download(units, d => { if (d.Status == CallbackData.CallbackStatus.NewData) foreach (SampleData block in d.Data) for (int c = 0; c < 6; c++) received[c].AddRange(block.Data[c]); cb(d); }, null));
+                for (int c = 0; c < 6; c++)
+                {
+                    Assert.Equal(Enumerable.Range(0, (int)samples).Select(s => Unit.Sample(c, (ulong)s)), received[c]);
+                }
+            }
+        }
+
+        [Fact]
+        public void Slice1_5DownloadsThroughItsOwnDecoder()
+        {
+            DownloadEqualsTheRecording("Slice1_5");
+        }
+
+        [Fact]
+        public void Slice6DBDownloadsTheEvent()
+        {
+            DownloadEqualsTheRecording("Slice6DB");
+        }
+
+        [Fact]
+        public void TSRAIRDownloadsThroughItsOwnDecoder()
+        {
+            DownloadEqualsTheRecording("TSRAIR");
+        }
+
+        [Fact]
+        public void Slice2KeepsItsSetupAndUserAttributesInFiles()
+        {
+            using (StandIn standIn = new StandIn(new SliceUnit("Slice2", "S20001", 2)))
+            {
+                using (IDASCommunication unit = Connect(standIn))
+                {
+                    SliceTests.ReadSetup(unit, Sensor.BridgeType.Bridge350OhmHalf, true);
+                    unit.SetDASDisplayOrder(3);
+                    unit.SetChannelDisplayOrder(new[] { 1, 0 });
+                }
+                using (IDASCommunication unit = Connect(standIn))
+                {
+                    List<IDASCommunication> units = new List<IDASCommunication> { unit };
+                    RunOk(cb => new ConfigurationService().GetConfiguration(units, cb, null));
+                    Assert.IsType<EthernetSlice2>(unit);
+                    Assert.Equal("T6", unit.ConfigData.TestID);
+                    Assert.Equal(Sensor.BridgeType.Bridge350OhmHalf, ((AnalogInputDASChannel)unit.ConfigData.Modules[1].Channels[0]).TypeOfBridge);
+                    Assert.Equal(3, unit.GetDASDisplayOrder());
+                    Assert.Equal(new[] { 1, 0 }, unit.GetChannelDisplayOrder());
+                    RunOk(cb => new ConfigurationService().SetConfiguration(units, true, false, cb, null));
+                }
+            }
+        }
+    }
+}
