@@ -56,6 +56,7 @@ namespace DASLib.Tests
                 foreach (AnalogInputDASChannel channel in module.Channels)
                 {
                     channel.TypeOfBridge = bridge;
+                    channel.IsProportionalToExcitation = false;
                     channel.ZeroMethod = Sensor.ZeroMethodType.None;
                     channel.EngineeringUnits = "g";
                     channel.SensitivityMilliVoltsPerEU = 0.5;
@@ -163,13 +164,15 @@ namespace DASLib.Tests
         {
             ReadAndSendSetup();
             DiagnosticsService diagnostics = new DiagnosticsService();
-            _unit.ChannelDiagnostics = Enumerable.Range(0, 6).Select(c => new DiagnosticsActions { DASChannelNumber = c, MeasureExcitation = true, MeasureOffset = true, MeasureNoise = true, PerformShuntCheck = true, MeasureBridgeResistance = true }).ToArray();
+            _unit.ChannelDiagnostics = Enumerable.Range(0, 6).Select(c => new DiagnosticsActions { DASChannelNumber = c, MeasureExcitation = true, MeasureOffset = true, RemoveOffset = true, MeasureNoise = true, PerformShuntCheck = true, MeasureBridgeResistance = true }).ToArray();
             RunOk(cb => diagnostics.PrepareForBridgeResistanceMeasurement(_units, 10000, 2000, cb, null));
             RunOk(cb => diagnostics.PrepareForDiagnostics(_units, 10000, 2000, cb, null));
             RunOk(cb => diagnostics.Diagnos(_units, cb, null));
             DiagnosticsResult result = _unit.ChannelDiagnosticsResults[4];
             Assert.Equal(4998, result.MeasuredExcitationMilliVolts.Value, 3);
             Assert.Equal(350.7, result.BridgeResistance.Value, 3);
+            Assert.Equal(360, result.RemovedOffsetADC);
+            Assert.Equal((short)0, result.FinalOffsetADC);
             Assert.Equal(result.TargetShuntDeflectionMv.Value, result.MeasuredShuntDeflectionMv.Value, 0.1);
             Assert.InRange(result.NoisePercentFullScale.Value, 0.001, 0.01);
             Assert.Equal(12000, _unit.BaseInput.InputMilliVolts);
@@ -206,9 +209,11 @@ namespace DASLib.Tests
         }
 
         [Fact]
-        public void ArmRecordWithFaultCheckingAndDownloadTheEvent()
+        public void ArmRecordWithFaultCheckingAndDownloadTheEventsEnd()
         {
-            ReadAndSendSetup();
+            ReadSetup(_unit, Sensor.BridgeType.FullBridge, false);
+            Array.ForEach(_unit.ConfigData.Modules, m => m.PostTriggerSeconds = 0.3);
+            RunOk(cb => new ConfigurationService().SetConfiguration(_units, true, false, cb, null));
             ArmingService arming = new ArmingService();
             Guid guid = Guid.NewGuid();
             RunOk(cb => arming.ReadyForArm(_units, cb, null, 5000, false, 1, 0, guid));
@@ -226,13 +231,13 @@ namespace DASLib.Tests
             RunOk(cb => download.QueryDownload(_units, cb, null, -1));
             Assert.NotEqual(0, _unit.FaultFlags[0]);
             DASModule module = _unit.EventInfo.Events[0].Modules[1];
-            Assert.Equal(1000ul, module.NumberOfSamples - 1 - module.TriggerSampleNumbers[0]);
+            Assert.Equal(3000ul, module.NumberOfSamples - 1 - module.TriggerSampleNumbers[0]);
             RunOk(cb => download.QueryDownloadedStatus(_units, cb, null));
             Assert.False(_unit.EventDownloadedStatus[0]);
-            _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 0, EndSample = module.NumberOfSamples - 1 };
+            _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 2800, EndSample = module.NumberOfSamples - 1 };
             List<short> received = new List<short>();
             RunOk(cb => download.Download(_units, d => { if (d.Status == CallbackData.CallbackStatus.NewData) foreach (SampleData block in d.Data) received.AddRange(block.Data[4]); cb(d); }, null));
-            Assert.Equal(Enumerable.Range(0, (int)module.NumberOfSamples).Select(s => Unit.Sample(4, (ulong)s)), received);
+            Assert.Equal(Enumerable.Range(2800, (int)module.NumberOfSamples - 2800).Select(s => Unit.Sample(4, (ulong)s)), received);
             RunOk(cb => download.QueryDownloadedStatus(_units, cb, null));
             Assert.True(_unit.EventDownloadedStatus[0]);
         }
