@@ -432,10 +432,11 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     CurrentAttributeQuery.SyncExecute();
                     attributes.Add(CurrentAttribute, CurrentAttributeQuery.Value);
                     keys.Add((int)key);
-                    // The setter does not set DeviceID, so it does not carry bridgeID.
+                    // The setter writes to the same bridge, bridgeID.
                     setmethods.Add(delegate (object val)
                         {
                             SetSystemAttribute_BridgeSlice6 tmp = new SetSystemAttribute_BridgeSlice6(unit);
+                            tmp.DeviceID = bridgeID;
                             tmp.SetValue(CurrentAttribute, val, true);
                             tmp.SyncExecute();
                         });
@@ -463,6 +464,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                     {
                         SetSystemAttribute_BridgeSTC tmp = new SetSystemAttribute_BridgeSTC(unit);
+                        tmp.DeviceID = bridgeID;
                         tmp.SetValue(CurrentAttribute, val, true);
                         tmp.SyncExecute();
                     });
@@ -492,6 +494,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                     {
                         SetSystemAttribute_BridgeSlice6Air tmp = new SetSystemAttribute_BridgeSlice6Air(unit);
+                        tmp.DeviceID = bridgeID;
                         tmp.SetValue(CurrentAttribute, val, true);
                         tmp.SyncExecute();
                     });
@@ -521,6 +524,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                     {
                         SetSystemAttribute_BridgeSlice6ABR tmp = new SetSystemAttribute_BridgeSlice6ABR(unit);
+                        tmp.DeviceID = bridgeID;
                         tmp.SetValue(CurrentAttribute, val, true);
                         tmp.SyncExecute();
                     });
@@ -550,6 +554,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                     {
                         SetSystemAttribute_BridgeTSRAir tmp = new SetSystemAttribute_BridgeTSRAir(unit);
+                        tmp.DeviceID = bridgeID;
                         tmp.SetValue(CurrentAttribute, val, true);
                         tmp.SyncExecute();
                     });
@@ -578,6 +583,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                     {
                         SetSystemAttribute_Bridge_SLICE2 tmp = new SetSystemAttribute_Bridge_SLICE2(unit);
+                        tmp.DeviceID = bridgeID;
                         tmp.SetValue(CurrentAttribute, val, true);
                         tmp.SyncExecute();
                     });
@@ -606,6 +612,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                     {
                         SetSystemAttributes_Bridge_SLICE_TOM tmp = new SetSystemAttributes_Bridge_SLICE_TOM(unit);
+                        tmp.DeviceID = bridgeID;
                         tmp.SetValue(CurrentAttribute, val, true);
                         tmp.SyncExecute();
                     });
@@ -638,6 +645,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                         {
                             SetSystemAttribute_Bridge tmp = new SetSystemAttribute_Bridge(unit);
+                            tmp.DeviceID = bridgeID;
                             tmp.SetValue(CurrentAttribute, val, true);
                             tmp.SyncExecute();
                         });
@@ -705,13 +713,13 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     attributes.Add((AttributeTypes.SliceUserAttributes)((ushort)count),              // key
                                        (object)ua                                 // value
                                       );
+                    int position = count;
                     keys.Add(count++);  //add one for the next one
-                    // The setter turns the captured string into an enum name with Enum.Parse. If
-                    // the string is not a member name, the parse throws when the setter is called,
-                    // not now.
+                    // The setter writes the attribute at this position: the list is in the order
+                    // of the attribute enum's values.
                     setmethods.Add(delegate (object val)
                     {
-                        (unit as IDASCommunication).SetUserAttribute((AttributeTypes.SliceUserAttributes)Enum.Parse(typeof(AttributeTypes.SliceUserAttributes), ua), (String)val);
+                        (unit as IDASCommunication).SetUserAttribute((AttributeTypes.SliceUserAttributes)Enum.GetValues(typeof(AttributeTypes.SliceUserAttributes)).GetValue(position), (String)val);
                     });
                 }
             }
@@ -1211,6 +1219,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     setmethods.Add(delegate (object val)
                     {
                         SetSystemAttribute_Slice2Bridge_GEN3 tmp = new SetSystemAttribute_Slice2Bridge_GEN3(unit);
+                        tmp.DeviceID = bridgeID;
                         tmp.SetValue(CurrentAttribute, val, true);
                         tmp.SyncExecute();
                     });
