@@ -433,16 +433,13 @@ namespace RALMEDEX.DASLib.Service
         {
             Slice<T>.SliceServiceAsyncInfo info = configAsyncInfo as Slice<T>.SliceServiceAsyncInfo;
 
-            // Both display orders start at -1. A failed query leaves them there and does not stop
-            // the load.
+            // Both display orders start at -1 and are read where this unit class keeps them. A
+            // failed query leaves them there and does not stop the load.
             int[] recordingOrder = new int[ 1 ] { -1 };
             int dasOrder = -1;
             try
             {
-                RALMEDEX.DASLib.Command.SLICE.QueryUserAttribute cmdUser = new RALMEDEX.DASLib.Command.SLICE.QueryUserAttribute( this );
-                cmdUser.Key = RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SliceUserAttributes.UnitDisplayOrder;
-                cmdUser.SyncExecute();
-                dasOrder = System.Convert.ToInt32( cmdUser.Value );
+                dasOrder = this.GetDASDisplayOrder();
             }
             catch ( System.Exception e )
             {
@@ -451,10 +448,7 @@ namespace RALMEDEX.DASLib.Service
 
             try
             {
-                RALMEDEX.DASLib.Command.SLICE.QueryUserAttribute cmdUser = new RALMEDEX.DASLib.Command.SLICE.QueryUserAttribute( this );
-                cmdUser.Key = RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SliceUserAttributes.RecordingOrder;
-                cmdUser.SyncExecute();
-                recordingOrder = (System.Int32[])cmdUser.Value;
+                recordingOrder = this.GetChannelDisplayOrder();
             }
             catch ( System.Exception e )
             {

@@ -318,6 +318,9 @@ namespace DASLib.Tests
                 Assert.Equal(4, again.GetDASDisplayOrder());
                 Assert.Equal(new[] { 5, 4, 3, 2, 1, 0 }, again.GetChannelDisplayOrder());
                 Assert.Equal("05/06/2024", again.GetUserAttributes().Last());
+                RunOk(cb => new ConfigurationService().GetConfiguration(new List<IDASCommunication> { again }, cb, null));
+                Assert.Equal(4, again.ConfigData.DasDisplayOrder);
+                Assert.Equal(5, again.ConfigData.GetDisplayOrder(0));
             }
         }
 
