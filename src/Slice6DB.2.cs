@@ -437,7 +437,7 @@ namespace RALMEDEX.DASLib.Service
 
         protected override SLICE.QueryEventDataBase GetQueryEventData()
         {            
-            return new QueryEventData_SLICE6(this);
+            return new QueryEventData_SLICE6DB(this);
         }
 
         protected override void PerformVoltageInsertionCheck(DiagnosticsActions[] ChannelActions, Slice<T>.SliceServiceAsyncInfo info, ref DiagnosticsResult[] results)
