@@ -42,6 +42,11 @@ namespace Example
                         module.RecordingMode = RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.TriggerStop;
                         module.AAFilterRateHz = 2000;
                     }
+                    if (!(unit is EthernetTDAS) && !(unit is EthernetRibeye))
+                    {
+                        module.RecordingMode = RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.CircularBuffer;
+                        module.AAFilterRateHz = 2000;
+                    }
                     foreach (AnalogInputDASChannel channel in module.Channels.OfType<AnalogInputDASChannel>())
                     {
                         channel.EngineeringUnits = "mm";
@@ -54,6 +59,12 @@ namespace Example
                             channel.ZeroMethod = Sensor.ZeroMethodType.None;
                             channel.ShuntIsEnabled = false;
                             channel.VoltageInsertionCheckEnabled = false;
+                        }
+                        if (!(unit is EthernetTDAS) && !(unit is EthernetRibeye))
+                        {
+                            channel.TypeOfBridge = channel.SupportedBridges[0];
+                            channel.IsProportionalToExcitation = false;
+                            channel.ZeroMethod = Sensor.ZeroMethodType.None;
                         }
                         if (unit is EthernetTDAS)
                         {
@@ -81,6 +92,12 @@ namespace Example
             ArmingService arming = new ArmingService();
             Run("ready for arm", cb => arming.ReadyForArm(units, cb, null, 5000, false, 1, 0, Guid.NewGuid()));
             Run("arm", cb => arming.ArmNow(units, cb, null, 5000, false, 1, 0, Guid.NewGuid()));
+            // A unit reports armed and rearming while it is still arming; it takes a trigger once armed.
+            for (int poll = 0; poll < 50 && units.Any(u => u.DASArmStatus == null || !u.DASArmStatus.IsArmed || u.DASArmStatus.IsRearming); poll++)
+            {
+                Thread.Sleep(100);
+                Run("arm status", cb => arming.GetArmStatus(units, cb, null, 0));
+            }
             Run("trigger", cb => arming.Trigger(units, cb, null));
             Thread.Sleep(500);
             Run("arm status", cb => arming.GetArmStatus(units, cb, null, 0));
@@ -90,7 +107,7 @@ namespace Example
             }
 
             DownloadService download = new DownloadService();
-            Run("find events", cb => download.QueryDownload(units, cb, null, 0));
+            Run("find events", cb => download.QueryDownload(units, cb, null, -1));
             List<IDASCommunication> recordedUnits = units.Where(u => u.EventInfo != null && u.EventInfo.Events != null && u.EventInfo.Events.Length > 0).ToList();
             foreach (IDASCommunication unit in units.Except(recordedUnits))
             {
@@ -100,12 +117,12 @@ namespace Example
             {
                 DASModule recorded = unit.EventInfo.Events[0].Modules[0];
                 Console.WriteLine("  {0} event 0: {1} samples, trigger at sample {2}", unit.SerialNumber, recorded.NumberOfSamples, recorded.TriggerSampleNumbers[0]);
-                unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = 0, StartSample = 0, EndSample = recorded.NumberOfSamples - 1 };
+                unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 0, EndSample = recorded.NumberOfSamples - 1 };
             }
             Dictionary<string, List<short>> samples = recordedUnits.ToDictionary(u => u.SerialNumber, u => new List<short>());
             if (recordedUnits.Count > 0)
             {
-                Run("download channel 0", cb => download.Download(recordedUnits, data =>
+                Run("download event 0", cb => download.Download(recordedUnits, data =>
                 {
                     if (data.Status == CallbackData.CallbackStatus.NewData)
                     {
