@@ -2175,7 +2175,7 @@ namespace RALMEDEX.DASLib.Service
                                 else
                                     Module.Channels[offset].IDs = new EID[1] { new EID("") };
                             }
-                            else
+                            else if (!IsTom(Module))
                             {
                                 Module.Channels[ii].IDs = new EID[1] { new EID("") };
                             }

@@ -103,8 +103,10 @@ namespace DASLib.Tests
         {
             RunOk(cb => new ConfigurationService().GetConfiguration(_units, cb, null));
             _rack.Slot(0).SensorIDs[3] = "28FFFF0003000002";
+            _rack.Slot(1).SensorIDs[2] = "28FFFF0003000003";
             RunOk(cb => new ConfigurationService().UpdateIDs(_units, cb, null));
             Assert.Equal("28FFFF0003000002", _unit.ConfigData.Modules[0].Channels[3].IDs[0].ID);
+            Assert.Equal("28FFFF0003000003", _unit.ConfigData.Modules[1].Channels[4].IDs[0].ID);
         }
 
         [Fact]
