@@ -18,7 +18,7 @@ namespace DASLib.Tests
     /// </summary>
     public class SliceRecorderTests : IDisposable
     {
-        private readonly StandIn _standIn = new StandIn(new SliceUnit("Slice6", "S60001", 2));
+        private readonly StandIn _standIn = new StandIn(new SliceUnit("Slice6", "S60002", 2));
         private readonly IDASCommunication _unit;
         private readonly SLICERecorder _recorder;
 
@@ -76,7 +76,7 @@ namespace DASLib.Tests
             _recorder.QueryFirmwareVersion(out string firmware);
             _recorder.QuerySerialNumber(out string serial);
             Assert.Equal("1.0.0", firmware);
-            Assert.Equal("S60001", serial);
+            Assert.Equal("S60002", serial);
         }
 
         [Fact]
@@ -90,7 +90,7 @@ namespace DASLib.Tests
         public void SystemAttributeEditedIsReadBack()
         {
             _recorder.QuerySystemAttributes_SLICE6(out var attributes, out var setters, out var keys);
-            Assert.Equal("S60001", attributes[(SystemAttributesSLICE6)SystemAttributes.SerialNumber]);
+            Assert.Equal("S60002", attributes[(SystemAttributesSLICE6)SystemAttributes.SerialNumber]);
             setters[keys.IndexOf((int)SystemAttributes.MaxNumberEvents)]((byte)4);
             _recorder.QuerySystemAttributes_SLICE6(out attributes, out setters, out keys);
             Assert.Equal((byte)4, attributes[(SystemAttributesSLICE6)SystemAttributes.MaxNumberEvents]);
