@@ -392,72 +392,14 @@ namespace RALMEDEX.DASLib.Command.SLICE
     }
 
     /// <summary>
-    /// Applies the shunt to the listed stack channels and reports the deflection each showed
-    /// against the deflection expected. Sent to the base (DeviceID 0). Request: u16 channel
-    /// count, then that many u8 stack channel numbers. Response: u16 count, then per listed
-    /// channel in list order: u8 present, f64 measured deflection in millivolts, f64 target
-    /// deflection in millivolts. Status 183 (0xB7): the shunt check failed on the channels;
-    /// status ShuntDacBaseInputOverflow: the shunt DAC output was exceeded.
+    /// A check run on the listed stack channels that reports, per channel, the level measured
+    /// against the level expected. Sent to the base (DeviceID 0). Request: u16 channel count,
+    /// then that many u8 stack channel numbers. Response: u16 count, then per listed channel in
+    /// list order: u8 present, f64 measured millivolts, f64 target millivolts.
     /// </summary>
-    public class QueryChannelShuntResults : CommandBase
+    public abstract class ChannelCheckResults : CommandBase
     {
-        public QueryChannelShuntResults(ICommunication sock) : base(sock, (ushort)Codes.QueryChannelShuntResults, DefaultTimeoutMillisec)
-        {
-        }
-
-        public byte DeviceID
-        {
-            get { return command.DeviceID; }
-            set { command.DeviceID = value; }
-        }
-
-        public byte[] StackChannelList { get; set; }
-
-        /// <summary>
-        /// The measured deflections in millivolts, in list order; null where there is no result.
-        /// </summary>
-        public double?[] ActualDeflectionMV { get; set; }
-
-        /// <summary>
-        /// The expected deflections in millivolts, in list order; null where there is no result.
-        /// </summary>
-        public double?[] TargetDeflectionMV { get; set; }
-
-        /// <summary>
-        /// The status of the last answer as a number; -1 before an answer came.
-        /// </summary>
-        public int ResponseStatus
-        {
-            get { return response == null ? -1 : (int)response.Status; }
-        }
-
-        protected override void WriteParameters(BinaryWriter writer)
-        {
-            DiagnosticLists.WriteChannels(writer, "StackChannelList", StackChannelList);
-        }
-
-        protected override CommandReceiveAction WholePackage()
-        {
-            double?[] actual;
-            double?[] target;
-            DiagnosticLists.ReadPairs(ResponseReader(), out actual, out target);
-            ActualDeflectionMV = actual;
-            TargetDeflectionMV = target;
-            return CommandReceiveAction.Done;
-        }
-    }
-
-    /// <summary>
-    /// Applies the internal calibration signal to the listed stack channels and reports the
-    /// level each showed against the level expected. Sent to the base (DeviceID 0). Request: u16
-    /// channel count, then that many u8 stack channel numbers. Response: u16 count, then per
-    /// listed channel in list order: u8 present, f64 measured level in millivolts, f64 target
-    /// level in millivolts. Status 192 (0xC0): the calibration signal check failed on the
-    /// channels; status CalDacBaseInputOverflow: the calibration DAC output was exceeded.
-    /// </summary>
-    public class QueryChannelCalSignalResults : CommandBase
-    {
-        public QueryChannelCalSignalResults(ICommunication sock) : base(sock, (ushort)Codes.QueryChannelCalSignalResults, DefaultTimeoutMillisec)
+        protected ChannelCheckResults(ICommunication sock, Codes code) : base(sock, (ushort)code, DefaultTimeoutMillisec)
         {
         }
 
@@ -472,12 +414,12 @@ namespace RALMEDEX.DASLib.Command.SLICE
         /// <summary>
         /// The measured levels in millivolts, in list order; null where there is no result.
         /// </summary>
-        public double?[] ActualMV { get; set; }
+        protected double?[] Measured { get; private set; }
 
         /// <summary>
         /// The expected levels in millivolts, in list order; null where there is no result.
         /// </summary>
-        public double?[] TargetMV { get; set; }
+        protected double?[] Target { get; private set; }
 
         /// <summary>
         /// The status of the last answer as a number; -1 before an answer came.
@@ -494,13 +436,45 @@ namespace RALMEDEX.DASLib.Command.SLICE
 
         protected override CommandReceiveAction WholePackage()
         {
-            double?[] actual;
+            double?[] measured;
             double?[] target;
-            DiagnosticLists.ReadPairs(ResponseReader(), out actual, out target);
-            ActualMV = actual;
-            TargetMV = target;
+            DiagnosticLists.ReadPairs(ResponseReader(), out measured, out target);
+            Measured = measured;
+            Target = target;
             return CommandReceiveAction.Done;
         }
+    }
+
+    /// <summary>
+    /// Applies the shunt to the listed stack channels: the levels are the deflection each
+    /// showed and the deflection expected (layout of ChannelCheckResults). Status 183 (0xB7,
+    /// ShuntDacBaseInputOverflow): the shunt check failed on the channels.
+    /// </summary>
+    public class QueryChannelShuntResults : ChannelCheckResults
+    {
+        public QueryChannelShuntResults(ICommunication sock) : base(sock, Codes.QueryChannelShuntResults)
+        {
+        }
+
+        public double?[] ActualDeflectionMV => Measured;
+
+        public double?[] TargetDeflectionMV => Target;
+    }
+
+    /// <summary>
+    /// Applies the internal calibration signal to the listed stack channels: the levels are
+    /// the level each showed and the level expected (layout of ChannelCheckResults). Status
+    /// 192 (0xC0, CalDacBaseInputOverflow): the calibration signal check failed on the channels.
+    /// </summary>
+    public class QueryChannelCalSignalResults : ChannelCheckResults
+    {
+        public QueryChannelCalSignalResults(ICommunication sock) : base(sock, Codes.QueryChannelCalSignalResults)
+        {
+        }
+
+        public double?[] ActualMV => Measured;
+
+        public double?[] TargetMV => Target;
     }
 
     /// <summary>
