@@ -12,7 +12,7 @@ namespace Example
     /// <summary>
     /// Connects to the units given as host:port and runs the main flow through the services:
     /// read the setup, send it back, diagnostics, ready for arm, arm, trigger, arm status, find
-    /// the events and download one channel of the first.
+    /// the events and download every channel of the first, printing its first channel.
     /// </summary>
     public static class Program
     {

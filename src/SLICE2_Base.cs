@@ -466,7 +466,7 @@ namespace RALMEDEX.DASLib.Service
                 // Setting a new download request throws away any left-over samples from the
                 // previous one. This assignment does not take LeftOverDataLock.
                 _leftOverData = new ushort[0];
-                _whatToDownload = new WhatToDownloadSlice2(value, NumberOfChannels(), PageSize);
+                _whatToDownload = new WhatToDownloadSlice2(value, value.DASChannelNumber == DownloadRequest.ALL_CHANNELS ? NumberOfChannels() : 1, PageSize);
             }
         }
 
@@ -765,8 +765,9 @@ namespace RALMEDEX.DASLib.Service
                     FaultFlags = null;
                     ArmAttempts = null;
                     // The lists are built locally and published only at the end, so readers never
-                    // see a half-filled array. ArmAttempts stays null.
+                    // see a half-filled array.
                     Guid[] guidLists = new Guid[totalEventCountCmd.Count];
+                    byte[] armAttempts = new byte[totalEventCountCmd.Count];
                     bool[] eventDownloadedStatus = new bool[totalEventCountCmd.Count];
                     QueryEventAttribute faultFlagsCmd = new QueryEventAttribute(this, 120000);
                     ushort[] faultFlagsList = new ushort[totalEventCountCmd.Count];
@@ -794,10 +795,11 @@ namespace RALMEDEX.DASLib.Service
                         try
                         {
                             // If the download-status check fails, that event is left marked as not
-                            // downloaded (false).
+                            // downloaded (false) with no arm attempts.
                             ConfigAttributes ca = GetConfigAttributes(this);
                             uint futureTime;
                             eventDownloadedStatus[eventNum] = ca.EventHasBeenDownloaded(eventNum, out futureTime);
+                            armAttempts[eventNum] = ca.GetEventArmAttempts(eventNum);
                         }
                         catch(Exception)
                         {
@@ -806,6 +808,7 @@ namespace RALMEDEX.DASLib.Service
 
                     EventGuids = guidLists;
                     FaultFlags = faultFlagsList;
+                    ArmAttempts = armAttempts;
                     EventDownloadedStatus = eventDownloadedStatus;
                 }
                 else

@@ -284,6 +284,12 @@ namespace RALMEDEX.DASLib.Service
                     channels.Select(c => c.TriggerBelowThresholdEu.HasValue ? GetLevelTriggerThreshold(c, c.Diagnostics, c.TriggerBelowThresholdEu.Value, GetMvPerEu(c)) : 0f).ToArray(),
                     channels.Select(c => c.TriggerAboveThresholdEu.HasValue ? GetLevelTriggerThreshold(c, c.Diagnostics, c.TriggerAboveThresholdEu.Value, GetMvPerEu(c)) : 0f).ToArray(),
                     channels.Select(c => c.QualificationSamples).ToArray());
+                // The stored setup carries the scale factors the unit gives for the ranges sent.
+                float[] scaleFactors = this.GetScaleFactors();
+                for (int i = 0; i < channels.Length && i < scaleFactors.Length; i++)
+                {
+                    channels[i].ScalefactorMilliVoltsPerADC = scaleFactors[i];
+                }
                 info.Progress(52);
 
                 attributes.StoreXMLConfig(ConfigurationData.Serialize(this.ConfigData), info, ProgressSteps, info.EventConfig);

@@ -619,7 +619,7 @@ namespace RALMEDEX.DASLib.Service
             SliceDownloadState state = report.CallbackObject as SliceDownloadState;
             try
             {
-                if (report.Status == CommandStatus.Failed)
+                if (report.Status == CommandStatus.Failed || report.Status == CommandStatus.ErrorInCommunications)
                 {
                     state.Error(Strings.Slice_DownloadEventCallback_Err1);
                     return (CommandReceiveAction.Stop);

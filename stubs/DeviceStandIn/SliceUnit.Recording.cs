@@ -356,7 +356,7 @@ namespace DeviceStandIn
 
         /// <summary>
         /// The words from the first position on: an entire-event stream interleaves the channels
-        /// frame by frame; at most EventBlockWords per answer.
+        /// frame by frame; at most EventBlockWords per answer. A read from past the event is refused.
         /// </summary>
         private void WriteEventData(BinaryReader parameters, BinaryWriter answer)
         {
@@ -364,12 +364,12 @@ namespace DeviceStandIn
             byte channel = parameters.ReadByte();
             ulong first = parameters.ReadUInt64();
             ulong last = parameters.ReadUInt64();
-            if ((channel != (byte)DOWNLOAD.entireEvent && channel >= samples.Length) || last < first)
+            ulong channels = channel == (byte)DOWNLOAD.entireEvent ? (ulong)samples.Length : 1;
+            ulong words = channels * (ulong)(samples.Length > 0 ? samples[0].Length : 0);
+            if ((channel != (byte)DOWNLOAD.entireEvent && channel >= samples.Length) || last < first || first >= words)
             {
                 throw Fail("event data of channel " + channel + " from " + first + " to " + last);
             }
-            ulong channels = channel == (byte)DOWNLOAD.entireEvent ? (ulong)samples.Length : 1;
-            ulong words = channels * (ulong)(samples.Length > 0 ? samples[0].Length : 0);
             for (ulong p = first; p <= last && p < words && p < first + EventBlockWords; p++)
             {
                 WriteWord(answer, channels == 1 && channel != (byte)DOWNLOAD.entireEvent ? samples[channel][p] : samples[p % channels][p / channels]);

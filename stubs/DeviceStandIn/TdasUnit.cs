@@ -479,7 +479,8 @@ namespace DeviceStandIn
         /// <summary>
         /// Points count from the trigger. A bridge channel holds the unit's waveform; a squib
         /// pair holds its zero levels and, from its delay for its duration after the trigger,
-        /// the firing current (part 2) and the voltage it makes across the squib (part 1).
+        /// the firing current (part 2) and the voltage it makes across the squib (part 1). A read
+        /// that runs on past the point after the recording's last is refused.
         /// </summary>
         private static void Download(TdasModule module, int channel, byte part, long first, long last, BinaryWriter answer)
         {
@@ -487,6 +488,10 @@ namespace DeviceStandIn
             if (module.IsTom ? part == 0 || channel < 0 || channel >= module.NumberOfChannels / 2 : part != 0 || channel < 0 || channel >= module.NumberOfChannels)
             {
                 throw Refuse("no such channel");
+            }
+            if (last > (long)recording.PostTriggerSamples)
+            {
+                throw Refuse("points up to " + last + " lie past the recording");
             }
             answer.Write((uint)(last - first + 1));
             for (long point = first; point <= last; point++)

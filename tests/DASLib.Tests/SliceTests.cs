@@ -242,6 +242,45 @@ namespace DASLib.Tests
             Assert.True(_unit.EventDownloadedStatus[0]);
         }
 
+        /// <summary>
+        /// Sends the setup, records an event and finds it; returns its samples per channel.
+        /// </summary>
+        private ulong RecordAndFindAnEvent()
+        {
+            RunOk(cb => new ConfigurationService().SetConfiguration(_units, true, false, cb, null));
+            ArmAndTrigger(_unit);
+            RunOk(cb => new DownloadService().QueryDownload(_units, cb, null, -1));
+            return _unit.EventInfo.Events[0].Modules[0].NumberOfSamples;
+        }
+
+        [Fact]
+        public void OneChannelDownloadsItsRangeAndARangePastTheRecordingFails()
+        {
+            ReadSetup(_unit, Sensor.BridgeType.FullBridge, false);
+            ulong samples = RecordAndFindAnEvent();
+            _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = 2, StartSample = 150, EndSample = 449 };
+            List<short> received = new List<short>();
+            RunOk(cb => new DownloadService().Download(_units, d => { if (d.Status == CallbackData.CallbackStatus.NewData) foreach (SampleData block in d.Data) received.AddRange(block.Data[0]); cb(d); }, null));
+            Assert.Equal(Enumerable.Range(150, 300).Select(s => Unit.Sample(2, (ulong)s)), received);
+
+            _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 0, EndSample = samples + 99 };
+            Assert.Contains(Run(cb => new DownloadService().Download(_units, cb, null)), d => d.Status == CallbackData.CallbackStatus.Failure);
+        }
+
+        [Fact]
+        public void TheEventsScaleFactorsFollowTheRangesSent()
+        {
+            ReadSetup(_unit, Sensor.BridgeType.FullBridge, false);
+            double[] rangesMV = { 15.625, 31.25, 62.5, 125, 250, 625 };
+            AnalogInputDASChannel[] channels = _unit.ConfigData.Modules.SelectMany(m => m.Channels).Cast<AnalogInputDASChannel>().ToArray();
+            for (int c = 0; c < channels.Length; c++)
+            {
+                channels[c].DesiredRangeWithHeadroomEU = rangesMV[c] / channels[c].SensitivityMilliVoltsPerEU;
+            }
+            RecordAndFindAnEvent();
+            Assert.Equal(rangesMV.Select(r => r / 32768), _unit.EventInfo.Events[0].Modules.SelectMany(m => m.Channels).Cast<AnalogInputDASChannel>().Select(c => c.ScalefactorMilliVoltsPerADC));
+        }
+
         [Fact]
         public void ARecordedEventGivesItsDiagnosticsAndTakesItsInfoAndTriggerSample()
         {

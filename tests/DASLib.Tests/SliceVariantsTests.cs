@@ -16,8 +16,9 @@ namespace DASLib.Tests
     public class SliceVariantsTests
     {
         /// <summary>
-        /// Records an event of more than one answer's worth of words and downloads all of it;
-        /// every channel holds the unit's waveform.
+        /// Records an event of more than one answer's worth of words, finds it, finds it alone
+        /// again after the setup is read and downloads all of it; every channel holds the unit's
+        /// waveform.
         /// </summary>
         private static void DownloadEqualsTheRecording(string model)
         {
@@ -29,6 +30,8 @@ namespace DASLib.Tests
                 SliceTests.ArmAndTrigger(unit);
                 DownloadService download = new DownloadService();
                 RunOk(cb => download.QueryDownload(units, cb, null, -1));
+                RunOk(cb => new ConfigurationService().GetConfiguration(units, cb, null));
+                RunOk(cb => download.QueryDownload(units, cb, null, 0));
                 ulong samples = unit.EventInfo.Events[0].Modules[0].NumberOfSamples;
                 unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 0, EndSample = samples - 1 };
                 List<short>[] received = Enumerable.Range(0, 6).Select(c => new List<short>()).ToArray();

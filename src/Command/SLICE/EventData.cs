@@ -34,9 +34,9 @@ namespace RALMEDEX.DASLib.Command.SLICE
     /// channel's samples, so positions are sample numbers.</para>
     /// <para>Response: the sample words from the first position on (see SampleWord), nothing
     /// else: up to the last position, at most as many as the unit puts in one response (its
-    /// block limit, which holds at least one frame), fewer at the end of the event, none when
-    /// the first position lies past it. A block may end inside a frame. Failure status when the
-    /// event does not exist.</para>
+    /// block limit, which holds at least one frame), fewer at the end of the event. A block may
+    /// end inside a frame. Failure status when the event does not exist or the first position
+    /// lies past it.</para>
     /// <para>This class's own decoding (used as it is and by QueryEventData) takes FirstSample
     /// and LastSample as sample numbers per channel and sends them as the positions of the
     /// frames' first and last words; it decodes the whole frames of the reply, and Count is the
