@@ -845,7 +845,7 @@ namespace RALMEDEX.DASLib.Service
                             cmdLoad.HardwareAAFilter = Prep_TargetFilterRate;
                         }
                         catch (NotSupportedException) { cmdLoad.HardwareAAFilter = 250; }
-                        catch (Exception error) { packet.info.Error(error.Message); }
+                        catch (Exception error) { packet.info.Error(error.Message); return; }
                         try
                         {
                             cmdLoad.SyncExecute();
@@ -2087,20 +2087,20 @@ namespace RALMEDEX.DASLib.Service
                         cmd2.ModuleIndex = module.ModuleArrayIndex;
                         cmd2.SyncExecute();
 
-                        // The first TOM's switch decides the result: Safe passes only when armed
-                        // is expected, and NotSafe passes only when disarmed is expected. With no
+                        // The first TOM's switch decides the result: NotSafe passes only when armed
+                        // is expected, and Safe passes only when disarmed is expected. With no
                         // TOM, the result is success.
                         GetTOMSwitch.TomSwitchMode tomsw = cmd2.SwitchMode;
                         switch (tomsw)
                         {
                             case GetTOMSwitch.TomSwitchMode.Safe:
-                                if (armed)
+                                if (!armed)
                                     packet.Success();
                                 else
                                     packet.Error("");
                                 return;
                             case GetTOMSwitch.TomSwitchMode.NotSafe:
-                                if (armed)
+                                if (!armed)
                                     packet.Error("");
                                 else
                                     packet.Success();
@@ -2113,6 +2113,7 @@ namespace RALMEDEX.DASLib.Service
                     catch (Exception ex)
                     {
                         packet.Error(ex.Message, ex);
+                        return;
                     }
                 }
             }
@@ -2282,7 +2283,7 @@ namespace RALMEDEX.DASLib.Service
                     // in data always matches the channel's position across eventModules. Skipped
                     // channels keep their zero-filled arrays.
                     int dataIndex = -1;
-                    for (int modIdx = 0; modIdx < eventModules.Length && blockStart < WhatToDownload.EndSample; modIdx++)
+                    for (int modIdx = 0; modIdx < eventModules.Length && blockStart <= WhatToDownload.EndSample; modIdx++)
                     {
                         for (int chIdx = 0; chIdx < eventModules[modIdx].Channels.Length; chIdx++)
                         {
@@ -3073,6 +3074,7 @@ namespace RALMEDEX.DASLib.Service
                 }
                 //start excitiaton (lib already checks this value)
                 TurnOnExcitation();
+                numChannels = NumberOfChannels();
                 DateTime StartTime = DateTime.Now;
                 List<UInt64> timeStamps = new List<UInt64>();
                 List<short[][]> datas = new List<short[][]>();

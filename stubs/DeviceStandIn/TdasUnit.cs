@@ -419,7 +419,7 @@ namespace DeviceStandIn
 
         /// <summary>
         /// Only a G5 rack has a flash to clear; it erases the bytes a recording of the length
-        /// takes at a fixed rate.
+        /// takes at a fixed rate, and the recording each module holds.
         /// </summary>
         private void EraseFlash(double sampleRate, double recordingSeconds)
         {
@@ -429,6 +429,7 @@ namespace DeviceStandIn
             }
             double bytes = sampleRate * recordingSeconds * Modules.Sum(m => 2 * m.NumberOfChannels);
             _flashErasedAt = DateTime.Now.AddMilliseconds(bytes / FlashErasedBytesPerMS);
+            Slots().ToList().ForEach(m => m.Recorded = null);
         }
 
         private bool FlashCleared()

@@ -16,12 +16,13 @@ namespace DASLib.Tests
 {
     /// <summary>
     /// TDAS rack jobs through the services against the in-process stand-in: a bridge module and
-    /// a TOM. The rack's setup is kept in "module serial".xml in the working directory; each test
-    /// removes those files.
+    /// a TOM, and a G5 rack of two bridge modules and a TOM. The racks' setups are kept in "module
+    /// serial".xml in the working directory; each test removes those files.
     /// </summary>
     public class TdasTests : IDisposable
     {
         private readonly TdasUnit _rack = new TdasUnit("TD0001", "TD0001-M0", "TD0001-TOM1");
+        private readonly TdasUnit _g5 = new TdasUnit("5M0013", 3);
         private readonly StandIn _standIn;
         private readonly IDASCommunication _unit;
         private readonly List<IDASCommunication> _units;
@@ -43,17 +44,18 @@ namespace DASLib.Tests
 
         private void RemoveSetupFiles()
         {
-            foreach (Unit.Module module in _rack.Modules)
+            foreach (Unit.Module module in _rack.Modules.Concat(_g5.Modules))
             {
                 File.Delete(module.SerialNumber + ".xml");
             }
         }
 
-        private void ReadAndSendSetup()
+        private void ReadAndSendSetup(List<IDASCommunication> units = null)
         {
-            RunOk(cb => new ConfigurationService().GetConfiguration(_units, cb, null));
-            _unit.ConfigData.TestID = "T1";
-            foreach (DASModule module in _unit.ConfigData.Modules)
+            units = units ?? _units;
+            RunOk(cb => new ConfigurationService().GetConfiguration(units, cb, null));
+            units[0].ConfigData.TestID = "T1";
+            foreach (DASModule module in units[0].ConfigData.Modules)
             {
                 module.RecordingMode = RecordingMode.TriggerStop;
                 module.AAFilterRateHz = 2000;
@@ -74,15 +76,29 @@ namespace DASLib.Tests
                     squib.DurationMS = _rack.Slot(1).SquibDurationMS[squib.ModuleChannelNumber / 2];
                 }
             }
-            RunOk(cb => new ConfigurationService().SetConfiguration(_units, true, false, cb, null));
+            RunOk(cb => new ConfigurationService().SetConfiguration(units, true, false, cb, null));
         }
 
-        private void ReadyArmAndStart(Guid eventGuid)
+        private void ReadyArmAndStart(Guid eventGuid, List<IDASCommunication> units = null)
         {
+            units = units ?? _units;
             ArmingService arming = new ArmingService();
-            RunOk(cb => arming.ReadyForArm(_units, cb, null, 5000, false, 1, 0, eventGuid));
-            RunOk(cb => arming.ArmNow(_units, cb, null, 5000, false, 1, 0, eventGuid));
-            RunOk(cb => arming.StartRecord(_units, cb, null));
+            RunOk(cb => arming.ReadyForArm(units, cb, null, 5000, false, 1, 0, eventGuid));
+            RunOk(cb => arming.ArmNow(units, cb, null, 5000, false, 1, 0, eventGuid));
+            RunOk(cb => arming.StartRecord(units, cb, null));
+        }
+
+        /// <summary>
+        /// Sets up, arms, starts and triggers the units, and finds the event once it is recorded.
+        /// </summary>
+        private void RecordAndQuery(List<IDASCommunication> units)
+        {
+            ReadAndSendSetup(units);
+            ReadyArmAndStart(Guid.NewGuid(), units);
+            Thread.Sleep(100);
+            RunOk(cb => new ArmingService().Trigger(units, cb, null));
+            Thread.Sleep(100);
+            RunOk(cb => new DownloadService().QueryDownload(units, cb, null, 0));
         }
 
         [Fact]
@@ -114,7 +130,10 @@ namespace DASLib.Tests
         {
             RunOk(cb => new ConfigurationService().GetConfiguration(_units, cb, null));
             _rack.Slot(1).Switch = GetTOMSwitch.TomSwitchMode.Safe;
-            List<CallbackData> seen = RunOk(cb => new ConfigurationService().CheckSafetyState(_units, true, cb, null));
+            List<CallbackData> seen = RunOk(cb => new ConfigurationService().CheckSafetyState(_units, false, cb, null));
+            Assert.Contains(seen, d => d.Status == CallbackData.CallbackStatus.Success);
+            _rack.Slot(1).Switch = GetTOMSwitch.TomSwitchMode.NotSafe;
+            seen = RunOk(cb => new ConfigurationService().CheckSafetyState(_units, true, cb, null));
             Assert.Contains(seen, d => d.Status == CallbackData.CallbackStatus.Success);
         }
 
@@ -218,7 +237,55 @@ namespace DASLib.Tests
                 realtime.Cancel();
             });
             Assert.Contains(seen, d => d.Status == CallbackData.CallbackStatus.Canceled);
-            Assert.Equal(Enumerable.Range(0, 8).Select(c => Unit.Sample(c, 0)), samples[0].Data.Select(channel => channel[0]));
+            Assert.Equal(Enumerable.Range(0, 8).Select(c => Unit.Sample(c, 0)), samples[0].Data.Take(8).Select(channel => channel[0]));
+        }
+
+        [Fact]
+        public void RealtimeOnTwoBridgeModulesStreamsTheChannelsOfBoth()
+        {
+            using (StandIn g5 = new StandIn(_g5))
+            using (IDASCommunication unit = Connect(g5))
+            {
+                List<IDASCommunication> units = new List<IDASCommunication> { unit };
+                RunOk(cb => new ConfigurationService().GetConfiguration(units, cb, null));
+                RealtimeService realtime = new RealtimeService();
+                List<SampleData> samples = new List<SampleData>();
+                ManualResetEvent streaming = new ManualResetEvent(false);
+                Run(cb =>
+                {
+                    realtime.Start(units, 100, 10, d => { if (d.Status == CallbackData.CallbackStatus.NewData) lock (samples) { samples.AddRange(d.Data); if (samples.Count >= 4) streaming.Set(); } cb(d); }, null, false);
+                    Assert.True(streaming.WaitOne(10000));
+                    realtime.Cancel();
+                });
+                Assert.Equal(Enumerable.Range(0, 16).Select(c => Unit.Sample(c, 1)), samples[2].Data.Take(8).Concat(samples[3].Data.Skip(8).Take(8)).Select(channel => channel[0]));
+            }
+        }
+
+        [Fact]
+        public void AOneSampleDownloadReturnsThatSample()
+        {
+            RecordAndQuery(_units);
+            _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = 3, StartSample = 263, EndSample = 263 };
+            List<short[][]> blocks = new List<short[][]>();
+            RunOk(cb => new DownloadService().Download(_units, d => { if (d.Status == CallbackData.CallbackStatus.NewData) blocks.AddRange(d.Data.Select(b => b.Data)); cb(d); }, null));
+            Assert.Equal(new[] { Unit.Sample(3, 263) }, blocks.Single()[3]);
+        }
+
+        [Fact]
+        public void AFlashEraseOnAG5LeavesNoEvent()
+        {
+            using (StandIn g5 = new StandIn(_g5))
+            using (IDASCommunication unit = Connect(g5))
+            {
+                List<IDASCommunication> units = new List<IDASCommunication> { unit };
+                RecordAndQuery(units);
+                Assert.Single(unit.EventInfo.Events);
+                ArmingService arming = new ArmingService();
+                RunOk(cb => arming.BeginFlashErase(units, cb, null));
+                RunOk(cb => arming.GetFlashEraseStatus(units, cb, null));
+                RunOk(cb => new DownloadService().QueryDownload(units, cb, null, 0));
+                Assert.Empty(unit.EventInfo.Events);
+            }
         }
     }
 }
