@@ -695,12 +695,9 @@ namespace RALMEDEX.DASLib.Service
                             break;
                         }
 
-                    // The stored value is read to advance the reader but ignored; loading always
-                    // enables the check.
                     case "VoltageInsertionCheckEnabled":
                         {
-                            VoltageInsertionCheckEnabled = true;
-                            XMLHelper.GetBool(reader);
+                            VoltageInsertionCheckEnabled = XMLHelper.GetBool(reader);
                             break;
                         }
 

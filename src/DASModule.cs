@@ -107,6 +107,7 @@ namespace RALMEDEX.DASLib.Service
         public RALMEDEX.DAS.Concepts.Test.Module.RecordingMode RecordingMode { get; set; }
 
         [XmlIgnore]
+        [field: NonSerialized]
         public IDASCommunication OwningDAS { get; set; }
 
         // -----------------------------------------------------------------------------

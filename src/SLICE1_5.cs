@@ -127,17 +127,17 @@ namespace RALMEDEX.DASLib.Service
             return;
         }
         /// <summary>
-        /// Ranges come from the shared Slice static tables, not the 1_5 tables declared below.
+        /// Ranges come from the 1_5 tables declared below.
         /// </summary>
         protected override double[] GetNominalRanges(BridgeType bridgeType)
         {
             if (bridgeType == BridgeType.IEPE)
             {
-                return Slice<WINUSBConnection>.StaticDASIEPEInfo.NominalRanges;
+                return StaticDASIEPE1_5Info.NominalRanges;
             }
             else
             {
-                return Slice<WINUSBConnection>.StaticDASBridgeInfo.NominalRanges;
+                return StaticDASBridge1_5Info.NominalRanges;
             }
         }
         public override bool CheckAAF(float rate)

@@ -159,6 +159,7 @@ namespace RALMEDEX.DASLib.Service
         }
 
         DASArmStatus = armstatus;
+        straightFailures = 0;
 
         // Release happens before info.Success so the callback runs without the lock held; Locked
         // is cleared first so the finally block does not release a second time.
@@ -186,9 +187,9 @@ namespace RALMEDEX.DASLib.Service
           Locked = false;
         }
 
-        // Command failures are counted across calls; up to PERMITTED_FAILURES in a row are
-        // reported as success with a placeholder status so a single bad poll does not surface as
-        // an error.
+        // Command failures are counted until a poll succeeds; up to PERMITTED_FAILURES in a row
+        // are reported as success with a placeholder status so a single bad poll does not surface
+        // as an error.
         straightFailures++;
         if (straightFailures > PERMITTED_FAILURES)
         {

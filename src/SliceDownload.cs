@@ -33,8 +33,8 @@ namespace RALMEDEX.DASLib.Service
         }
 
         /// <summary>
-        /// Reports progress in tenths of a percent, from 0 to 1000. The constructor reports the
-        /// initial step straight away.
+        /// Reports progress in percent, from 0 to 100. The constructor reports the initial step
+        /// straight away.
         /// </summary>
         public class QueryDownloadProgress
         {
@@ -51,16 +51,16 @@ namespace RALMEDEX.DASLib.Service
 
             private void report()
             {
-                // With zero steps, or after stepping past the total, progress reports 1000, so the
-                // value never goes above 1000 and there is no division by zero. For example, 3 of
-                // 8 steps gives 375.
+                // With zero steps, or after stepping past the total, progress reports 100, so the
+                // value never goes above 100 and there is no division by zero. For example, 3 of
+                // 8 steps gives 37.
                 if (CurrentStep <= TotalNumberOfSteps && TotalNumberOfSteps > 0)
                 {
-                    int pct = (int)(((double)(CurrentStep) / (double)(TotalNumberOfSteps)) * 1000);
+                    int pct = (int)(((double)(CurrentStep) / (double)(TotalNumberOfSteps)) * 100);
                     info.Progress(pct);
                 }
                 else
-                    info.Progress(1000);
+                    info.Progress(100);
             }
 
             public void Step()

@@ -1336,9 +1336,8 @@ namespace RALMEDEX.DASLib.Service
                 }
                 catch (Exception ex)
                 {
-                    // A trigger failure reports Error and then still falls through to Success, so
-                    // the callback receives both.
                     packet.info.Error(ex.Message);
+                    return;
                 }
             }
 

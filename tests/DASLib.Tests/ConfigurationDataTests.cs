@@ -43,6 +43,19 @@ namespace DASLib.Tests
         }
 
         [Fact]
+        public void ASetupReadFromAUnitKeepsItsModulesAndChannelsInBinaryForm()
+        {
+            using (DeviceStandIn.StandIn standIn = new DeviceStandIn.StandIn(new DeviceStandIn.RibeyeUnit("RB0004", 2)))
+            using (IDASCommunication unit = ServiceRunner.Connect(standIn))
+            {
+                ServiceRunner.RunOk(cb => new ConfigurationService().GetConfiguration(new List<IDASCommunication> { unit }, cb, null));
+                ConfigurationData copy = (ConfigurationData)new BinaryFormatter().Deserialize(new MemoryStream(ConfigurationData.SerializeBin(unit.ConfigData)));
+                Assert.Equal(unit.ConfigData.Modules.Select(m => m.Channels.Length), copy.Modules.Select(m => m.Channels.Length));
+                Assert.Null(copy.Modules[0].OwningDAS);
+            }
+        }
+
+        [Fact]
         public void LogicalOrderNumbersEveryChannelOnceByDisplayOrder()
         {
             using (DeviceStandIn.StandIn standIn = new DeviceStandIn.StandIn(new DeviceStandIn.RibeyeUnit("RB0003", 2)))

@@ -73,6 +73,14 @@ namespace DASLib.Tests
         }
 
         [Fact]
+        public void TheSetupReadBackIsSentAgainUnchanged()
+        {
+            ReadAndSendSetup();
+            RunOk(cb => new ConfigurationService().GetConfiguration(_units, cb, null));
+            RunOk(cb => new ConfigurationService().SetConfiguration(_units, true, false, cb, null));
+        }
+
+        [Fact]
         public void DiagnosticsReadThePositions()
         {
             ReadAndSendSetup();

@@ -50,6 +50,18 @@ namespace DASLib.Tests
         }
 
         [Fact]
+        public void Slice1_5SendsTheRangesOfItsOwnTable()
+        {
+            using (StandIn standIn = new StandIn(new SliceUnit("Slice1_5", "R15001", 2)))
+            using (IDASCommunication unit = Connect(standIn))
+            {
+                SliceTests.ReadSetup(unit, Sensor.BridgeType.FullBridge, true);
+                RunOk(cb => new ConfigurationService().GetConfiguration(new List<IDASCommunication> { unit }, cb, null));
+                Assert.Equal(2400 / 40.0 / 32768, ((AnalogInputDASChannel)unit.ConfigData.Modules[1].Channels[2]).ScalefactorMilliVoltsPerADC);
+            }
+        }
+
+        [Fact]
         public void Slice6DBDownloadsTheEvent()
         {
             DownloadEqualsTheRecording("Slice6DB");
