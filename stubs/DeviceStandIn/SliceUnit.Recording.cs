@@ -356,7 +356,8 @@ namespace DeviceStandIn
 
         /// <summary>
         /// The words from the first position on: an entire-event stream interleaves the channels
-        /// frame by frame; at most EventBlockWords per answer. A read from past the event is refused.
+        /// frame by frame; at most EventBlockWords per answer. A read from past the event is
+        /// refused.
         /// </summary>
         private void WriteEventData(BinaryReader parameters, BinaryWriter answer)
         {
