@@ -1294,10 +1294,6 @@ namespace RALMEDEX.DASLib.Service
                         state.DownloadCommand.SyncExecute();
                         block[c] = state.DownloadCommand.Data;
                     }
-                    if (block[0].Length == 0)
-                    {
-                        break;
-                    }
                     state.NewData(block, state.Request.StartSample + state.SamplesDownloaded);
                     state.SamplesDownloaded += (ulong)block[0].Length;
                     state.Progress((int)(100.0 * state.SamplesDownloaded / total));

@@ -88,7 +88,7 @@ namespace DeviceStandIn
                     ulong first = parameters.ReadUInt64();
                     uint count = parameters.ReadUInt32();
                     ulong total = (ulong)Math.Round((_preTriggerMS + _postTriggerMS) * SamplesPerMS);
-                    if (channel >= Modules.Length * 3 || first > total)
+                    if (channel >= Modules.Length * 3 || first >= total)
                     {
                         throw Refuse("no such samples");
                     }

@@ -112,6 +112,8 @@ namespace DASLib.Tests
             List<CallbackData> seen = RunOk(cb => download.Download(_units, d => { if (d.Status == CallbackData.CallbackStatus.NewData) foreach (SampleData block in d.Data) received.AddRange(block.Data[0]); cb(d); }, null));
             Assert.Equal((int)samples, received.Count);
             Assert.Equal(Unit.Sample(4, 25), received[25]);
+            _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = 4, StartSample = samples - 10, EndSample = samples + 989 };
+            Assert.Contains(Run(cb => download.Download(_units, cb, null)), d => d.Status == CallbackData.CallbackStatus.Failure);
         }
 
         [Fact]
