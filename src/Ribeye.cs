@@ -311,40 +311,47 @@ namespace RALMEDEX.DASLib.Service
         {
             RibeyeServiceAsyncInfo info = configAsyncInfo as RibeyeServiceAsyncInfo;
 
-            // Store the configuration Data
-            XmlDictionary config = new XmlDictionary();
-            XmlSerializer x = new XmlSerializer(config.GetType());
-            if (File.Exists(RIBEYE_CONFIGURATION_FILE))
+            try
             {
-                try
+                // Store the configuration Data
+                XmlDictionary config = new XmlDictionary();
+                XmlSerializer x = new XmlSerializer(config.GetType());
+                if (File.Exists(RIBEYE_CONFIGURATION_FILE))
                 {
-                    using (StreamReader rdr = new StreamReader(RIBEYE_CONFIGURATION_FILE))
+                    try
                     {
-                        config = (XmlDictionary)x.Deserialize(rdr);
+                        using (StreamReader rdr = new StreamReader(RIBEYE_CONFIGURATION_FILE))
+                        {
+                            config = (XmlDictionary)x.Deserialize(rdr);
+                        }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
-                catch (Exception)
+
+                config.Dictionary[KEY_TESTID] = this.ConfigData.TestID;
+                config.Dictionary[KEY_TEST_DESCRIPTION] = this.ConfigData.Description;
+                config.Dictionary[KEY_SAMPLE_RATE] = this.ConfigData.Modules.FirstOrDefault().SampleRateHz;
+                config.Dictionary[KEY_RECORDING_MODE] = this.ConfigData.Modules.FirstOrDefault().RecordingMode;
+                config.Dictionary[KEY_PRETRIGGER_SECONDS] = this.ConfigData.Modules.FirstOrDefault().PreTriggerSeconds;
+                config.Dictionary[KEY_POSTTRIGGER_SECONDS] = this.ConfigData.Modules.FirstOrDefault().PostTriggerSeconds;
+                config.Dictionary[KEY_CONFIGDATA] = ConfigurationData.Serialize(this.ConfigData);
+
+                using (StreamWriter wrtr = new StreamWriter(RIBEYE_CONFIGURATION_FILE))
                 {
+                    x.Serialize(wrtr, config);
+                    wrtr.Close();
                 }
+
+                this.ConfigureHasBeenRun = true;
+
+                info.Success();
             }
-
-            config.Dictionary[KEY_TESTID] = this.ConfigData.TestID;
-            config.Dictionary[KEY_TEST_DESCRIPTION] = this.ConfigData.Description;
-            config.Dictionary[KEY_SAMPLE_RATE] = this.ConfigData.Modules.FirstOrDefault().SampleRateHz;
-            config.Dictionary[KEY_RECORDING_MODE] = this.ConfigData.Modules.FirstOrDefault().RecordingMode;
-            config.Dictionary[KEY_PRETRIGGER_SECONDS] = this.ConfigData.Modules.FirstOrDefault().PreTriggerSeconds;
-            config.Dictionary[KEY_POSTTRIGGER_SECONDS] = this.ConfigData.Modules.FirstOrDefault().PostTriggerSeconds;
-            config.Dictionary[KEY_CONFIGDATA] = ConfigurationData.Serialize(this.ConfigData);
-
-            using (StreamWriter wrtr = new StreamWriter(RIBEYE_CONFIGURATION_FILE))
+            catch (Exception ex)
             {
-                x.Serialize(wrtr, config);
-                wrtr.Close();
+                info.Error(ex.Message, ex);
             }
-
-            this.ConfigureHasBeenRun = true;
-
-            info.Success();
         }
 
         private void AsyncCheckSafetyState(object configAsyncInfo)
@@ -896,6 +903,7 @@ namespace RALMEDEX.DASLib.Service
             packet.samplesPerSecond = samplesPerSecond;
             packet.millisecBetweenSamples = millisecBetweenSamples;
             packet.allowMultipleSampleRealtime = allowMultipleSampleRealtime;
+            QuitRealtime?.Dispose();
             QuitRealtime = new EventWaitHandle(false, EventResetMode.ManualReset);
             LaunchAsyncWorker("Ribeye.RealTime", AsyncRealTime, packet);
         }
@@ -1415,7 +1423,7 @@ namespace RALMEDEX.DASLib.Service
                         module.TriggerSampleNumbers[0] = (UInt64)(qda.PreTriggerMS / 1000 * 10000);
                         module.StartRecordSampleNumber = 0;
                         module.PreTriggerSeconds = qda.PreTriggerMS / 1000;
-                        module.PostTriggerSeconds = (qda.PreTriggerMS + qda.PostTriggerMS) / 1000;
+                        module.PostTriggerSeconds = qda.PostTriggerMS / 1000;
                         module.Channels = new DASChannel[3];
                         module.AAFilterRateHz = this.ConfigData.Modules[LEDnum].AAFilterRateHz;
                         module.SampleRateHz = this.ConfigData.Modules[LEDnum].SampleRateHz;

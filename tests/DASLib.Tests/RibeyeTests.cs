@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using DeviceStandIn;
@@ -78,6 +79,16 @@ namespace DASLib.Tests
             ReadAndSendSetup();
             RunOk(cb => new ConfigurationService().GetConfiguration(_units, cb, null));
             RunOk(cb => new ConfigurationService().SetConfiguration(_units, true, false, cb, null));
+            File.Delete("ribeye.xml");
+            Directory.CreateDirectory("ribeye.xml");
+            try
+            {
+                Assert.Contains(Run(cb => new ConfigurationService().SetConfiguration(_units, true, false, cb, null)), d => d.Status == CallbackData.CallbackStatus.Failure);
+            }
+            finally
+            {
+                Directory.Delete("ribeye.xml");
+            }
         }
 
         [Fact]
@@ -107,6 +118,7 @@ namespace DASLib.Tests
             RunOk(cb => download.QueryDownload(_units, cb, null, 0));
             ulong samples = _unit.EventInfo.Events[0].Modules[0].NumberOfSamples;
             Assert.True(samples > 0);
+            Assert.Equal(0.05, _unit.EventInfo.Events[0].Modules[0].PostTriggerSeconds);
             _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = 4, StartSample = 0, EndSample = samples - 1 };
             List<short> received = new List<short>();
             List<CallbackData> seen = RunOk(cb => download.Download(_units, d => { if (d.Status == CallbackData.CallbackStatus.NewData) foreach (SampleData block in d.Data) received.AddRange(block.Data[0]); cb(d); }, null));
