@@ -225,13 +225,12 @@ namespace RALMEDEX.DASLib.Service
                 {
                     if (DASInfo.Modules[ii].TypeOfModule != InfoResult.Module.ModuleType.EMPTYBANK)
                     {
-                        // A module that fails to arm is ignored, so the rack arm still proceeds
-                        // with the others.
+                        // A module that fails to arm fails the rack arm, since it would not record.
                         try
                         {
                             new ModuleArm(this, 60000) { ModuleIndex = ConfigData.Modules[ii].ModuleArrayIndex }.SyncExecute();
                         }
-                        catch (Exception) { }
+                        catch (Exception) { throw; }
                     }
                 }
                 Cmdarmload.RackArmMode = ArmSetupLoad.RackArmModes.StopRestart;
@@ -442,7 +441,14 @@ namespace RALMEDEX.DASLib.Service
             {
                 //this is here specifically for a bug where the test settings are in memory but not
                 //on the SDR.  It can only be cleared with a new ARMON command
-                new QueryModules(this).SyncExecute();
+                try
+                {
+                    new QueryModules(this).SyncExecute();
+                }
+                catch (Exception queryEx)
+                {
+                    APILogger.Log("problem querying modules after a failed arm", queryEx);
+                }
                 packet.Error(ex.Message);
             }
         }
@@ -861,7 +867,15 @@ namespace RALMEDEX.DASLib.Service
 
             // Excitation is switched on only after every module's setup has loaded, and only if
             // none failed, since a failed load returns early.
-            TurnOnExcitation();
+            try
+            {
+                TurnOnExcitation();
+            }
+            catch (Exception ex)
+            {
+                packet.info.Error(ex.Message);
+                return;
+            }
             //arm the system
             packet.info.Success();
         }
@@ -1135,12 +1149,10 @@ namespace RALMEDEX.DASLib.Service
                                 }
                                 catch (Exception)
                                 {
-                                    // If the read fails, a fresh, unexecuted command is used, so
-                                    // the results are taken from its default values rather than
-                                    // aborting the whole query.
-                                    ts = new TestSquibChannelRead(this);
-                                    ts.ChannelIndex = 1 + woof / 2;
-                                    ts.ModuleIndex = ConfigData.Modules[meow].ModuleArrayIndex;
+                                    // A failed read fails the query, as a failed bridge channel
+                                    // read does, rather than reporting an unexecuted command's
+                                    // default values as measured.
+                                    throw;
                                 }
                                 ret.NoisePercentFullScale = 100.0 * ts.VoltageStdDevADC / 32768;
                                 ret.FinalOffsetADC = Convert.ToInt16(ts.VoltagePreZero);
@@ -1267,6 +1279,7 @@ namespace RALMEDEX.DASLib.Service
                             catch (Exception ex)
                             {
                                 APILogger.Log("problem with test trigger setup das load ", SerialNumber, ex);
+                                throw;
                             }
                         }
                         else
@@ -1479,6 +1492,7 @@ namespace RALMEDEX.DASLib.Service
                                     catch (Exception ex)
                                     {
                                         packet.info.Error(ex.Message);
+                                        return;
                                     }
                                 }
                             }

@@ -159,6 +159,9 @@ namespace RALMEDEX.DASLib.Service
             _testDescription = reader.ReadString();
             reader.ReadEndElement();
 
+            // A setup with no channels was written as a self-closing Channels element, which has
+            // no end element of its own.
+            bool channelsEnd = reader.MoveToContent() == XmlNodeType.Element && !reader.IsEmptyElement;
             reader.ReadStartElement("Channels");
             // Read all the channels as a loop...along with their types.
 
@@ -193,8 +196,11 @@ namespace RALMEDEX.DASLib.Service
                 }
             }
 
-            // Closes Channels and then TDASModule, matching the two start elements above.
-            reader.ReadEndElement(); // Channels...
+            // Closes Channels, unless it was self-closing, and then TDASModule.
+            if (channelsEnd)
+            {
+                reader.ReadEndElement(); // Channels...
+            }
             reader.ReadEndElement(); //TDASModule...
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using DeviceStandIn;
 using RALMEDEX.DAS.Concepts.Test.Module;
 using RALMEDEX.DAS.Concepts.Test.Module.Channel;
@@ -112,6 +113,16 @@ namespace DASLib.Tests
             OutputSquibChannel squib = (OutputSquibChannel)_unit.ConfigData.Modules[1].Channels[2];
             Assert.Equal(15.0, squib.DelayMS);
             Assert.Equal(_rack.Slot(1).SensorIDs[1], squib.IDs[0].ID);
+
+            // A saved setup of no channels reads back.
+            StringWriter saved = new StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(saved))
+            {
+                new TDASModuleConfig { TestId = "T2" }.WriteXml(writer);
+            }
+            TDASModuleConfig loaded = new TDASModuleConfig();
+            loaded.ReadXml(XmlReader.Create(new StringReader(saved.ToString())));
+            Assert.Equal("T2", loaded.TestId);
         }
 
         [Fact]
@@ -171,6 +182,11 @@ namespace DASLib.Tests
             RunOk(cb => arming.EnterLowPowerMode(_units, cb, null));
             RunOk(cb => arming.GetArmStatus(_units, cb, null, 0));
             Assert.True(_unit.DASArmStatus.IsFaulted);
+
+            // A rack that stops answering fails the arm.
+            _rack.Silent = true;
+            List<CallbackData> seen = Run(cb => arming.ArmNow(_units, cb, null, 5000, false, 1, 0, Guid.NewGuid()));
+            Assert.Contains(seen, d => d.Status == CallbackData.CallbackStatus.Failure);
         }
 
         [Fact]
