@@ -88,13 +88,19 @@ namespace RALMEDEX.DASLib.Service
             ournotify.data = new short[_channelsDownloaded][];
             for (int i = 0; i < _channelsDownloaded; i++)
             {
-                GetChannelData(i, out ournotify.data[i]);
+                // A failed reply brought no samples, so nothing is decoded for it.
+                ournotify.data[i] = new short[0];
+                if (stat == CommandStatus.Success)
+                {
+                    GetChannelData(i, out ournotify.data[i]);
+                }
             }
 
 
             var requestedStartSpot = GetRequestedStartSpot();
 
-            if ((FirstSample + Convert.ToUInt64(_data.Length)) >= requestedStartSpot)
+            // Only a good reply carries its tail over; after a failed one the left-over stays.
+            if (stat == CommandStatus.Success && (FirstSample + Convert.ToUInt64(_data.Length)) >= requestedStartSpot)
             {
                 if (FirstSample > requestedStartSpot)
                 {
@@ -172,9 +178,9 @@ namespace RALMEDEX.DASLib.Service
                     "channel that wasn't downloaded."));
             }
 
-            // The whole block lies before the requested start, so this channel gets no samples
-            // from it.
-            if ((Convert.ToUInt64(_data.Length) + FirstSample) < GetRequestedStartSpot())
+            // The whole block lies before the requested start, or ends right at it, so this
+            // channel gets no samples from it.
+            if ((Convert.ToUInt64(_data.Length) + FirstSample) <= GetRequestedStartSpot())
             {
                 signedADC = new Int16[0];
                 return;

@@ -117,17 +117,22 @@ namespace RALMEDEX.DASLib.Service
             QueryEventDataReport report = new QueryEventDataReport(commandStatus, UserCallbackData);
 
             // Each channel's array is filled before the leftover split below, so the report
-            // reflects the data as it stands before the carry-over.
+            // reflects the data as it stands before the carry-over. A failed packet brought no
+            // data, so its channels stay empty and the earlier leftover stays in place.
             report.data = new Int16[_channelsDownloaded][];
 
             for (int i = 0; i < _channelsDownloaded; ++i)
             {
-                GetChannelData(i, out report.data[i]);
+                report.data[i] = new Int16[0];
+                if (commandStatus == CommandStatus.Success)
+                {
+                    GetChannelData(i, out report.data[i]);
+                }
             }
 
             UInt64 startSample = GetRequestedStartSport();
             // chekc to see if the segment requested intersects with the segment that has just been downloaded.
-            if ((FirstSample + (UInt64)_data.Length) >= startSample)
+            if (commandStatus == CommandStatus.Success && (FirstSample + (UInt64)_data.Length) >= startSample)
             {
                 if (FirstSample > startSample)
                 {
@@ -240,9 +245,9 @@ namespace RALMEDEX.DASLib.Service
             {
                 throw new ApplicationException("QueryEventData.GetChannelData: Data requested on a channel that wasn't downloaded.");
             }
-            // if the last sample received is before the actual requested start time,
-            // then there is no data to return for this channel because it is a partial download
-            if ((UInt64)(_data.Length + (Int64)FirstSample) < GetRequestedStartSport())
+            // if the last sample received is before the actual requested start time, or right
+            // at it, then there is no data to return for this channel because it is a partial download
+            if ((UInt64)(_data.Length + (Int64)FirstSample) <= GetRequestedStartSport())
             {
                 signedADC = new Int16[0];
                 return;
@@ -301,9 +306,9 @@ namespace RALMEDEX.DASLib.Service
             {
                 StringBuilder text = new StringBuilder();
 
-                // Only the freshly received words are written, so leftovers at the front of _data
-                // shift the column alignment.
-                for (var i = 0; i < (Int32)_samplesDownloaded; ++i)
+                // Every word of _data is written, the leftovers at its front included; a partial
+                // row at the end is not written.
+                for (var i = 0; i < _data.Length; ++i)
                 {
                     Int32 crackedIndex = i % ChannelsDownloaded;
                     // Only swaps the bytes, with no offset, unlike GetChannelData, so these values

@@ -93,7 +93,7 @@ namespace RALMEDEX.DASLib.Service
             for (int i = 0; i < infoModule.NumberOfChannels; ++i)
             {
                 AnalogInputDASChannel newChannel = new AnalogInputDASChannel(ret, i);
-                if (infoModule.TypeOfModule == Module.ModuleType.SLICEIEPE)
+                if (infoModule.TypeOfModule == Module.ModuleType.SLICEIEPE || infoModule.TypeOfModule == Module.ModuleType.SliceIEPE2High)
                 {
                     newChannel.IEPEChannel = true;
                     newChannel.SupportedBridges = new[] {BridgeType.IEPE};
@@ -305,12 +305,18 @@ namespace RALMEDEX.DASLib.Service
             rtn.data = new short[_channelsDownloaded][];
             for (int i = 0; i < _channelsDownloaded; i++)
             {
-                GetChannelData(i, out rtn.data[i]);
+                // A failed packet brought no samples, so nothing is decoded for it.
+                rtn.data[i] = new short[0];
+                if (Success == RALMEDEX.DASLib.Command.CommandStatus.SUCCESS_BIT)
+                {
+                    GetChannelData(i, out rtn.data[i]);
+                }
             }
 
             UInt64 requestedStartSport = GetRequestedStartSport();
-            // Nothing is carried over while this packet ends before the requested start.
-            if ((((UInt64)FirstSample + (UInt64)_data.Length)) >= requestedStartSport)
+            // Nothing is carried over while this packet ends before the requested start, nor
+            // after a failed packet, which leaves the earlier leftover in place.
+            if (Success == RALMEDEX.DASLib.Command.CommandStatus.SUCCESS_BIT && (((UInt64)FirstSample + (UInt64)_data.Length)) >= requestedStartSport)
             {
 
                 if (FirstSample > requestedStartSport)
@@ -390,8 +396,9 @@ namespace RALMEDEX.DASLib.Service
             }
             else
             {
-                // An empty array means the whole buffer lies before the requested start.
-                if ((unchecked((UInt64)_data.Length) + FirstSample) < GetRequestedStartSport())
+                // An empty array means the whole buffer lies before the requested start, or ends
+                // right at it.
+                if ((unchecked((UInt64)_data.Length) + FirstSample) <= GetRequestedStartSport())
                 {
                     signedADC = new short[0] {};
                 }

@@ -397,9 +397,9 @@ namespace RALMEDEX.DASLib.Service
                     }
                 }
                 packet.info.Progress(88);
-                // Progress ends on SLICE_MAX_NUMBER_EVENTS, after 88 above, so callers see the
-                // final step before Success.
-                packet.info.Progress(SLICE_MAX_NUMBER_EVENTS);
+                // Progress ends on 100, after 88 above, so callers see the final step before
+                // Success.
+                packet.info.Progress(100);
                 // Results are published only after every attribute has been read, just before
                 // Success.
                 ChannelDiagnosticsResults = results;

@@ -86,11 +86,11 @@ namespace RALMEDEX.DASLib.Service
                 }
                 if (this.ConfigData.Modules.Select(dm => dm.PostTriggerSeconds).Distinct().Count() != 1)
                 {
-                    // In strict mode, post-trigger times that differ are only logged and left as
-                    // they are. In lenient mode they are normalized to module 0.
+                    // Post-trigger times that differ throw in strict mode. In lenient mode they are
+                    // normalized to module 0.
                     if (DoStrictCheck)
                     {
-                        APILogger.Log("more than one posttriggersecond, normalizing to first one.", this.ConfigData.Modules[0].PostTriggerSeconds);
+                        throw new ArgumentException("Slice.VerifyConfig: DAS modules have more than one unique PostTriggerSeconds");
                     }
                     else
                     {
@@ -101,7 +101,7 @@ namespace RALMEDEX.DASLib.Service
                     }
                 }
                 // Module 0 stands for all modules here. The checks above leave one shared sample
-                // rate and one shared pre-trigger time, or they throw in strict mode.
+                // rate, pre-trigger time and post-trigger time, or they throw in strict mode.
                 double SecsToRecord = ConfigData.Modules[0].PreTriggerSeconds + ConfigData.Modules[0].PostTriggerSeconds;
                 // One sample is added for the sample at time zero, and the cast truncates. For
                 // example, 0.5 s pre-trigger plus 1.5 s post-trigger at 10000 Hz gives 2.0 * 10000

@@ -95,13 +95,14 @@ namespace RALMEDEX.DASLib.Service
                         try
                         {
                             // The config attributes are fetched again for every event. A failure
-                            // here is swallowed and leaves the event marked as not downloaded.
+                            // here is logged and leaves the event marked as not downloaded.
                             var config = GetConfigAttributes(this);
                             uint eventConfigSize = 0;
                             eventDowloaded[index] = config.EventHasBeenDownloaded(index, out eventConfigSize);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            RALMEDEX.Utilities.Logging.APILogger.Log("could not get downloaded status", ex);
                         }
 
                         if (this.IsCommandSupported(Commands.ArmAndEventAttribute))
@@ -153,7 +154,7 @@ namespace RALMEDEX.DASLib.Service
             for (int channelIndex = 0; channelIndex < infoModule.NumberOfChannels; channelIndex++)
             {
                 AnalogInputDASChannel channel = new AnalogInputDASChannel(module, channelIndex);
-                if (infoModule.TypeOfModule == InfoResult.Module.ModuleType.SLICEIEPE)
+                if (infoModule.TypeOfModule == InfoResult.Module.ModuleType.SLICEIEPE || infoModule.TypeOfModule == InfoResult.Module.ModuleType.SliceIEPE2High)
                 {
                     channel.IEPEChannel = true;
                     channel.SupportedBridges = new BridgeType[] { BridgeType.Quarter_1wire };

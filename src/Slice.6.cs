@@ -324,7 +324,7 @@ namespace RALMEDEX.DASLib.Service
             // or unavailable value, so cannot determine
             // equality based on a NULL value.
             if (string.IsNullOrEmpty(SerialNumber))
-                return string.IsNullOrEmpty(info.SerialNumber);
+                return false;
 
             if (string.IsNullOrEmpty(info.SerialNumber))
                 return false;
@@ -338,8 +338,8 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         public override int GetHashCode()
         {
-            // Null and empty serial numbers both hash to 0, matching Equals, which treats them as
-            // the same.
+            // Null and empty serial numbers both hash to 0; Equals tells such instances apart by
+            // reference only.
             return (string.IsNullOrEmpty(SerialNumber)) ? 0 : SerialNumber.GetHashCode();
         }
 

@@ -1149,10 +1149,10 @@ namespace RALMEDEX.DASLib.Service
                     one_event_info.Description = att.GetEventDescription(events);
                     try
                     {
-                        // ConfigData.Description takes the place of the event's stored description
-                        // whenever it can be read. If ConfigData is null the exception is
-                        // swallowed and the event's own description stays.
-                        one_event_info.Description = ConfigData.Description;
+                        // The description of the event's own stored setup takes the place of the
+                        // event's description attribute whenever it can be read. If that setup is
+                        // null the exception is swallowed and the attribute's description stays.
+                        one_event_info.Description = cd.Description;
                     }
                     catch (Exception)
                     { }

@@ -798,10 +798,9 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                         SetEventAttribute tmp = new SetEventAttribute(unit);
                         tmp.EventNumber = EventNumber;
                         tmp.SetValue(CurrentAttribute, val, true);
-                        // A failed write from this setter is logged and swallowed, so the caller
-                        // sees no error.
+                        // A failed write from this setter is logged and thrown on to the caller.
                         try { tmp.SyncExecute(); }
-                        catch { RALMEDEX.Utilities.Logging.APILogger.Log(string.Format("Error setting event attribute{0}", CurrentAttribute)); }
+                        catch { RALMEDEX.Utilities.Logging.APILogger.Log(string.Format("Error setting event attribute{0}", CurrentAttribute)); throw; }
                     });
             }
 

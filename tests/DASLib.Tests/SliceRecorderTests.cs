@@ -104,6 +104,10 @@ namespace DASLib.Tests
             setters[keys.IndexOf((int)SystemAttributes_BridgeSlice6.TEDSHighThreshold)]((ushort)1500);
             _recorder.QueryBridgeAttributes_SLICE6(2, out attributes, out setters, out keys);
             Assert.Equal((ushort)1500, attributes[SystemAttributes_BridgeSlice6.TEDSHighThreshold]);
+            _recorder.QueryBridgeAttributes(1, out var bridge, out var bridgeSetters, out var bridgeKeys);
+            bridgeSetters[bridgeKeys.IndexOf((int)SystemAttributes_Bridge.TEDSHighThreshold)]((ushort)1700);
+            _recorder.QueryBridgeAttributes(1, out bridge, out bridgeSetters, out bridgeKeys);
+            Assert.Equal((ushort)1700, bridge[SystemAttributes_Bridge.TEDSHighThreshold]);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using DeviceStandIn;
@@ -109,6 +110,42 @@ namespace DASLib.Tests
             WaitArmStatus(unit, s => !s.IsArmed);
         }
 
+        /// <summary>
+        /// Keeps the trace assertions that fail while it listens; on the .NET Framework each
+        /// would show a dialog that waits for a click.
+        /// </summary>
+        internal sealed class FailedAsserts : TraceListener
+        {
+            public readonly List<string> Messages = new List<string>();
+
+            public FailedAsserts()
+            {
+                Trace.Listeners.Add(this);
+            }
+
+            public override void Fail(string message, string detailMessage)
+            {
+                lock (Messages)
+                {
+                    Messages.Add(message);
+                }
+            }
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                Trace.Listeners.Remove(this);
+                base.Dispose(disposing);
+            }
+        }
+
         [Fact]
         public void TheSetupSentIsReadBackFromTheUnit()
         {
@@ -134,6 +171,8 @@ namespace DASLib.Tests
             _unit.ConfigData.Modules[0].SampleRateHz = _unit.ConfigData.Modules[1].SampleRateHz = _unit.MaxSampleRate() + 1;
             Assert.Contains(_unit.MaxSampleRate().ToString(), Assert.Throws<ArgumentException>(() => configuration.SetConfiguration(_units, true, false, d => { }, null)).Message);
             _unit.ConfigData.Modules[0].SampleRateHz = _unit.ConfigData.Modules[1].SampleRateHz = 10000;
+            _unit.ConfigData.Modules[1].PostTriggerSeconds = 0.2;
+            Assert.Contains("PostTriggerSeconds", Assert.Throws<ArgumentException>(() => configuration.SetConfiguration(_units, true, false, d => { }, null)).Message);
             double seconds = (double)_unit.DASInfo.MaxEventStorageSpaceInBytes / _unit.DASInfo.NumberOfBytesPerSampleClock.Value / 10000;
             _unit.ConfigData.Modules[0].PostTriggerSeconds = _unit.ConfigData.Modules[1].PostTriggerSeconds = seconds;
             Assert.Contains("exceeds", Assert.Throws<ArgumentException>(() => configuration.SetConfiguration(_units, true, false, d => { }, null)).Message);
@@ -240,6 +279,12 @@ namespace DASLib.Tests
             Assert.Equal(Enumerable.Range(2800, (int)module.NumberOfSamples - 2800).Select(s => Unit.Sample(4, (ulong)s)), received);
             RunOk(cb => download.QueryDownloadedStatus(_units, cb, null));
             Assert.True(_unit.EventDownloadedStatus[0]);
+            _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 2000, EndSample = 2099 };
+            using (FailedAsserts asserts = new FailedAsserts())
+            {
+                RunOk(cb => download.Download(_units, cb, null));
+                Assert.Empty(asserts.Messages);
+            }
         }
 
         /// <summary>
@@ -264,7 +309,11 @@ namespace DASLib.Tests
             Assert.Equal(Enumerable.Range(150, 300).Select(s => Unit.Sample(2, (ulong)s)), received);
 
             _unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 0, EndSample = samples + 99 };
-            Assert.Contains(Run(cb => new DownloadService().Download(_units, cb, null)), d => d.Status == CallbackData.CallbackStatus.Failure);
+            using (FailedAsserts asserts = new FailedAsserts())
+            {
+                Assert.Contains(Run(cb => new DownloadService().Download(_units, cb, null)), d => d.Status == CallbackData.CallbackStatus.Failure);
+                Assert.Empty(asserts.Messages);
+            }
         }
 
         [Fact]
@@ -277,8 +326,12 @@ namespace DASLib.Tests
             {
                 channels[c].DesiredRangeWithHeadroomEU = rangesMV[c] / channels[c].SensitivityMilliVoltsPerEU;
             }
+            _unit.ConfigData.Description = "ranges";
             RecordAndFindAnEvent();
             Assert.Equal(rangesMV.Select(r => r / 32768), _unit.EventInfo.Events[0].Modules.SelectMany(m => m.Channels).Cast<AnalogInputDASChannel>().Select(c => c.ScalefactorMilliVoltsPerADC));
+            _unit.ConfigData.Description = "the next test";
+            RunOk(cb => new DownloadService().QueryDownload(_units, cb, null, -1));
+            Assert.Equal("ranges", _unit.EventInfo.Events[0].Description);
         }
 
         [Fact]

@@ -18,9 +18,10 @@ namespace DASLib.Tests
         /// <summary>
         /// Records an event of more than one answer's worth of words, finds it, finds it alone
         /// again after the setup is read and downloads all of it; every channel holds the unit's
-        /// waveform.
+        /// waveform. When asked, a download that runs past the recording then fails, and no
+        /// assertion fails.
         /// </summary>
-        private static void DownloadEqualsTheRecording(string model)
+        private static void DownloadEqualsTheRecording(string model, bool pastTheRecording = false)
         {
             using (StandIn standIn = new StandIn(new SliceUnit(model, "V" + model, 2)))
             using (IDASCommunication unit = Connect(standIn))
@@ -40,13 +41,22 @@ namespace DASLib.Tests
                 {
                     Assert.Equal(Enumerable.Range(0, (int)samples).Select(s => Unit.Sample(c, (ulong)s)), received[c]);
                 }
+                if (pastTheRecording)
+                {
+                    unit.WhatToDownload = new DownloadRequest { EventNumber = 0, DASChannelNumber = DownloadRequest.ALL_CHANNELS, StartSample = 0, EndSample = samples + 99 };
+                    using (SliceTests.FailedAsserts asserts = new SliceTests.FailedAsserts())
+                    {
+                        Assert.Contains(Run(cb => download.Download(units, cb, null)), d => d.Status == CallbackData.CallbackStatus.Failure);
+                        Assert.Empty(asserts.Messages);
+                    }
+                }
             }
         }
 
         [Fact]
         public void Slice1_5DownloadsThroughItsOwnDecoder()
         {
-            DownloadEqualsTheRecording("Slice1_5");
+            DownloadEqualsTheRecording("Slice1_5", true);
         }
 
         [Fact]
@@ -59,6 +69,21 @@ namespace DASLib.Tests
                 RunOk(cb => new ConfigurationService().GetConfiguration(new List<IDASCommunication> { unit }, cb, null));
                 Assert.Equal(2400 / 40.0 / 32768, ((AnalogInputDASChannel)unit.ConfigData.Modules[1].Channels[2]).ScalefactorMilliVoltsPerADC);
             }
+            foreach (string model in new[] { "Slice1_5", "Slice" })
+            {
+                using (StandIn standIn = new StandIn(new SliceUnit(model, "R15002", InfoResult.Module.ModuleType.SliceBridge, InfoResult.Module.ModuleType.SliceIEPE2High)))
+                {
+                    for (int read = 0; read < 2; read++)
+                    {
+                        using (IDASCommunication unit = Connect(standIn))
+                        {
+                            SliceTests.ReadSetup(unit, Sensor.BridgeType.FullBridge, false);
+                            Array.ForEach(unit.ConfigData.Modules[1].Channels, c => ((AnalogInputDASChannel)c).TypeOfBridge = Sensor.BridgeType.IEPE);
+                            RunOk(cb => new ConfigurationService().SetConfiguration(new List<IDASCommunication> { unit }, true, false, cb, null));
+                        }
+                    }
+                }
+            }
         }
 
         [Fact]
@@ -70,7 +95,7 @@ namespace DASLib.Tests
         [Fact]
         public void TSRAIRDownloadsThroughItsOwnDecoder()
         {
-            DownloadEqualsTheRecording("TSRAIR");
+            DownloadEqualsTheRecording("TSRAIR", true);
         }
 
         [Fact]
