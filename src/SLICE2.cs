@@ -8,12 +8,14 @@ namespace RALMEDEX.DASLib.Service
     public class SLICE2<T> : SLICE2_Base<T>, IDASReconfigure where T: RALMEDEX.DASLib.Connection.IConnection, new()
     {
         /// <summary>
-        /// -1 means not read yet. GetMaxModuleCount caches the first value it reads.
+        /// -1 means not read yet. GetMaxModuleCount caches the first value it reads, and
+        /// SetMaxModuleCount clears it.
         /// </summary>
         private int _maxModuleCount = -1;
 
         void IDASReconfigure.SetMaxModuleCount(int count)
         {
+            this._maxModuleCount = -1;
             try
             {
                 // Power to the first module is turned off before the count is changed, but only
@@ -24,13 +26,14 @@ namespace RALMEDEX.DASLib.Service
                 }
                 SetSystemAttributeSLICE2 slice2 = new SetSystemAttributeSLICE2(this);
                 // The count is sent as a byte, so values outside 0 to 255 wrap. Failures are
-                // logged, not thrown.
+                // logged and thrown.
                 slice2.SetValue(SystemAttributesSLICE2.MaxModuleCount, (byte)count, true);
                 slice2.SyncExecute();
             }
             catch (Exception exception)
             {
                 RALMEDEX.Utilities.Logging.APILogger.Log(new object[] { "Failed to set max module count", base.SerialNumber, exception });
+                throw;
             }
         }
 
@@ -51,9 +54,9 @@ namespace RALMEDEX.DASLib.Service
                 {
                     RALMEDEX.Utilities.Logging.APILogger.Log(new object[] { "Failed to get max module count", base.SerialNumber, exception });
                 }
-                // On failure, the number of known modules is returned instead and nothing is
-                // cached, so the next call tries again.
-                return base.DASInfo.Modules.Length;
+                // On failure, the number of known modules (0 when none are known yet) is returned
+                // instead and nothing is cached, so the next call tries again.
+                return ((base.DASInfo != null) && (base.DASInfo.Modules != null)) ? base.DASInfo.Modules.Length : 0;
             }
             return this._maxModuleCount;
         }

@@ -45,7 +45,7 @@ namespace RALMEDEX.DASLib.Service
         }
 
         private volatile bool _rangeBandwithLimited;
-        private volatile bool _supportsTimeSynchronization;
+        private volatile bool _supportsTimeSynchronization = true;
 
         private const byte MIN_PROTOCOL_VER = 128;
         private const int UNKNOWN_REVISION = -1;
@@ -1043,6 +1043,17 @@ namespace RALMEDEX.DASLib.Service
                             
                         }
                     }
+                    catch (CommandException exception)
+                    {
+                        // An attribute the unit does not hold reads as no attributes. After any
+                        // other failed read nothing is kept, so a set cannot write its one
+                        // attribute over the unit's others; the next call reads again.
+                        if (exception.Error != CommandErrorReason.UnknownAttribute)
+                        {
+                            _userAttributes = null;
+                            throw;
+                        }
+                    }
                     catch (Exception)
                     {
                         
@@ -1286,9 +1297,9 @@ namespace RALMEDEX.DASLib.Service
                             zipStream.Flush();
                             zipStream.Close();
                             // The gzip stream must be closed before the buffer is read, so the
-                            // trailer gets flushed. GetBuffer returns the whole internal buffer,
-                            // so its length can exceed the bytes actually written.
-                            buffer = memoryStream.GetBuffer();
+                            // trailer gets flushed. ToArray holds only the bytes written, and
+                            // still works on the closed stream.
+                            buffer = memoryStream.ToArray();
                         }
                     }
 
@@ -1346,11 +1357,12 @@ namespace RALMEDEX.DASLib.Service
                         verify.StartByteCount = 0;
                         verify.EndByteCount = ((XML_HEADER_LENGTH / 2) - 1);
                         verify.SyncExecute();
-                        // Only the first three magic bytes are compared here. A mismatch is only
-                        // logged, and the PC copy is still written.
+                        // All four magic bytes are compared here. A mismatch is only logged, and
+                        // the PC copy is still written.
                         if (verify.Data[0] != XML_STORE_MAGIC_BYTES[0]
                             || verify.Data[1] != XML_STORE_MAGIC_BYTES[1]
-                            || verify.Data[2] != XML_STORE_MAGIC_BYTES[2])
+                            || verify.Data[2] != XML_STORE_MAGIC_BYTES[2]
+                            || verify.Data[3] != XML_STORE_MAGIC_BYTES[3])
                         {
                             APILogger.Log("magic byte mismatch");
                         }
@@ -1563,9 +1575,9 @@ namespace RALMEDEX.DASLib.Service
                             zipStream.Flush();
                             zipStream.Close();
                             // The gzip stream must be closed before the buffer is read, so the
-                            // trailer gets flushed. GetBuffer returns the whole internal buffer,
-                            // so its length can exceed the bytes actually written.
-                            buffer = memoryStream.GetBuffer();
+                            // trailer gets flushed. ToArray holds only the bytes written, and
+                            // still works on the closed stream.
+                            buffer = memoryStream.ToArray();
                         }
                     }
 
@@ -1789,6 +1801,12 @@ namespace RALMEDEX.DASLib.Service
                         if (Slice<T>.ConfigAttributes.FileStore.UserAttributes != fileStore)
                         {
                             str = RetrieveXmlConfigPC();
+                        }
+                        else if (exception is CommandException)
+                        {
+                            // The unit did not give its user attributes: the caller must not take
+                            // them as none.
+                            throw;
                         }
                     }
                     //logging will be turned off in unit tests which can cause an exception

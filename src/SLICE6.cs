@@ -20,12 +20,13 @@ namespace RALMEDEX.DASLib.Service
     {
         /// <summary>
         /// Caches the value read back from the device; -1 means it has not been read yet, so the
-        /// next get goes to the device.
+        /// next get goes to the device. SetMaxModuleCount clears it.
         /// </summary>
         private int _maxModuleCountSLICE6 = -1;
 
         void IDASReconfigure.SetMaxModuleCount(int count)
         {
+            this._maxModuleCountSLICE6 = -1;
             try
             {
                 if (DASInfo != null && DASInfo.Modules != null && DASInfo.Modules.Length > 0)
@@ -44,13 +45,14 @@ namespace RALMEDEX.DASLib.Service
             catch (Exception ex)
             {
                 APILogger.Log("Failed to set max module count", this.SerialNumber, ex);
+                throw;
             }
         }
 
         int IDASReconfigure.GetMaxModuleCount()
         {
-            // A cached value is returned without a device query, so a count set later through
-            // SetMaxModuleCount is not seen here.
+            // A cached value is returned without a device query; SetMaxModuleCount clears it, so
+            // the count read after a set is the device's.
             if ((-1) != this._maxModuleCountSLICE6)
             {
                 return this._maxModuleCountSLICE6;
@@ -71,9 +73,8 @@ namespace RALMEDEX.DASLib.Service
                 APILogger.Log("Failed to get max module count", this.SerialNumber, ex);
             }
 
-            // On a query failure the known module count is used; this throws if DASInfo or its
-            // Modules array is null.
-            return this.DASInfo.Modules.Length;
+            // On a query failure the known module count is used, 0 when no modules are known yet.
+            return (this.DASInfo != null && this.DASInfo.Modules != null) ? this.DASInfo.Modules.Length : 0;
         }
     }
 }

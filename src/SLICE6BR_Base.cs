@@ -101,9 +101,9 @@ namespace RALMEDEX.DASLib.Service
                 {
                     APILogger.Log("Failed to get max module count", SerialNumber, e);
                 }
-                // Falls back to the number of modules already known, so the caller still gets a
-                // count when the query fails.
-                return DASInfo.Modules.Length;
+                // Falls back to the number of modules already known (0 when none are known yet),
+                // so the caller still gets a count when the query fails.
+                return (DASInfo != null && DASInfo.Modules != null) ? DASInfo.Modules.Length : 0;
             }
             else
             {
@@ -112,11 +112,12 @@ namespace RALMEDEX.DASLib.Service
         }
 
         /// <summary>
-        /// Errors are logged and swallowed, so the caller gets no signal when the count was not
-        /// applied.
+        /// Errors are logged and thrown, so the caller learns when the count was not applied. The
+        /// cached count is cleared, so the next get reads the device.
         /// </summary>
         public void SetMaxModuleCount(int count)
         {
+            _maxModuleCountS6BR = -1;
             try
             {
                 if (DASInfo != null
@@ -136,6 +137,7 @@ namespace RALMEDEX.DASLib.Service
             catch (Exception e)
             {
                 APILogger.Log("Failed to set max module count", SerialNumber, e);
+                throw;
             }
         }
 

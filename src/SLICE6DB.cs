@@ -20,10 +20,12 @@ namespace RALMEDEX.DASLib.Service
         private int _maxModuleCountSLICE6 = -1;
         /// <summary>
         /// The power supply of the first module is turned off before the unit is told how many
-        /// modules to enable. Failures are only logged, so callers get no error.
+        /// modules to enable. Failures are logged and thrown. The cached maximum is cleared, so
+        /// the next get reads the unit.
         /// </summary>
         void IDASReconfigure.SetMaxModuleCount(int count)
         {
+            _maxModuleCountSLICE6 = -1;
             try
             {
                 if (DASInfo != null && DASInfo.Modules != null && DASInfo.Modules.Length > 0)
@@ -38,6 +40,7 @@ namespace RALMEDEX.DASLib.Service
             catch(Exception e)
             {
                 APILogger.Log("Failed to set max module count", SerialNumber, e);
+                throw;
             }
         }
 
@@ -59,8 +62,9 @@ namespace RALMEDEX.DASLib.Service
                 {
                     APILogger.Log("Failed to get max module count", SerialNumber, e);
                 }
-                // Fallback when the query fails: the number of modules currently reported.
-                return this.DASInfo.Modules.Length;        
+                // Fallback when the query fails: the number of modules currently reported, 0
+                // when none are known yet.
+                return (this.DASInfo != null && this.DASInfo.Modules != null) ? this.DASInfo.Modules.Length : 0;
             }
             else
             {

@@ -376,7 +376,7 @@ namespace RALMEDEX.DASLib.Service
 
                     //check the magic bytes
                     if (query.Data[0] != XML_STORE_MAGIC_BYTES[0] || query.Data[1] != XML_STORE_MAGIC_BYTES[1] ||
-                        query.Data[2] != XML_STORE_MAGIC_BYTES[2])
+                        query.Data[2] != XML_STORE_MAGIC_BYTES[2] || query.Data[3] != XML_STORE_MAGIC_BYTES[3])
                     {
                         APILogger.Log("magic byte mismatch");
                     }

@@ -86,9 +86,9 @@ namespace RALMEDEX.DASLib.Service
 
             SLICETC_MinimumProtocols[Communication.ProtocolLimited.Commands.ScatterMessage] = MIN_PROTOCOL_VER;
             SLICETC_MinimumProtocols[Communication.ProtocolLimited.Commands.RecordAndStreamSubsample] = RECORD_AND_STREAM_SUBSAMPLE;
-            // This later write overwrites the previous line, so RecordAndStreamSubsample ends at
-            // version 1, not 29.
-            SLICETC_MinimumProtocols[Communication.ProtocolLimited.Commands.RecordAndStreamSubsample] = MIN_PROTOCOL_VER;
+            // RecordAndStreamSubsample is assigned twice with the same value, so it ends at
+            // version 29.
+            SLICETC_MinimumProtocols[Communication.ProtocolLimited.Commands.RecordAndStreamSubsample] = RECORD_AND_STREAM_SUBSAMPLE;
             SLICETC_MinimumProtocols[Communication.ProtocolLimited.Commands.SetSamplerateDSP] = MIN_PROTOCOL_VER;
             base.MinimumProtocols = SLICETC_MinimumProtocols;
         }

@@ -132,7 +132,7 @@ namespace RALMEDEX.DASLib.Service
                             gZipStream.Write(inputBytes, 0, inputBytes.Length);
                             gZipStream.Flush();
                             gZipStream.Close();
-                            zippedBytes = outputStream.GetBuffer();
+                            zippedBytes = outputStream.ToArray();
                         }
                     }
                     // File 1 holds the event config and file 0 holds the default config.
@@ -185,7 +185,8 @@ namespace RALMEDEX.DASLib.Service
                     // file can hold a config the device did not store.
                     if (query.Data[0] != XML_STORE_MAGIC_BYTES[0] ||
                         query.Data[1] != XML_STORE_MAGIC_BYTES[1] ||
-                        query.Data[2] != XML_STORE_MAGIC_BYTES[2])
+                        query.Data[2] != XML_STORE_MAGIC_BYTES[2] ||
+                        query.Data[3] != XML_STORE_MAGIC_BYTES[3])
                     {
                         APILogger.Log("magic byte mismatch");
                     }

@@ -479,7 +479,7 @@ namespace RALMEDEX.DASLib.Service
         }
         /// <summary>
         /// The disarm command is gated on the ARM protocol, not the DISARM protocol. A failed
-        /// disarm is swallowed, so success is always reported.
+        /// disarm is reported as a failure.
         /// </summary>
         void IArmActions.Disarm(ServiceCallback callback, object userData)
         {
@@ -491,9 +491,10 @@ namespace RALMEDEX.DASLib.Service
                     Disarm da = new Disarm(this);
                     da.SyncExecute();
                 }
-                catch (Exception)
+                catch (Exception exception)
                 {
-                    // ignore it.
+                    info.Error(exception.Message, exception);
+                    return;
                 }
             }
             info.Success();

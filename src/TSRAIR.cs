@@ -93,7 +93,7 @@ namespace RALMEDEX.DASLib.Service
 
         /// <summary>
         /// A value of -1 means not yet queried; only a successful device read replaces it, so
-        /// failures are retried on the next call.
+        /// failures are retried on the next call. SetMaxModuleCount sets it back to -1.
         /// </summary>
         int _maxModuleCountTSRAIR = -1;
         /// <summary>
@@ -115,9 +115,8 @@ namespace RALMEDEX.DASLib.Service
                 {
                     APILogger.Log("Failed to get max module count", SerialNumber, e);
                 }
-                // Throws if DASInfo or its module list is null, since this fallback is outside the
-                // try block.
-                return DASInfo.Modules.Length;
+                // The modules already known, 0 when none are known yet.
+                return (DASInfo != null && DASInfo.Modules != null) ? DASInfo.Modules.Length : 0;
             }
             else
             {
@@ -131,8 +130,9 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         public void SetMaxModuleCount(int count)
         {
-            // Exceptions are only logged; a failed power-down or attribute write leaves the device
-            // as it was, with no error raised.
+            // Exceptions are logged and thrown, so the caller learns of a failed power-down or
+            // attribute write. The cached count is cleared, so the next get reads the device.
+            _maxModuleCountTSRAIR = -1;
             try
             {
                 // The power supply is disabled only when at least one module is known, using the
@@ -154,6 +154,7 @@ namespace RALMEDEX.DASLib.Service
             catch (Exception e)
             {
                 APILogger.Log("Failed to set max module count", SerialNumber, e);
+                throw;
             }
         }
 

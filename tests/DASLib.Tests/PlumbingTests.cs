@@ -65,6 +65,14 @@ namespace DASLib.Tests
             Assert.False(_unit.IsCommandSupported(ProtocolLimited.Commands.etSetAutoArmDataAcquisition));
             Assert.True(_unit.IsCommandSupported(ProtocolLimited.Commands.ArmDevice));
             Assert.True(_unit.IsCommandSupported(ProtocolLimited.Commands.QueryInfo));
+            foreach (string model in new[] { "Slice6Air", "SliceTC" })
+            {
+                using (StandIn standIn = new StandIn(new SliceUnit(model, "P" + model, 1) { ProtocolVersion = 28 }))
+                using (Communication<EthernetConnection> unit = (Communication<EthernetConnection>)ServiceRunner.Connect(standIn))
+                {
+                    Assert.False(unit.IsCommandSupported(ProtocolLimited.Commands.RecordAndStreamSubsample));
+                }
+            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DeviceStandIn;
+using RALMEDEX.DASLib.Command;
 using RALMEDEX.DAS.Concepts.Test.Module;
 using RALMEDEX.DAS.Concepts.Test.Module.Channel;
 using RALMEDEX.DASLib.Service;
@@ -361,6 +362,14 @@ namespace DASLib.Tests
                 Assert.Equal(4, again.ConfigData.DasDisplayOrder);
                 Assert.Equal(5, again.ConfigData.GetDisplayOrder(0));
             }
+            using (IDASCommunication again = Connect(_standIn))
+            {
+                _device.Silent = true;
+                Assert.Throws<CommandException>(() => again.GetDASDisplayOrder());
+                _device.Silent = false;
+                again.SetDASDisplayOrder(3);
+                Assert.Equal("05/06/2024", again.GetUserAttribute(SliceUserAttributes.FirstUseDate));
+            }
         }
 
         [Fact]
@@ -368,9 +377,24 @@ namespace DASLib.Tests
         {
             Assert.Equal(2, ((IDASReconfigure)_unit).GetMaxModuleCount());
             ((IDASReconfigure)_unit).SetMaxModuleCount(1);
+            Assert.Equal(1, ((IDASReconfigure)_unit).GetMaxModuleCount());
             using (IDASCommunication again = Connect(_standIn))
             {
                 Assert.Equal(1, ((IDASReconfigure)again).GetMaxModuleCount());
+            }
+            foreach (string model in new[] { "Slice2", "Slice6DB", "Slice6ABR", "TSRAIR" })
+            {
+                using (StandIn standIn = new StandIn(new SliceUnit(model, "M" + model, 2)))
+                using (IDASCommunication unit = Connect(standIn))
+                {
+                    Assert.Equal(2, ((IDASReconfigure)unit).GetMaxModuleCount());
+                    ((IDASReconfigure)unit).SetMaxModuleCount(1);
+                    Assert.Equal(1, ((IDASReconfigure)unit).GetMaxModuleCount());
+                }
+            }
+            foreach (IDASReconfigure unconnected in new IDASReconfigure[] { new EthernetSlice2(), new EthernetSlice6(), new EthernetSlice6DB(), new EthernetSlice6ABR(), new EthernetTSRAIR() })
+            {
+                Assert.Equal(0, unconnected.GetMaxModuleCount());
             }
         }
     }

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using DeviceStandIn;
+using RALMEDEX.DASLib.Command.SLICE;
+using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DAS.Concepts.Test.Module.Channel;
 using RALMEDEX.DASLib.Service;
 using Xunit;
@@ -83,6 +87,16 @@ namespace DASLib.Tests
                     SliceTests.ReadSetup(unit, Sensor.BridgeType.Bridge350OhmHalf, true);
                     unit.SetDASDisplayOrder(3);
                     unit.SetChannelDisplayOrder(new[] { 1, 0 });
+                    // The attributes' file holds, as long as its header says, their text gzipped,
+                    // which ends with the text's length.
+                    QueryFileData query = new QueryFileData((ICommunication)unit) { FileID = 4, StartByteCount = 4, EndByteCount = 7 };
+                    query.SyncExecute();
+                    query.EndByteCount = 7 + BitConverter.ToUInt32(query.Data, 0);
+                    query.StartByteCount = 8;
+                    query.SyncExecute();
+                    MemoryStream text = new MemoryStream();
+                    new GZipStream(new MemoryStream(query.Data), CompressionMode.Decompress).CopyTo(text);
+                    Assert.Equal((uint)text.Length, BitConverter.ToUInt32(query.Data, query.Data.Length - 4));
                 }
                 using (IDASCommunication unit = Connect(standIn))
                 {
