@@ -82,12 +82,18 @@ namespace RALMEDEX.DASLib.Service
             };
             for (int i = 0; i < this._channelsDownloaded; i++)
             {
-                this.GetChannelData(i, out report.data[i]);
+                // A failed reply brought no samples, so nothing is decoded for it.
+                report.data[i] = new short[0];
+                if (status == CommandStatus.Success)
+                {
+                    this.GetChannelData(i, out report.data[i]);
+                }
             }
             ulong requestedStartSport = this.GetRequestedStartSport();
             // Only when the buffer reaches the requested start is there anything to keep. A buffer
-            // that ends before the start leaves nothing to carry over.
-            if ((ulong) (((long) this.FirstSample) + this._data.Length) >= requestedStartSport)
+            // that ends before the start leaves nothing to carry over, and after a failed reply
+            // the earlier leftover stays in place.
+            if (status == CommandStatus.Success && (ulong) (((long) this.FirstSample) + this._data.Length) >= requestedStartSport)
             {
                 // When the buffer starts after the requested start, the whole buffer counts.
                 // Samples after the last whole frame are pushed so the next packet can finish that
@@ -194,8 +200,9 @@ namespace RALMEDEX.DASLib.Service
             {
                 throw new ApplicationException("QueryEventData.GetChannelData: Data requested on a channel that wasn't downloaded.");
             }
-            // The data ends before the requested start, so every channel returns an empty array.
-            if ((ulong) (((long) this.FirstSample) + this._data.Length) < this.GetRequestedStartSport())
+            // The data ends before the requested start, or right at it, so every channel returns
+            // an empty array.
+            if ((ulong) (((long) this.FirstSample) + this._data.Length) <= this.GetRequestedStartSport())
             {
                 signedADC = new short[0];
             }

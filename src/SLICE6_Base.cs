@@ -247,7 +247,7 @@ namespace RALMEDEX.DASLib.Service
                 AnalogInputDASChannel channel = new AnalogInputDASChannel(DASMod, i);
                 // IEPE modules allow only the IEPE bridge; every other module type allows only
                 // full and half bridges.
-                if (infoModule.TypeOfModule == InfoResult.Module.ModuleType.SLICEIEPE)
+                if (infoModule.TypeOfModule == InfoResult.Module.ModuleType.SLICEIEPE || infoModule.TypeOfModule == InfoResult.Module.ModuleType.SliceIEPE2High)
                 {
                     channel.IEPEChannel = true;
                     channel.SupportedBridges = new[] { BridgeType.IEPEBridge };

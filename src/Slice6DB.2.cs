@@ -405,7 +405,7 @@ namespace RALMEDEX.DASLib.Service
                 var channel = new AnalogInputDASChannel(module, j);
                 // IEPE modules get only the IEPE bridge type. All other modules get full and
                 // quarter Wheatstone bridges.
-                if (infoModule.TypeOfModule == InfoResult.Module.ModuleType.SLICEIEPE)
+                if (infoModule.TypeOfModule == InfoResult.Module.ModuleType.SLICEIEPE || infoModule.TypeOfModule == InfoResult.Module.ModuleType.SliceIEPE2High)
                 {
                     channel.IEPEChannel = true;
                     channel.SupportedBridges = new DAS.Concepts.Test.Module.Channel.Sensor.BridgeType[] { DAS.Concepts.Test.Module.Channel.Sensor.BridgeType.IEPESensor };
@@ -602,13 +602,19 @@ namespace RALMEDEX.DASLib.Service
             var report = new SLICE.QueryEventDataReport(retval, UserCallbackData);
             report.data = new Int16[_channelsDownloaded][];
             for (int i = 0; i < _channelsDownloaded; ++i)
-                GetChannelData(i, out report.data[i]);
+            {
+                // A failed reply brought no samples, so nothing is decoded for it.
+                report.data[i] = new Int16[0];
+                if (retval == CommandStatus.Success)
+                    GetChannelData(i, out report.data[i]);
+            }
 
             //save off any data to the SLICE6 obj so we can pull it from there
             var _requestedStartSport = GetRequestedStartSpot();
-            // Runs only when this packet reaches the requested start. The values after the last
-            // complete scan are saved on the recorder and prepended to the next packet.
-            if (FirstSample + (ulong)_data.Length >= _requestedStartSport)
+            // Runs only when this packet reaches the requested start, and only for a good reply.
+            // The values after the last complete scan are saved on the recorder and prepended to
+            // the next packet.
+            if (retval == CommandStatus.Success && FirstSample + (ulong)_data.Length >= _requestedStartSport)
             {
                 if (FirstSample > _requestedStartSport)
                 {
@@ -677,9 +683,9 @@ namespace RALMEDEX.DASLib.Service
         {
             if (channel < 0 || channel >= _channelsDownloaded)
                 throw new ApplicationException("QueryEventData.GetChannelData: Data requested on a channel that wasn't downloaded.");
-            // If this whole buffer ends before the requested start, the channel gets an empty
-            // array.
-            if ((ulong)(_data.Length + (long)FirstSample) < GetRequestedStartSpot())
+            // If this whole buffer ends before the requested start, or right at it, the channel
+            // gets an empty array.
+            if ((ulong)(_data.Length + (long)FirstSample) <= GetRequestedStartSpot())
             {
                 signedADC = new Int16[0];
                 return;

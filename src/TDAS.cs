@@ -2238,10 +2238,10 @@ namespace RALMEDEX.DASLib.Service
             TDAS<T> other = right as TDAS<T>;
             if (ReferenceEquals(other, null))
                 return false;
-            // Two instances with empty serial numbers count as equal, and GetHashCode returns 0
-            // for both, to keep hashing consistent.
+            // An instance with an empty serial number equals only itself; GetHashCode returns 0
+            // for it.
             if (string.IsNullOrEmpty(SerialNumber))
-                return string.IsNullOrEmpty(other.SerialNumber);
+                return false;
             if (string.IsNullOrEmpty(other.SerialNumber))
                 return false;
             return SerialNumber == other.SerialNumber;

@@ -25,13 +25,13 @@ namespace DASLib.Tests
         /// waveform. When asked, a download that runs past the recording then fails, and no
         /// assertion fails.
         /// </summary>
-        private static void DownloadEqualsTheRecording(string model, bool pastTheRecording = false)
+        private static void DownloadEqualsTheRecording(string model, bool pastTheRecording = false, Sensor.BridgeType bridge = Sensor.BridgeType.FullBridge)
         {
             using (StandIn standIn = new StandIn(new SliceUnit(model, "V" + model, 2)))
             using (IDASCommunication unit = Connect(standIn))
             {
                 List<IDASCommunication> units = new List<IDASCommunication> { unit };
-                SliceTests.ReadSetup(unit, Sensor.BridgeType.FullBridge, true);
+                SliceTests.ReadSetup(unit, bridge, true);
                 SliceTests.ArmAndTrigger(unit);
                 DownloadService download = new DownloadService();
                 RunOk(cb => download.QueryDownload(units, cb, null, -1));
@@ -73,7 +73,7 @@ namespace DASLib.Tests
                 RunOk(cb => new ConfigurationService().GetConfiguration(new List<IDASCommunication> { unit }, cb, null));
                 Assert.Equal(2400 / 40.0 / 32768, ((AnalogInputDASChannel)unit.ConfigData.Modules[1].Channels[2]).ScalefactorMilliVoltsPerADC);
             }
-            foreach (string model in new[] { "Slice1_5", "Slice" })
+            foreach (string model in new[] { "Slice1_5", "Slice", "Slice6", "Slice6DB" })
             {
                 using (StandIn standIn = new StandIn(new SliceUnit(model, "R15002", InfoResult.Module.ModuleType.SliceBridge, InfoResult.Module.ModuleType.SliceIEPE2High)))
                 {
@@ -93,7 +93,13 @@ namespace DASLib.Tests
         [Fact]
         public void Slice6DBDownloadsTheEvent()
         {
-            DownloadEqualsTheRecording("Slice6DB");
+            DownloadEqualsTheRecording("Slice6DB", true);
+        }
+
+        [Fact]
+        public void Slice2DownloadsThroughItsOwnDecoder()
+        {
+            DownloadEqualsTheRecording("Slice2", true, Sensor.BridgeType.Bridge350OhmHalf);
         }
 
         [Fact]
