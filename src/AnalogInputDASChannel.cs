@@ -790,19 +790,20 @@ namespace RALMEDEX.DASLib.Service
                             break;
                         }
 
-                    // These names only mark the data as a recognised version; their values are not
-                    // loaded here.
+                    // These names only mark the data as a recognised version; their values are
+                    // read past, not loaded.
                     case "ChannelId":
                     case "ChannelGroupName":
                     case "ChannelName2":
                     case "HardwareChannelName":
                         {
+                            XMLHelper.GetString(reader);
                             bGotNetworkName = true;
                             break;
                         }
 
-                    // Known elements with no property on this class; matching them keeps the loop
-                    // going instead of ending the read.
+                    // Known elements with no property on this class; their values are read past,
+                    // which keeps the loop going instead of ending the read.
                     case "ZeroPoint":
                     case "SensorCapacity":
                     case "DigitalMultiplier":
@@ -818,6 +819,7 @@ namespace RALMEDEX.DASLib.Service
                     case "CapacityOutputIsBasedOn":
                     case "SensitivityUnits":
                         {
+                            XMLHelper.GetString(reader);
                             break;
                         }
 

@@ -367,7 +367,10 @@ namespace RALMEDEX.DASLib.Service
                     // Read all of the tags.
                     case "Modules":
                         {
-                            reader.Read();
+                            // An empty <Modules/> has no children to step into; the loop's Read
+                            // then moves to the next field.
+                            if (!reader.IsEmptyElement)
+                                reader.Read();
 
                             List<DASModule> modules = new List<DASModule>();
                             // Each DASModule.ReadXml must leave the reader on the next sibling for

@@ -268,7 +268,10 @@ namespace RALMEDEX.DASLib.Service
                         {
                             List<DASChannel> channels = new List<DASChannel>();
 
-                            reader.Read();
+                            // An empty <Channels/> has no children to step into; the loop's Read
+                            // then moves to the next field.
+                            if (!reader.IsEmptyElement)
+                                reader.Read();
                             // Reads channels until a non-DASChannel element. Each channel's
                             // ReadXml must leave the reader on the next sibling.
                             while (reader.NodeType == XmlNodeType.Element && reader.Name == "DASChannel")

@@ -152,6 +152,10 @@ namespace RALMEDEX.DASLib.Service
                 {
                     waitHandle.Set();
                 }
+                else if (cbd3.Status == CallbackData.CallbackStatus.Failure)
+                {
+                    callback(cbd3);
+                }
             };
             Thread.Sleep(100);
             DASServiceLock.SetUnitsBusy(this, Units, continueOnTriggerCheckCallback, callbackData, "CalibrationService.TriggerCheckArm",
@@ -172,6 +176,10 @@ namespace RALMEDEX.DASLib.Service
                 {
                     waitHandle.Set();
                 }
+                else if (cbd3.Status == CallbackData.CallbackStatus.Failure)
+                {
+                    callback(cbd3);
+                }
             };
             Thread.Sleep(100);
             DASServiceLock.SetUnitsBusy(this, Units, continueOnTriggerCheckCallback, callbackData, "CalibrationService.TriggerCheckTrigger",
@@ -186,11 +194,11 @@ namespace RALMEDEX.DASLib.Service
             // Fixed pause after the trigger phase, before the download check starts.
             Thread.Sleep(1500);
 
-            // From the download phase only Success statuses reach the caller; its own AllFinished
-            // only releases the wait, so the caller sees just one AllFinished in total.
+            // From the download phase only Success and Failure statuses reach the caller; its own
+            // AllFinished only releases the wait, so the caller sees just one AllFinished in total.
             ServiceBase.Callback continueOnFinalCheckCallback = (cbd3) =>
             {
-                if(cbd3.Status == CallbackData.CallbackStatus.Success)
+                if(cbd3.Status == CallbackData.CallbackStatus.Success || cbd3.Status == CallbackData.CallbackStatus.Failure)
                 {
                     callback(cbd3);
                 }

@@ -216,10 +216,15 @@ namespace RALMEDEX.DASLib.Service
                                             = module.TriggerSampleNumbers[i] >= thisStationAutoAdjustment
                                             ? module.TriggerSampleNumbers[i] - thisStationAutoAdjustment : 0;
 
-                                        module.StartRecordSampleNumber
-                                            = module.StartRecordSampleNumber >= thisStationAutoAdjustment
-                                            ? module.StartRecordSampleNumber = module.StartRecordSampleNumber
-                                                - thisStationAutoAdjustment : 0;
+                                        // The start of the recording is moved once per module,
+                                        // not once per trigger sample.
+                                        if (0 == i)
+                                        {
+                                            module.StartRecordSampleNumber
+                                                = module.StartRecordSampleNumber >= thisStationAutoAdjustment
+                                                ? module.StartRecordSampleNumber = module.StartRecordSampleNumber
+                                                    - thisStationAutoAdjustment : 0;
+                                        }
                                     }
                                 }
                             }

@@ -39,17 +39,19 @@ namespace RALMEDEX.DASLib.Service
         }
 
         /// <summary>
-        /// Blocking overload. The glue object goes in as the callback data, and the call waits up
-        /// to milliSecTimeoutWait ms on its availableEvent.
+        /// Blocking overload. The glue object goes in as the callback data, ServiceCallback hands
+        /// the caller's callback its own object, and the call waits up to milliSecTimeoutWait ms
+        /// on the glue object's availableEvent.
         /// </summary>
         public void Start(List<IDASCommunication> Units, int samplesPerSecond, int millisecBetweenSamples, Callback callback, object callbackData, int milliSecTimeoutWait, bool allowMultipleSampleRealtime)
         {
             ServiceBase.ServiceGlueClass service = new ServiceBase.ServiceGlueClass(callback, callbackData);
-            // The handler is removed only on failure; after a successful wait it stays attached.
+            // ServiceIsAvailable removes itself when it sets the event, so after a successful wait
+            // the handler is no longer attached; on a failure it is removed here.
             ServiceAvailable += ServiceIsAvailable;
             try
             {
-                Start(Units, samplesPerSecond, millisecBetweenSamples, callback, service, allowMultipleSampleRealtime);
+                Start(Units, samplesPerSecond, millisecBetweenSamples, ServiceCallback, service, allowMultipleSampleRealtime);
                 if (!service.availableEvent.WaitOne(milliSecTimeoutWait, false))
                     throw new TimeoutException();
             }

@@ -25,8 +25,8 @@ namespace RALMEDEX.DASLib.Service
         public class ServiceStartException : ApplicationException
         {
             /// <summary>
-            /// this is true if one or more units is still running from before
-            /// this service started.
+            /// this is true if one or more units that this start had already
+            /// started are still running.
             /// </summary>
             public bool ServicesAreRunning { get; set;  }
 
@@ -34,7 +34,7 @@ namespace RALMEDEX.DASLib.Service
             /// constructor
             /// </summary>
             /// <param name="ex">ex The exception to wrap</param>
-            ///  <param name="_running">_running is true if one or more units is still running from before this service started.</param>
+            ///  <param name="_running">_running is true if one or more units that this start had already started are still running.</param>
             public ServiceStartException( Exception ex, bool _running ) : base( "A unit failed to start", ex )
             {
                 ServicesAreRunning = _running;
@@ -451,11 +451,11 @@ namespace RALMEDEX.DASLib.Service
         /// <param name="data"></param>
         protected void ServiceCallback(CallbackData data)
         {
-            // UserData must be a ServiceGlueClass. The user callback receives UserObject as
-            // CallbackData, or null if it is some other type.
+            // UserData must be a ServiceGlueClass. The user callback receives the callback data
+            // with the user object in place of the glue object.
             ServiceGlueClass sgc = data.UserData as ServiceGlueClass;
-            CallbackData data2 = sgc.UserObject as CallbackData;
-            sgc.UserCallback(data2);
+            data.UserData = sgc.UserObject;
+            sgc.UserCallback(data);
         }
 
         /// <summary>
@@ -748,12 +748,14 @@ namespace RALMEDEX.DASLib.Service
                                       string caller,
                                       ServiceStartDelegate serviceStart)
             {
-                // This runs before DASUnitsLock is taken, so the busy check and the registration
-                // below are two separate locked steps.
+                // This first check waits outside DASUnitsLock for busy units to be released. The
+                // check is repeated under the lock, so no other start can register the same units
+                // between the check and the registration below.
                 CheckUnitsAvailable(service, Units, caller);
                 Exception startException = null;
                 lock(DASUnitsLock)
                 {
+                    CheckUnitsAvailable(service, Units, caller);
                     // One accumulator is shared by every entry of this start, so all units of the
                     // call feed one overall progress and one remaining count.
                     ProgressAccumulator prog = new ProgressAccumulator( Units );
@@ -784,10 +786,18 @@ namespace RALMEDEX.DASLib.Service
                             else
                             {
                                 // Only the failing entry is removed. Units already started stay
-                                // registered under the service, and their callbacks are still
-                                // expected to report to the shared accumulator.
+                                // registered under the service; the failing and unstarted units
+                                // are marked finished in the shared accumulator, so the started
+                                // units' callbacks end the service with AllFinished. If those
+                                // have all finished already, the service is released here and
+                                // the exception tells that no unit is running.
                                 DASUnits[ service ].Remove( s );
-                                throw new ServiceStartException(ex,false);
+                                foreach( IDASCommunication notStarted in Units.Skip( DASUnits[ service ].Count ) )
+                                    prog.Finished( notStarted );
+                                if( prog.NumRemaining != 0 )
+                                    throw new ServiceStartException(ex,true);
+                                startException = ex;
+                                break;
                             }
                         }
                     }
@@ -795,7 +805,7 @@ namespace RALMEDEX.DASLib.Service
                 if(startException!=null)
                 {
                     RunAllAvailable(service, startException); //and let the rest of the world know
-                    throw new ServiceStartException(startException, true);
+                    throw new ServiceStartException(startException, false);
                 }
             } //end SetUnitsBusy method
 
@@ -1143,6 +1153,7 @@ namespace RALMEDEX.DASLib.Service
 					( data ) => (data.unit as IConfigurationActions).CheckSafetyState( bArmed, MyCallback, data ));
 				// wait for the manual reset event to be set.
 				waitHandle.WaitOne();
+				waitHandle.Close();
 				if( !bHaveOneInWrongState )
 				{
 					bRetVal = false;

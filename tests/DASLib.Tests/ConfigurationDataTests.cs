@@ -37,6 +37,12 @@ namespace DASLib.Tests
             Assert.Equal("g", ((AnalogInputDASChannel)loaded.Modules[0].Channels[0]).EngineeringUnits);
             Assert.Equal(1.5, loaded.Modules[0].PostTriggerSeconds);
             Assert.Equal(ConfigurationData.Serialize(loaded), ConfigurationData.Serialize(ConfigurationData.DeserializeFromString(ConfigurationData.Serialize(loaded))));
+            string withModel = ConfigurationData.Serialize(loaded).Replace("<EngineeringUnits>", "<Model>M1</Model><EngineeringUnits>");
+            Assert.Equal("g", ((AnalogInputDASChannel)ConfigurationData.DeserializeFromString(withModel).Modules[0].Channels[0]).EngineeringUnits);
+            ConfigurationData bare = new ConfigurationData { TestID = "T8", Modules = new[] { new DASModule(2, null) { SampleRateHz = 20000 } } };
+            Assert.Equal(20000u, ConfigurationData.DeserializeFromString(ConfigurationData.Serialize(bare)).Modules[0].SampleRateHz);
+            bare.Modules = new DASModule[0];
+            Assert.Equal("T8", ConfigurationData.DeserializeFromString(ConfigurationData.Serialize(bare)).TestID);
 
             object copy = new BinaryFormatter().Deserialize(new MemoryStream(ConfigurationData.SerializeBin(loaded)));
             Assert.Equal("T7", ((ConfigurationData)copy).TestID);

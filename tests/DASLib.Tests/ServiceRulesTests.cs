@@ -44,6 +44,15 @@ namespace DASLib.Tests
         [Fact]
         public void ADisconnectedUnitFailsToStart()
         {
+            using (StandIn other = new StandIn(new RibeyeUnit("RB0011", 1)))
+            {
+                IDASCommunication second = Connect(other);
+                second.Dispose();
+                ManualResetEvent finished = new ManualResetEvent(false);
+                ServiceStartException thrown = Assert.Throws<ServiceStartException>(() => new ArmingService().Disarm(new List<IDASCommunication> { _unit, second }, d => { if (d.Status == CallbackData.CallbackStatus.AllFinished) finished.Set(); }, null));
+                Assert.True(!thrown.ServicesAreRunning || finished.WaitOne(5000));
+                RunOk(cb => new ArmingService().Disarm(_units, cb, null));
+            }
             _unit.Dispose();
             Assert.Throws<ServiceStartException>(() => new ArmingService().Disarm(_units, d => { }, null));
         }

@@ -206,6 +206,12 @@ namespace DASLib.Tests
             RunOk(cb => new RealtimeService().Exit(_units, cb, null));
             Assert.True(blocks.Count > 5);
             Assert.All(blocks, b => Assert.Equal(Unit.Sample(5, b.SampleNumber), b.Data[5][0]));
+            object mine = new object();
+            List<CallbackData> own = new List<CallbackData>();
+            ManualResetEvent ended = new ManualResetEvent(false);
+            Assert.Throws<TimeoutException>(() => realtime.Start(_units, 1000, 10, d => { lock (own) own.Add(d); if (d.Status == CallbackData.CallbackStatus.AllFinished) ended.Set(); }, mine, 300, false));
+            Assert.True(ended.WaitOne(5000));
+            Assert.All(own, d => Assert.Same(mine, d.UserData));
         }
 
         [Fact]

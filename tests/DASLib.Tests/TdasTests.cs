@@ -152,6 +152,10 @@ namespace DASLib.Tests
             Assert.Equal(2.25, squib.BridgeResistance);
             Assert.True(squib.SquibFirePassed);
             Assert.Equal(15.0, squib.MeasuredDelayMS);
+            _rack.Slot(0).InputVolts = 6.0;
+            List<string> errors = new List<string>();
+            Run(cb => diagnostics.Diagnos(_units, d => { if (d.Status == CallbackData.CallbackStatus.Failure) lock (errors) errors.Add(d.ErrorMessage.Split(' ')[0]); cb(d); }, null));
+            lock (errors) Assert.Equal(new[] { "RackArm", "RackTriggerCommand", "Download" }, errors.Distinct().Take(3));
         }
 
         [Fact]
