@@ -306,8 +306,8 @@ namespace RALMEDEX.DASLib.Service
             {
                 StringBuilder text = new StringBuilder();
 
-                // Every word of _data is written, the leftovers at its front included; a partial
-                // row at the end is not written.
+                // Every whole row of _data is written, the leftovers at its front included; the
+                // words of a partial row at the end are not.
                 for (var i = 0; i < _data.Length; ++i)
                 {
                     Int32 crackedIndex = i % ChannelsDownloaded;
