@@ -85,9 +85,9 @@ namespace RALMEDEX.DASLib.Service
 			/// <param name="ShouldOverwrite">whether we should overwrite any existing attribute or not</param>
             private void SetArmAttribute(ArmAndEventAttributes key, object value, bool ShouldOverwrite)
             {
-                var munger = new SetArmAttribute(this.com);
-                munger.SetValue(key, value, ShouldOverwrite);
-                munger.SyncExecute();
+                var cmd = new SetArmAttribute(this.com);
+                cmd.SetValue(key, value, ShouldOverwrite);
+                cmd.SyncExecute();
             }
 
             /// <summary>
@@ -129,12 +129,12 @@ namespace RALMEDEX.DASLib.Service
             /// <param name="value">the attribute value</param>
             public void SetArmAttribute(ArmAndEventAttributes key, string value)
             {
-                var munger = new SetArmAttribute(this.com);
+                var cmd = new SetArmAttribute(this.com);
                 // Strings are stored as UTF-8 bytes. The string getter expects BinaryData and
                 // decodes it as UTF-8.
                 byte[] valueBytes = Encoding.UTF8.GetBytes(value);
-                munger.SetValue(key, valueBytes, true);
-                munger.SyncExecute();
+                cmd.SetValue(key, valueBytes, true);
+                cmd.SyncExecute();
             }
 
             /// <summary>
@@ -154,18 +154,18 @@ namespace RALMEDEX.DASLib.Service
             /// <param name="value">the attribute value</param>
             public void GetArmAttribute(ArmAndEventAttributes key, out RecordingMode value)
             {
-                var munger = new QueryArmAttribute(this.com);
-                munger.Key = key;
-                munger.SyncExecute();
+                var cmd = new QueryArmAttribute(this.com);
+                cmd.Key = key;
+                cmd.SyncExecute();
                 
                 // Each getter checks the stored data type before casting, and throws if it does
                 // not match instead of converting the value.
-                if (munger.DataType != AttributeDataTypes.UInt8)
+                if (cmd.DataType != AttributeDataTypes.UInt8)
                 {
-                    throw new System.Exception("ConfigurationService.GetArmAttribute.RecordingMode: Found type " + munger.DataType.ToString());
+                    throw new System.Exception("ConfigurationService.GetArmAttribute.RecordingMode: Found type " + cmd.DataType.ToString());
                 }
 
-                value = (RecordingMode)munger.Value;
+                value = (RecordingMode)cmd.Value;
             }
 
             /// <summary>
@@ -175,16 +175,16 @@ namespace RALMEDEX.DASLib.Service
             /// <param name="value">the attribute value</param>
             public void GetArmAttribute(ArmAndEventAttributes key, out uint value)
             {
-                var munger = new QueryArmAttribute(this.com);
-                munger.Key = key;
-                munger.SyncExecute();
+                var cmd = new QueryArmAttribute(this.com);
+                cmd.Key = key;
+                cmd.SyncExecute();
 
-                if (munger.DataType != AttributeDataTypes.UInt32)
+                if (cmd.DataType != AttributeDataTypes.UInt32)
                 {
-                    throw new System.Exception("ConfigurationService.GetArmAttribute.UInt32: Found type " + munger.DataType.ToString());
+                    throw new System.Exception("ConfigurationService.GetArmAttribute.UInt32: Found type " + cmd.DataType.ToString());
                 }
 
-                value = (UInt32)munger.Value;
+                value = (UInt32)cmd.Value;
             }
 
             /// <summary>
@@ -194,16 +194,16 @@ namespace RALMEDEX.DASLib.Service
             /// <param name="value">the attribute value</param>
             public void GetArmAttribute(ArmAndEventAttributes key, out float value)
             {
-                var munger = new QueryArmAttribute(this.com);
-                munger.Key = key;
-                munger.SyncExecute();
+                var cmd = new QueryArmAttribute(this.com);
+                cmd.Key = key;
+                cmd.SyncExecute();
 
-                if (munger.DataType != AttributeDataTypes.Float32)
+                if (cmd.DataType != AttributeDataTypes.Float32)
                 {
-                    throw new System.Exception("ConfigurationService.GetArmAttribute.float: Found type " + munger.DataType.ToString());
+                    throw new System.Exception("ConfigurationService.GetArmAttribute.float: Found type " + cmd.DataType.ToString());
                 }
 
-                value = (float)munger.Value;
+                value = (float)cmd.Value;
             }
 
             /// <summary>
@@ -213,17 +213,17 @@ namespace RALMEDEX.DASLib.Service
             /// <param name="value">the attribute value</param>
             public void GetArmAttribute(ArmAndEventAttributes key, out string value)
             {
-                var munger = new QueryArmAttribute(this.com);
-                munger.Key = key;
-                munger.SyncExecute();
+                var cmd = new QueryArmAttribute(this.com);
+                cmd.Key = key;
+                cmd.SyncExecute();
 
-                if (munger.DataType != AttributeDataTypes.BinaryData)
+                if (cmd.DataType != AttributeDataTypes.BinaryData)
                 {
-                    throw new System.Exception("ConfigurationService.GetArmAttribute.string: Found type " + munger.DataType.ToString());
+                    throw new System.Exception("ConfigurationService.GetArmAttribute.string: Found type " + cmd.DataType.ToString());
                 }
 
                 // A null byte[] reaching GetString would throw an ArgumentNullException.
-                byte[] data = munger.Value as byte[];
+                byte[] data = cmd.Value as byte[];
                 value = Encoding.UTF8.GetString(data);
             }
 
@@ -234,16 +234,16 @@ namespace RALMEDEX.DASLib.Service
             /// <param name="value">the attribute value</param>
             public void GetArmAttribute(ArmAndEventAttributes key, out UInt64 value)
             {
-                var munger = new QueryArmAttribute(this.com);
-                munger.Key = key;
-                munger.SyncExecute();
+                var cmd = new QueryArmAttribute(this.com);
+                cmd.Key = key;
+                cmd.SyncExecute();
 
-                if (munger.DataType != AttributeDataTypes.UInt64)
+                if (cmd.DataType != AttributeDataTypes.UInt64)
                 {
-                    throw new System.Exception("ConfigurationService.GetArmAttribute.UInt64: Found type " + munger.DataType.ToString());
+                    throw new System.Exception("ConfigurationService.GetArmAttribute.UInt64: Found type " + cmd.DataType.ToString());
                 }
 
-                value = (UInt64)munger.Value;
+                value = (UInt64)cmd.Value;
             }
 
 			/// <summary>
