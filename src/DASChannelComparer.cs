@@ -76,14 +76,14 @@ namespace RALMEDEX.DASLib.Service
             //Let's see if we can get the channel display order...
             try
             {
-                var leftChananelDisplayOrder = left.OwningModule.OwningDAS.ConfigData.GetDisplayOrder(left.Number);
+                var leftChannelDisplayOrder = left.OwningModule.OwningDAS.ConfigData.GetDisplayOrder(left.Number);
                 var rightChannelDisplayOrder = right.OwningModule.OwningDAS.ConfigData.GetDisplayOrder(right.Number);
 
                 // -1 means no display order; both sides must have one, otherwise the channel
                 // number decides.
-                if ((leftChananelDisplayOrder != -1) && (rightChannelDisplayOrder != -1))
+                if ((leftChannelDisplayOrder != -1) && (rightChannelDisplayOrder != -1))
                 {
-                    return leftChananelDisplayOrder.CompareTo(rightChannelDisplayOrder);
+                    return leftChannelDisplayOrder.CompareTo(rightChannelDisplayOrder);
                 }
             }
             catch (Exception ex)
