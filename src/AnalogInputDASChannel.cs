@@ -454,8 +454,7 @@ namespace RALMEDEX.DASLib.Service
                     excitationVolts = DiagnosticInformation.MeasuredExcitationMilliVolts;
                     if (excitationVolts != null)
                     {
-                        var localDivisor = 1000.0;
-                        excitationVolts = excitationVolts / localDivisor;
+                        excitationVolts = excitationVolts / 1000.0;
                     }
                 }
                 catch (Exception ex)

@@ -67,7 +67,7 @@ namespace RALMEDEX.DASLib.Service
                 // Only the first module's type decides the mapping for every channel, so mixed
                 // module types all follow module 0.
                 InfoResult.Module.ModuleType deviceType = InfoResult.Module.ModuleType.SliceBridge;
-                deviceType = ((InfoResult.Module[])this.Modules)[0].TypeOfModule;
+                deviceType = this.Modules[0].TypeOfModule;
                 switch (deviceType)
                 {
                     case InfoResult.Module.ModuleType.G5Analog:
