@@ -10,7 +10,6 @@ using System.Windows.Forms;
 
 using RALMEDEX.DAS.Concepts;
 using RALMEDEX.DAS.Concepts.Test;
-using System.Collections.Generic;
 using RALMEDEX.DASLib.Communication;
 
 
