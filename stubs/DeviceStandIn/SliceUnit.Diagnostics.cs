@@ -18,8 +18,8 @@ namespace DeviceStandIn
         private const double NominalExcitationVolts = 5.0;
         private const double IEPESupplyVolts = 24.0;
         private const double CheckTolerance = 0.1;
-        private const Status ShuntCheckFailed = (Status)0xB7;
-        private const Status CalCheckFailed = (Status)0xC0;
+        private const Status ShuntCheckFailed = Status.ShuntDacBaseInputOverflow;
+        private const Status CalCheckFailed = Status.CalDacBaseInputOverflow;
 
         /// <summary>
         /// Each stack channel's zero offset, in ADC counts; OffsetChannel trims it.
