@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using RALMEDEX.DASLib.Command;
 using RALMEDEX.DASLib.Command.Ribeye;
+using RALMEDEX.DASLib.Service;
 
 namespace DeviceStandIn
 {
@@ -31,7 +32,7 @@ namespace DeviceStandIn
             Modules = new Module[numberOfLEDs];
             for (int i = 0; i < numberOfLEDs; i++)
             {
-                Modules[i] = new Module { SerialNumber = serialNumber + "-LED" + i, ModuleType = 7 };
+                Modules[i] = new Module { SerialNumber = serialNumber + "-LED" + i, ModuleType = (byte)InfoResult.Module.ModuleType.RibeyeLED };
             }
         }
 
