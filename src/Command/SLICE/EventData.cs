@@ -49,7 +49,7 @@ namespace RALMEDEX.DASLib.Command.SLICE
     /// </summary>
     public class QueryEventDataBase : CommandBase
     {
-        private const byte EntireEvent = 0xFF;
+        private const byte EntireEvent = (byte)DOWNLOAD.entireEvent;
 
         /// <summary>
         /// What Execute reports to; it returns what the command does next. Until Execute sets it,
