@@ -412,7 +412,7 @@ namespace RALMEDEX.DASLib.Service
 
                     UInt16 tmp;
 
-                    System.Collections.Generic.List<short> listOfZero = new System.Collections.Generic.List<short>(1024);
+                    System.Collections.Generic.List<short> samples = new System.Collections.Generic.List<short>(1024);
 
                     System.Diagnostics.Trace.Assert(_data.Length > offset, string.Format("data length: {0} is less than offset: {1}", _data.Length, offset));
                     // Only whole frames are returned; a trailing partial frame is left to the
@@ -424,10 +424,10 @@ namespace RALMEDEX.DASLib.Service
                         tmp = _data[i * ChannelsDownloaded + channel + offset];
                         // Swaps the two bytes of each sample, then adds 32768 and narrows to
                         // short, moving the unsigned range onto the signed one.
-                        listOfZero.Add((short)(((tmp & 0xff) << 8 | (tmp >> 8 & 0xff)) + 32768));
+                        samples.Add((short)(((tmp & 0xff) << 8 | (tmp >> 8 & 0xff)) + 32768));
                     }
 
-                    signedADC = listOfZero.ToArray();
+                    signedADC = samples.ToArray();
                 }
             }
         }

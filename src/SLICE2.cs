@@ -24,11 +24,11 @@ namespace RALMEDEX.DASLib.Service
                 {
                     base.DisablePowerSupply(base.DASInfo.Modules[0].TypeOfModule, 1);
                 }
-                SetSystemAttributeSLICE2 slice2 = new SetSystemAttributeSLICE2(this);
+                SetSystemAttributeSLICE2 cmd = new SetSystemAttributeSLICE2(this);
                 // The count is sent as a byte, so values outside 0 to 255 wrap. Failures are
                 // logged and thrown.
-                slice2.SetValue(SystemAttributesSLICE2.MaxModuleCount, (byte)count, true);
-                slice2.SyncExecute();
+                cmd.SetValue(SystemAttributesSLICE2.MaxModuleCount, (byte)count, true);
+                cmd.SyncExecute();
             }
             catch (Exception exception)
             {
@@ -43,12 +43,12 @@ namespace RALMEDEX.DASLib.Service
             {
                 try
                 {
-                    QuerySystemAttributeSLICE2 slice = new QuerySystemAttributeSLICE2(this) {
+                    QuerySystemAttributeSLICE2 query = new QuerySystemAttributeSLICE2(this) {
                         Key = SystemAttributesSLICE2.MaxModuleCountRep
                     };
-                    slice.SyncExecute();
-                    this._maxModuleCount = Convert.ToInt32(slice.Value);
-                    return Convert.ToInt32(slice.Value);
+                    query.SyncExecute();
+                    this._maxModuleCount = Convert.ToInt32(query.Value);
+                    return Convert.ToInt32(query.Value);
                 }
                 catch (Exception exception)
                 {

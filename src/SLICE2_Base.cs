@@ -44,7 +44,7 @@ namespace RALMEDEX.DASLib.Service
             }
         }
 
-        private volatile bool _rangeBandwithLimited;
+        private volatile bool _rangeBandwidthLimited;
         private volatile bool _supportsTimeSynchronization = true;
 
         private const byte MIN_PROTOCOL_VER = 128;
@@ -220,7 +220,7 @@ namespace RALMEDEX.DASLib.Service
 
         public override bool RangeBandwidthLimited
         {
-            get { return _rangeBandwithLimited; }
+            get { return _rangeBandwidthLimited; }
         }
 
         public override bool SupportsTimeSynchronization
@@ -634,10 +634,10 @@ namespace RALMEDEX.DASLib.Service
 
                 // The revision and base type are queried again for every channel, so each channel
                 // costs device round trips.
-                int hardeareRevision = QueryHardwareRevision();
+                int hardwareRevision = QueryHardwareRevision();
                 int baseType = QueryBaseType();
                 //SLICE2 revC
-                if (hardeareRevision == 1 && baseType == 0)
+                if (hardwareRevision == 1 && baseType == 0)
                 {
                     channel.SupportedExcitation = new ExcitationVoltageOption[]
                     {
@@ -667,7 +667,7 @@ namespace RALMEDEX.DASLib.Service
 
                 // Bridge choice follows RevC PRO first, then programmable modules, then the module
                 // type, which decides IEPE or bridge.
-                if (hardeareRevision == 1 && baseType == 0)
+                if (hardwareRevision == 1 && baseType == 0)
                 {
                     channel.SupportedBridges = new BridgeType[]
                     {

@@ -60,13 +60,13 @@ namespace RALMEDEX.DASLib.Service
 
             try
             {
-                QuerySystemAttributeSLICE2 querySttributeSlice = new QuerySystemAttributeSLICE2(this);
-                querySttributeSlice.Key = SystemAttributesSLICE2.MaxModuleCount;
-                querySttributeSlice.SyncExecute();
+                QuerySystemAttributeSLICE2 query = new QuerySystemAttributeSLICE2(this);
+                query.Key = SystemAttributesSLICE2.MaxModuleCount;
+                query.SyncExecute();
 
-                this._maxModuleCountSLICE6 = System.Convert.ToInt32(querySttributeSlice.Value);
+                this._maxModuleCountSLICE6 = System.Convert.ToInt32(query.Value);
 
-                return System.Convert.ToInt32(querySttributeSlice.Value);
+                return System.Convert.ToInt32(query.Value);
             }
             catch (Exception ex)
             {
