@@ -142,9 +142,7 @@ namespace RALMEDEX.DASLib.Service
         }
         public override bool CheckAAF(float rate)
         {
-            bool ok = true;
-
-            return ok;
+            return true;
 
         }
         protected override uint MaxAAFilterRateHz => 40000;
@@ -216,8 +214,8 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         public static StaticInformation StaticDASIEPE1_5Info = new StaticInformation(new[]
         {
-            2400/(1/(double)IEPE_GAIN_DIVIDER),
-            2400/(10/(double)IEPE_GAIN_DIVIDER),
+            2400/(1/IEPE_GAIN_DIVIDER),
+            2400/(10/IEPE_GAIN_DIVIDER),
         });
     }
 
@@ -316,7 +314,7 @@ namespace RALMEDEX.DASLib.Service
             UInt64 requestedStartSport = GetRequestedStartSport();
             // Nothing is carried over while this packet ends before the requested start, nor
             // after a failed packet, which leaves the earlier leftover in place.
-            if (Success == RALMEDEX.DASLib.Command.CommandStatus.SUCCESS_BIT && (((UInt64)FirstSample + (UInt64)_data.Length)) >= requestedStartSport)
+            if (Success == RALMEDEX.DASLib.Command.CommandStatus.SUCCESS_BIT && FirstSample + (UInt64)_data.Length >= requestedStartSport)
             {
 
                 if (FirstSample > requestedStartSport)
@@ -335,7 +333,7 @@ namespace RALMEDEX.DASLib.Service
                 {
                     // Frames are counted from the requested start, so the leftover is what remains
                     // after skipping offset values and whole frames.
-                    int offset = Convert.ToInt32(requestedStartSport - (UInt64)FirstSample);
+                    int offset = Convert.ToInt32(requestedStartSport - FirstSample);
                     int start = Convert.ToInt32(Math.Truncate((_data.Length - offset) / (double)ChannelsDownloaded));
                     UInt16[] leftOverUintData = new UInt16[_data.Length - offset - start * ChannelsDownloaded];
                     for (int i = 0; i < leftOverUintData.Length; i++)

@@ -328,8 +328,8 @@ namespace RALMEDEX.DASLib.Service
                     {
                         if (ChannelActions[i].PerformVoltageInsertCheck)
                         {
-                            results[i].MeasuredGain = (double) query.ActualGain[channelIndex];
-                            results[i].TargetGain = (double) query.ExpectedGain[channelIndex];
+                            results[i].MeasuredGain = query.ActualGain[channelIndex];
+                            results[i].TargetGain = query.ExpectedGain[channelIndex];
                             channelIndex++;
                         }
                     }
@@ -881,11 +881,11 @@ namespace RALMEDEX.DASLib.Service
                             // Type 0x02 marks an IEPE sensor; any other type clears the IEPE flag.
                             if (Convert.ToInt32(queryIds.Types[index]) == 0x02)
                             {
-                                ((chan as AnalogInputDASChannel)).IEPEChannel = true;
+                                chan.IEPEChannel = true;
                             }
                             else
                             {
-                                ((chan as AnalogInputDASChannel)).IEPEChannel = false;
+                                chan.IEPEChannel = false;
                             }
 
                             
@@ -1342,7 +1342,7 @@ namespace RALMEDEX.DASLib.Service
                             xmlDataInfo.StartByteCount = (count + XML_HEADER_LENGTH);
 
                             xmlDataInfo.SyncExecute();
-                            count += (uint) xmlDataInfo.MaximumFileStreamBytes;
+                            count += xmlDataInfo.MaximumFileStreamBytes;
                         }
 
                         // Waits briefly and runs a serial-number query before the magic bytes are
@@ -1381,14 +1381,14 @@ namespace RALMEDEX.DASLib.Service
                 // copy.
                 if (data.Count % 2 > 0)
                 {
-                    data.Add((byte)0);
+                    data.Add(0);
                 }
 
                 ushort crc = 0xFFFF;
 
                 Byte[] buffer = data.ToArray();
 
-                for (Int32 i = 0; i < (Int32)buffer.Length; i += 2)
+                for (Int32 i = 0; i < buffer.Length; i += 2)
                 {
                     ushort data16 = BitConverter.ToUInt16(buffer, i);
                     crc = Utility.Utility.Math_DoCRC16Step(data16, crc);
@@ -1449,21 +1449,21 @@ namespace RALMEDEX.DASLib.Service
 
                         for (uint count = 0; count < maxDataLength; )
                         {
-                            uint length = (uint)query.MaximumFileStreamBytes;
+                            uint length = query.MaximumFileStreamBytes;
                             if (((long)count + query.MaximumFileStreamBytes) > (long)maxDataLength)
                             {
                                 length = maxDataLength - count;
                             }
-                            query.StartByteCount = (XML_HEADER_LENGTH + (uint)count);
+                            query.StartByteCount = (XML_HEADER_LENGTH + count);
                             // EndByteCount is inclusive. Example: count 0 with length 100 reads
                             // bytes 8 through 107.
-                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + ((uint)count + length));
+                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + (count + length));
                             query.FileID = fileId;
                             query.SyncExecute();
                             APILogger.Log("Read " + count.ToString() + " CRC: " + CalculateCrc32(new List<byte>(query.Data)).ToString());
 
                             data.InsertRange((int)count, query.Data);
-                            count += (uint)query.MaximumFileStreamBytes;
+                            count += query.MaximumFileStreamBytes;
                         }
                         if (data.Count < 1)
                         {
@@ -1582,9 +1582,6 @@ namespace RALMEDEX.DASLib.Service
                     }
 
                     var fileId = (ushort) fileStore;
-                    // This character count of the uncompressed text is not used further down; the
-                    // header always carries the compressed buffer length.
-                    ushort dataLength = (ushort) data.Length;
 
 
                     {
@@ -1609,7 +1606,7 @@ namespace RALMEDEX.DASLib.Service
                             long length = xmlDataInfo.MaximumFileStreamBytes;
                             if ((count + xmlDataInfo.MaximumFileStreamBytes) > buffer.Length)
                             {
-                                length = (uint) (buffer.Length - count);
+                                length = buffer.Length - count;
                             }
                             byte[] subBuffer = new byte[length];
                             Array.Copy(buffer, count, subBuffer, 0, length);
@@ -1619,7 +1616,7 @@ namespace RALMEDEX.DASLib.Service
                             xmlDataInfo.StartByteCount = (streamOffset + count);
 
                             xmlDataInfo.SyncExecute();
-                            count += (uint) xmlDataInfo.MaximumFileStreamBytes;
+                            count += xmlDataInfo.MaximumFileStreamBytes;
                         }
 
                         //backwards compatibility
@@ -1736,20 +1733,20 @@ namespace RALMEDEX.DASLib.Service
 
                         for (uint count = 0; count < maxDataLength; )
                         {
-                            uint length = (uint)query.MaximumFileStreamBytes;
+                            uint length = query.MaximumFileStreamBytes;
                             if (((long)count + query.MaximumFileStreamBytes) > (long)maxDataLength)
                             {
                                 length = maxDataLength - count;
                             }
-                            query.StartByteCount = (XML_HEADER_LENGTH + (uint)count);
+                            query.StartByteCount = (XML_HEADER_LENGTH + count);
                             // EndByteCount is inclusive. Example: count 0 with length 100 reads
                             // bytes 8 through 107.
-                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + ((uint)count + length));
+                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + (count + length));
                             query.FileID = fileId;
                             query.SyncExecute();
 
                             data.InsertRange((int)count, query.Data);
-                            count += (uint)query.MaximumFileStreamBytes;
+                            count += query.MaximumFileStreamBytes;
                         }
                         if (data.Count < 1)
                         {

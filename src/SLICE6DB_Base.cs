@@ -155,7 +155,7 @@ namespace RALMEDEX.DASLib.Service
                     // Writes the payload in chunks of at most MaximumFileStreamBytes. For example,
                     // a 1300-byte payload with a 512-byte limit is written as 512, 512 and 276
                     // bytes, at device offsets 8, 520 and 1032.
-                    for (uint curByte = 0; curByte < zippedBytes.Length; curByte += (uint)setFileData.MaximumFileStreamBytes)
+                    for (uint curByte = 0; curByte < zippedBytes.Length; curByte += setFileData.MaximumFileStreamBytes)
                     {
                         long writeSize = setFileData.MaximumFileStreamBytes;
                         if (curByte + setFileData.MaximumFileStreamBytes > zippedBytes.Length)
@@ -252,9 +252,9 @@ namespace RALMEDEX.DASLib.Service
                         {
                             throw new System.IO.InvalidDataException("data length is greater than store size");
                         }
-                        for (uint i = 0; i < dataLength; i += (uint)qfd.MaximumFileStreamBytes)
+                        for (uint i = 0; i < dataLength; i += qfd.MaximumFileStreamBytes)
                         {
-                            var size = (uint)qfd.MaximumFileStreamBytes;
+                            var size = qfd.MaximumFileStreamBytes;
                             if (i + qfd.MaximumFileStreamBytes > dataLength)
                             {
                                 size = dataLength - i;
@@ -400,7 +400,7 @@ namespace RALMEDEX.DASLib.Service
         {
             var module = new DASModule(infoModule.ModuleArrayIndex, this);
             module.Channels = new AnalogInputDASChannel[infoModule.NumberOfChannels];
-            for (int j = 0; j < (long)infoModule.NumberOfChannels; j++)
+            for (int j = 0; j < infoModule.NumberOfChannels; j++)
             {
                 var channel = new AnalogInputDASChannel(module, j);
                 // IEPE modules get only the IEPE bridge type. All other modules get full and

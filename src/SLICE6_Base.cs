@@ -241,7 +241,7 @@ namespace RALMEDEX.DASLib.Service
         protected override DASModule MakeConfigModuleFromInfoModule(InfoResult.Module infoModule)
         {
             DASModule DASMod = new DASModule(infoModule.ModuleArrayIndex, this);
-            DASMod.Channels = new AnalogInputDASChannel[(int)infoModule.NumberOfChannels];
+            DASMod.Channels = new AnalogInputDASChannel[infoModule.NumberOfChannels];
             for (int i = 0; i < infoModule.NumberOfChannels; i++)
             {
                 AnalogInputDASChannel channel = new AnalogInputDASChannel(DASMod, i);
@@ -340,7 +340,7 @@ namespace RALMEDEX.DASLib.Service
                     // The data is sent in chunks of MaximumFileStreamBytes. For example, 1000
                     // bytes with a 256 byte maximum gives writes at 8, 264, 520 and 776, and the
                     // last one is 232 bytes long.
-                    for (uint i = 0; i < message.Length; i += (uint)setFileData.MaximumFileStreamBytes)
+                    for (uint i = 0; i < message.Length; i += setFileData.MaximumFileStreamBytes)
                     {
                         long lastPacketSize = setFileData.MaximumFileStreamBytes;
                         if ((i + setFileData.MaximumFileStreamBytes) > message.Length)
@@ -463,12 +463,12 @@ namespace RALMEDEX.DASLib.Service
 
                         //we know how long
                         //ask for all the data
-                        for (uint i = 0; i < length; i += (uint)query.MaximumFileStreamBytes)
+                        for (uint i = 0; i < length; i += query.MaximumFileStreamBytes)
                         {
-                            uint amountToRead = (uint)query.MaximumFileStreamBytes;
+                            uint amountToRead = query.MaximumFileStreamBytes;
                             if ((i + query.MaximumFileStreamBytes) > length)
                             {
-                                amountToRead = (uint)(length - i);
+                                amountToRead = length - i;
                             }
                             query.StartByteCount = XML_HEADER_LENGTH + i;
                             // EndByteCount is inclusive. For example, i=0 with 256 bytes reads

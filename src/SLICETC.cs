@@ -106,7 +106,7 @@ namespace RALMEDEX.DASLib.Service
                     QuerySystemAttribute_BridgeSlice6 cmd = new QuerySystemAttribute_BridgeSlice6(this)
                     {
                         Key = SystemAttributes_BridgeSlice6.MAX_ADVERTISED_AA_FILTER_FREQ,
-                        DeviceID = (byte)1 // this might always be 1
+                        DeviceID = 1 // this might always be 1
                     };
                     try
                     {
