@@ -286,7 +286,7 @@ namespace RALMEDEX.DASLib.Service
             int hwRevision = QueryHardwareRevision();
             // This loop only nulls the results and does not return, so the else branch below nulls
             // them again.
-            if (baseType != 0 || hwRevision < 1)
+            if (baseType != PROBaseType || hwRevision < 1)
             {
                 //PRO only and support Rev A hardware only for now
                 for(int i=0; i<ChannelActions.Length; i++)
@@ -320,7 +320,7 @@ namespace RALMEDEX.DASLib.Service
             try
             {
                 //PRO
-                if (hwRevision >= 1 && baseType == 0)
+                if (hwRevision >= 1 && baseType == PROBaseType)
                 {
                     query.SyncExecute();
                     channelIndex = 0;
@@ -581,23 +581,23 @@ namespace RALMEDEX.DASLib.Service
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_Stack_Sensor_ID, 136);
             SLICE2_MinimumProtocols.Add(Commands.SetFaultFlags, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_File_Write, 145);
-            SLICE2_MinimumProtocols.Add(Commands.QueryEventAttribute, 128);
-            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Parameters, 128);
-            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Data, 128);
+            SLICE2_MinimumProtocols.Add(Commands.QueryEventAttribute, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Parameters, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Data, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.SetStackSensorActivateBridge, 138);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_Supply_Voltage, 133);
-            SLICE2_MinimumProtocols.Add(Commands.EnableExternalEventMode, 128);
-            SLICE2_MinimumProtocols.Add(Commands.QueryNetIdentifier, 128);
-            SLICE2_MinimumProtocols.Add(Commands.SetNetOverride, 128);
-            SLICE2_MinimumProtocols.Add(Commands.ReloadComSettings, 128);
-            SLICE2_MinimumProtocols.Add(Commands.AbandonDownload, 128);
+            SLICE2_MinimumProtocols.Add(Commands.EnableExternalEventMode, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.QueryNetIdentifier, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.SetNetOverride, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.ReloadComSettings, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.AbandonDownload, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.GetActualSampleRateParams, 133);
-            SLICE2_MinimumProtocols.Add(Commands.DefaultComSettings, 128);
+            SLICE2_MinimumProtocols.Add(Commands.DefaultComSettings, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.DefaultComSettingsForEthernet, 133);
-            SLICE2_MinimumProtocols.Add(Commands.SetCertDate, 128);
+            SLICE2_MinimumProtocols.Add(Commands.SetCertDate, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Set_Continuous_Baseline_Reset, 147);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Continous_Baseline_Reset_Complete_Test, 148);
-            SLICE2_MinimumProtocols.Add(Commands.ResetToDefaultAAFilter, 128);
+            SLICE2_MinimumProtocols.Add(Commands.ResetToDefaultAAFilter, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.ClearEventStorage, 139);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Trigger_Sweep_Now, 156);
             MinimumProtocols = SLICE2_MinimumProtocols;
@@ -637,7 +637,7 @@ namespace RALMEDEX.DASLib.Service
                 int hardwareRevision = QueryHardwareRevision();
                 int baseType = QueryBaseType();
                 //SLICE2 revC
-                if (hardwareRevision == 1 && baseType == 0)
+                if (hardwareRevision == 1 && baseType == PROBaseType)
                 {
                     channel.SupportedExcitation = new ExcitationVoltageOption[]
                     {
@@ -667,7 +667,7 @@ namespace RALMEDEX.DASLib.Service
 
                 // Bridge choice follows RevC PRO first, then programmable modules, then the module
                 // type, which decides IEPE or bridge.
-                if (hardwareRevision == 1 && baseType == 0)
+                if (hardwareRevision == 1 && baseType == PROBaseType)
                 {
                     channel.SupportedBridges = new BridgeType[]
                     {
@@ -915,7 +915,7 @@ namespace RALMEDEX.DASLib.Service
             // on success.
             if (!IsCommandSupported(Commands.SLICE_Get_Device_HWRevision))
             {
-                return -1;
+                return UNKNOWN_REVISION;
             }
 
             try
@@ -931,7 +931,7 @@ namespace RALMEDEX.DASLib.Service
                 APILogger.Log("failed to get hardware revision", ex);
                 
             }
-            return -1;
+            return UNKNOWN_REVISION;
         }
 
         private int QueryBaseType()
@@ -950,12 +950,12 @@ namespace RALMEDEX.DASLib.Service
                 APILogger.Log("failed to get base type", ex);
 
             }
-            return -1;
+            return UNKNOWNBaseType;
         }
 
         private DateTime _systemDateTime = DateTime.MinValue;
-        private int _hardwareRevision = -1;
-        private int _baseType = -1;
+        private int _hardwareRevision = UNKNOWN_REVISION;
+        private int _baseType = UNKNOWNBaseType;
 
         public override string GetUserAttribute(AttributeTypes.SliceUserAttributes attribute)
         {

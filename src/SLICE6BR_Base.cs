@@ -73,7 +73,7 @@ namespace RALMEDEX.DASLib.Service
             SLICE6ABR_MinimumProtocols.Add(Communication.ProtocolLimited.Commands.PLIMIT_INITIALIZE_SOH, 2);
             SLICE6ABR_MinimumProtocols.Add(Communication.ProtocolLimited.Commands.PLIMIT_QUERYBISTATTRIBUTE, 14);
             SLICE6ABR_MinimumProtocols.Add(Communication.ProtocolLimited.Commands.PLIMIT_BIST_MEASUREMENT_METADATA, 18);
-            SLICE6ABR_MinimumProtocols.Add(Communication.ProtocolLimited.Commands.PLIMIT_NETWORKSTATS, 1);
+            SLICE6ABR_MinimumProtocols.Add(Communication.ProtocolLimited.Commands.PLIMIT_NETWORKSTATS, MIN_PROTOCOL_VER);
             // The base class reads this table afterwards, so any entry added later still takes
             // effect through the shared reference.
             MinimumProtocols = SLICE6ABR_MinimumProtocols;

@@ -90,8 +90,8 @@ namespace RALMEDEX.DASLib.Service
             SLICE6DB_MinimumProtocols.Add(Commands.QueryVoltageInsertionResult, 2);
             SLICE6DB_MinimumProtocols.Add(Commands.SpeedTest, 8);
             // The indexer sets this entry without throwing if it is already present.
-            SLICE6DB_MinimumProtocols[Commands.QueryMacTable] = 9;
-            SLICE6DB_MinimumProtocols.Add(Commands.TiltSensorModeCtl, 14);
+            SLICE6DB_MinimumProtocols[Commands.QueryMacTable] = MIN_PROTOCOL_QUERYMACTABLE;
+            SLICE6DB_MinimumProtocols.Add(Commands.TiltSensorModeCtl, MIN_PROTOCOL_DB_TILTSENSOR);
             SLICE6DB_MinimumProtocols.Add(Commands.EraseFlash, MIN_PROTOCOL_VER);
             // MinimumProtocols refers to this same dictionary, so later changes to it are visible
             // there.
