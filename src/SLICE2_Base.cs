@@ -44,7 +44,7 @@ namespace RALMEDEX.DASLib.Service
             }
         }
 
-        private volatile bool _rangeBandwithLimited;
+        private volatile bool _rangeBandwidthLimited;
         private volatile bool _supportsTimeSynchronization = true;
 
         private const byte MIN_PROTOCOL_VER = 128;
@@ -220,7 +220,7 @@ namespace RALMEDEX.DASLib.Service
 
         public override bool RangeBandwidthLimited
         {
-            get { return _rangeBandwithLimited; }
+            get { return _rangeBandwidthLimited; }
         }
 
         public override bool SupportsTimeSynchronization
@@ -286,7 +286,7 @@ namespace RALMEDEX.DASLib.Service
             int hwRevision = QueryHardwareRevision();
             // This loop only nulls the results and does not return, so the else branch below nulls
             // them again.
-            if (baseType != 0 || hwRevision < 1)
+            if (baseType != PROBaseType || hwRevision < 1)
             {
                 //PRO only and support Rev A hardware only for now
                 for(int i=0; i<ChannelActions.Length; i++)
@@ -320,7 +320,7 @@ namespace RALMEDEX.DASLib.Service
             try
             {
                 //PRO
-                if (hwRevision >= 1 && baseType == 0)
+                if (hwRevision >= 1 && baseType == PROBaseType)
                 {
                     query.SyncExecute();
                     channelIndex = 0;
@@ -328,8 +328,8 @@ namespace RALMEDEX.DASLib.Service
                     {
                         if (ChannelActions[i].PerformVoltageInsertCheck)
                         {
-                            results[i].MeasuredGain = (double) query.ActualGain[channelIndex];
-                            results[i].TargetGain = (double) query.ExpectedGain[channelIndex];
+                            results[i].MeasuredGain = query.ActualGain[channelIndex];
+                            results[i].TargetGain = query.ExpectedGain[channelIndex];
                             channelIndex++;
                         }
                     }
@@ -581,23 +581,23 @@ namespace RALMEDEX.DASLib.Service
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_Stack_Sensor_ID, 136);
             SLICE2_MinimumProtocols.Add(Commands.SetFaultFlags, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_File_Write, 145);
-            SLICE2_MinimumProtocols.Add(Commands.QueryEventAttribute, 128);
-            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Parameters, 128);
-            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Data, 128);
+            SLICE2_MinimumProtocols.Add(Commands.QueryEventAttribute, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Parameters, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_File_Data, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.SetStackSensorActivateBridge, 138);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Get_Supply_Voltage, 133);
-            SLICE2_MinimumProtocols.Add(Commands.EnableExternalEventMode, 128);
-            SLICE2_MinimumProtocols.Add(Commands.QueryNetIdentifier, 128);
-            SLICE2_MinimumProtocols.Add(Commands.SetNetOverride, 128);
-            SLICE2_MinimumProtocols.Add(Commands.ReloadComSettings, 128);
-            SLICE2_MinimumProtocols.Add(Commands.AbandonDownload, 128);
+            SLICE2_MinimumProtocols.Add(Commands.EnableExternalEventMode, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.QueryNetIdentifier, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.SetNetOverride, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.ReloadComSettings, MIN_PROTOCOL_VER);
+            SLICE2_MinimumProtocols.Add(Commands.AbandonDownload, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.GetActualSampleRateParams, 133);
-            SLICE2_MinimumProtocols.Add(Commands.DefaultComSettings, 128);
+            SLICE2_MinimumProtocols.Add(Commands.DefaultComSettings, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.DefaultComSettingsForEthernet, 133);
-            SLICE2_MinimumProtocols.Add(Commands.SetCertDate, 128);
+            SLICE2_MinimumProtocols.Add(Commands.SetCertDate, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Set_Continuous_Baseline_Reset, 147);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Continous_Baseline_Reset_Complete_Test, 148);
-            SLICE2_MinimumProtocols.Add(Commands.ResetToDefaultAAFilter, 128);
+            SLICE2_MinimumProtocols.Add(Commands.ResetToDefaultAAFilter, MIN_PROTOCOL_VER);
             SLICE2_MinimumProtocols.Add(Commands.ClearEventStorage, 139);
             SLICE2_MinimumProtocols.Add(Commands.SLICE_Trigger_Sweep_Now, 156);
             MinimumProtocols = SLICE2_MinimumProtocols;
@@ -634,10 +634,10 @@ namespace RALMEDEX.DASLib.Service
 
                 // The revision and base type are queried again for every channel, so each channel
                 // costs device round trips.
-                int hardeareRevision = QueryHardwareRevision();
+                int hardwareRevision = QueryHardwareRevision();
                 int baseType = QueryBaseType();
                 //SLICE2 revC
-                if (hardeareRevision == 1 && baseType == 0)
+                if (hardwareRevision == 1 && baseType == PROBaseType)
                 {
                     channel.SupportedExcitation = new ExcitationVoltageOption[]
                     {
@@ -667,7 +667,7 @@ namespace RALMEDEX.DASLib.Service
 
                 // Bridge choice follows RevC PRO first, then programmable modules, then the module
                 // type, which decides IEPE or bridge.
-                if (hardeareRevision == 1 && baseType == 0)
+                if (hardwareRevision == 1 && baseType == PROBaseType)
                 {
                     channel.SupportedBridges = new BridgeType[]
                     {
@@ -881,11 +881,11 @@ namespace RALMEDEX.DASLib.Service
                             // Type 0x02 marks an IEPE sensor; any other type clears the IEPE flag.
                             if (Convert.ToInt32(queryIds.Types[index]) == 0x02)
                             {
-                                ((chan as AnalogInputDASChannel)).IEPEChannel = true;
+                                chan.IEPEChannel = true;
                             }
                             else
                             {
-                                ((chan as AnalogInputDASChannel)).IEPEChannel = false;
+                                chan.IEPEChannel = false;
                             }
 
                             
@@ -915,7 +915,7 @@ namespace RALMEDEX.DASLib.Service
             // on success.
             if (!IsCommandSupported(Commands.SLICE_Get_Device_HWRevision))
             {
-                return -1;
+                return UNKNOWN_REVISION;
             }
 
             try
@@ -931,7 +931,7 @@ namespace RALMEDEX.DASLib.Service
                 APILogger.Log("failed to get hardware revision", ex);
                 
             }
-            return -1;
+            return UNKNOWN_REVISION;
         }
 
         private int QueryBaseType()
@@ -950,12 +950,12 @@ namespace RALMEDEX.DASLib.Service
                 APILogger.Log("failed to get base type", ex);
 
             }
-            return -1;
+            return UNKNOWNBaseType;
         }
 
         private DateTime _systemDateTime = DateTime.MinValue;
-        private int _hardwareRevision = -1;
-        private int _baseType = -1;
+        private int _hardwareRevision = UNKNOWN_REVISION;
+        private int _baseType = UNKNOWNBaseType;
 
         public override string GetUserAttribute(AttributeTypes.SliceUserAttributes attribute)
         {
@@ -1342,7 +1342,7 @@ namespace RALMEDEX.DASLib.Service
                             xmlDataInfo.StartByteCount = (count + XML_HEADER_LENGTH);
 
                             xmlDataInfo.SyncExecute();
-                            count += (uint) xmlDataInfo.MaximumFileStreamBytes;
+                            count += xmlDataInfo.MaximumFileStreamBytes;
                         }
 
                         // Waits briefly and runs a serial-number query before the magic bytes are
@@ -1381,14 +1381,14 @@ namespace RALMEDEX.DASLib.Service
                 // copy.
                 if (data.Count % 2 > 0)
                 {
-                    data.Add((byte)0);
+                    data.Add(0);
                 }
 
                 ushort crc = 0xFFFF;
 
                 Byte[] buffer = data.ToArray();
 
-                for (Int32 i = 0; i < (Int32)buffer.Length; i += 2)
+                for (Int32 i = 0; i < buffer.Length; i += 2)
                 {
                     ushort data16 = BitConverter.ToUInt16(buffer, i);
                     crc = Utility.Utility.Math_DoCRC16Step(data16, crc);
@@ -1449,21 +1449,21 @@ namespace RALMEDEX.DASLib.Service
 
                         for (uint count = 0; count < maxDataLength; )
                         {
-                            uint length = (uint)query.MaximumFileStreamBytes;
+                            uint length = query.MaximumFileStreamBytes;
                             if (((long)count + query.MaximumFileStreamBytes) > (long)maxDataLength)
                             {
                                 length = maxDataLength - count;
                             }
-                            query.StartByteCount = (XML_HEADER_LENGTH + (uint)count);
+                            query.StartByteCount = (XML_HEADER_LENGTH + count);
                             // EndByteCount is inclusive. Example: count 0 with length 100 reads
                             // bytes 8 through 107.
-                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + ((uint)count + length));
+                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + (count + length));
                             query.FileID = fileId;
                             query.SyncExecute();
                             APILogger.Log("Read " + count.ToString() + " CRC: " + CalculateCrc32(new List<byte>(query.Data)).ToString());
 
                             data.InsertRange((int)count, query.Data);
-                            count += (uint)query.MaximumFileStreamBytes;
+                            count += query.MaximumFileStreamBytes;
                         }
                         if (data.Count < 1)
                         {
@@ -1582,9 +1582,6 @@ namespace RALMEDEX.DASLib.Service
                     }
 
                     var fileId = (ushort) fileStore;
-                    // This character count of the uncompressed text is not used further down; the
-                    // header always carries the compressed buffer length.
-                    ushort dataLength = (ushort) data.Length;
 
 
                     {
@@ -1609,7 +1606,7 @@ namespace RALMEDEX.DASLib.Service
                             long length = xmlDataInfo.MaximumFileStreamBytes;
                             if ((count + xmlDataInfo.MaximumFileStreamBytes) > buffer.Length)
                             {
-                                length = (uint) (buffer.Length - count);
+                                length = buffer.Length - count;
                             }
                             byte[] subBuffer = new byte[length];
                             Array.Copy(buffer, count, subBuffer, 0, length);
@@ -1619,7 +1616,7 @@ namespace RALMEDEX.DASLib.Service
                             xmlDataInfo.StartByteCount = (streamOffset + count);
 
                             xmlDataInfo.SyncExecute();
-                            count += (uint) xmlDataInfo.MaximumFileStreamBytes;
+                            count += xmlDataInfo.MaximumFileStreamBytes;
                         }
 
                         //backwards compatibility
@@ -1736,20 +1733,20 @@ namespace RALMEDEX.DASLib.Service
 
                         for (uint count = 0; count < maxDataLength; )
                         {
-                            uint length = (uint)query.MaximumFileStreamBytes;
+                            uint length = query.MaximumFileStreamBytes;
                             if (((long)count + query.MaximumFileStreamBytes) > (long)maxDataLength)
                             {
                                 length = maxDataLength - count;
                             }
-                            query.StartByteCount = (XML_HEADER_LENGTH + (uint)count);
+                            query.StartByteCount = (XML_HEADER_LENGTH + count);
                             // EndByteCount is inclusive. Example: count 0 with length 100 reads
                             // bytes 8 through 107.
-                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + ((uint)count + length));
+                            query.EndByteCount = ((XML_HEADER_LENGTH - 1) + (count + length));
                             query.FileID = fileId;
                             query.SyncExecute();
 
                             data.InsertRange((int)count, query.Data);
-                            count += (uint)query.MaximumFileStreamBytes;
+                            count += query.MaximumFileStreamBytes;
                         }
                         if (data.Count < 1)
                         {
