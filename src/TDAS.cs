@@ -1111,22 +1111,22 @@ namespace RALMEDEX.DASLib.Service
             //only the post results are supported, the pre results don't exist
             try
             {
-                for (int meow = 0; meow < DASInfo.Modules.Length; meow++)
+                for (int modIdx = 0; modIdx < DASInfo.Modules.Length; modIdx++)
                 {
                     List<DiagnosticsResult> SubResults = new List<DiagnosticsResult>();
-                    for (int woof = 0; woof < DASInfo.Modules[meow].NumberOfChannels; woof++)
+                    for (int chIdx = 0; chIdx < DASInfo.Modules[modIdx].NumberOfChannels; chIdx++)
                     {
                         DiagnosticsResult ret = new DiagnosticsResult();
                         DiagnosticsResult ret2 = null;
-                        ret.DASChannelNumber = DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(DASInfo.Modules[meow].ModuleArrayIndex, woof);
+                        ret.DASChannelNumber = DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(DASInfo.Modules[modIdx].ModuleArrayIndex, chIdx);
 
                         //make sure the channel isn't in config only mode!!
-                        if (ConfigData.Modules[meow].Channels[woof].ConfigurationMode == DASChannel.ConfigMode.Normal)
+                        if (ConfigData.Modules[modIdx].Channels[chIdx].ConfigurationMode == DASChannel.ConfigMode.Normal)
                         {
                             //handle squib channels specially
-                            if (ConfigData.Modules[meow].Channels[woof] is OutputSquibChannel)
+                            if (ConfigData.Modules[modIdx].Channels[chIdx] is OutputSquibChannel)
                             {
-                                OutputSquibChannel sqch = ConfigData.Modules[meow].Channels[woof] as OutputSquibChannel;
+                                OutputSquibChannel sqch = ConfigData.Modules[modIdx].Channels[chIdx] as OutputSquibChannel;
                                 if (sqch.ConfigurationMode != DASChannel.ConfigMode.Normal)
                                     continue;
                                 // Current halves of squib pairs are skipped, because the voltage
@@ -1141,8 +1141,8 @@ namespace RALMEDEX.DASLib.Service
                                 ret2.EventNumber = 1;
                                 //grab the current diag step 1.5 and 3 if we aren't standard
                                 TestSquibChannelRead ts = new TestSquibChannelRead(this);
-                                ts.ChannelIndex = 1 + woof / 2;
-                                ts.ModuleIndex = ConfigData.Modules[meow].ModuleArrayIndex;
+                                ts.ChannelIndex = 1 + chIdx / 2;
+                                ts.ModuleIndex = ConfigData.Modules[modIdx].ModuleArrayIndex;
                                 try
                                 {
                                     ts.SyncExecute();
@@ -1163,13 +1163,13 @@ namespace RALMEDEX.DASLib.Service
                                 //squib data has 1 bridge channel and 1 num channel
                                 ret2.DASChannelNumber = ret.DASChannelNumber + 1;
                             }
-                            else if (!(ConfigData.Modules[meow].Channels[woof] is OutputTOMDigitalChannel))
+                            else if (!(ConfigData.Modules[modIdx].Channels[chIdx] is OutputTOMDigitalChannel))
                             {
                                 // Digital TOM outputs are not read, yet still get an entry with
                                 // only the channel and event number set.
                                 TestChannelRead ts = new TestChannelRead(this, 4000);
-                                ts.ChannelIndex = woof + 1;
-                                ts.ModuleIndex = ConfigData.Modules[meow].ModuleArrayIndex;
+                                ts.ChannelIndex = chIdx + 1;
+                                ts.ModuleIndex = ConfigData.Modules[modIdx].ModuleArrayIndex;
                                 ts.SyncExecute();
                                 ret.MeasuredExcitationMilliVolts = ts.Excitation * 1000;
                                 double evalue = ts.ZeroStdDevAtGainADC;
