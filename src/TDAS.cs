@@ -1888,7 +1888,7 @@ namespace RALMEDEX.DASLib.Service
                     //keep the attributes set at test run
                     if (DASInfo.Modules[modIdx].TypeOfModule == InfoResult.Module.ModuleType.EMPTYBANK)
                     {
-                        TDASModuleConfig lrg = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
+                        TDASModuleConfig moduleConfig = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
                         //initialize the config to keep pre-test non-settable attributes
                         ConfigData.Modules[modIdx] = new DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
                         ConfigData.Modules[modIdx].Channels = new DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
@@ -1898,12 +1898,12 @@ namespace RALMEDEX.DASLib.Service
                                 new AnalogInputDASChannel(ConfigData.Modules[modIdx],
                                 (int)DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(modIdx, chIdx));
                             ch.ModuleChannelNumber = chIdx;
-                            ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(ch);
+                            ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(ch);
                         }
-                        if (lrg.TestId.Length > 0)
-                            ConfigData.TestID = lrg.TestId;
-                        if (lrg.TestDescription.Length > 0)
-                            ConfigData.Description = lrg.TestDescription;
+                        if (moduleConfig.TestId.Length > 0)
+                            ConfigData.TestID = moduleConfig.TestId;
+                        if (moduleConfig.TestDescription.Length > 0)
+                            ConfigData.Description = moduleConfig.TestDescription;
                     }
                     else //load all the channels from the file
                     {
@@ -1922,7 +1922,7 @@ namespace RALMEDEX.DASLib.Service
                         }
                         catch (Exception e) { APILogger.Log("Failed to retrieve max filter rate - ", e); }
 
-                        TDASModuleConfig lrg = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
+                        TDASModuleConfig moduleConfig = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
                         //initialize the config to keep pre-test non-settable attributes
                         ConfigData.Modules[modIdx] = new DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
                         ConfigData.Modules[modIdx].Channels = new DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
@@ -1939,7 +1939,7 @@ namespace RALMEDEX.DASLib.Service
                                         new OutputTOMDigitalChannel(ConfigData.Modules[modIdx],
                                         (int)DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(modIdx, chIdx));
                                     AnalogOutChannel.ModuleChannelNumber = chIdx;
-                                    ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(AnalogOutChannel);
+                                    ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(AnalogOutChannel);
                                 }
                                 else
                                 {
@@ -1949,7 +1949,7 @@ namespace RALMEDEX.DASLib.Service
                                     if (chIdx % 2 != 0) // set odd channels for current
                                         SquibChannel.MeasurementType = OutputSquibChannel.SquibMeasurementType.CURRENT;
                                     SquibChannel.ModuleChannelNumber = chIdx;
-                                    ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(SquibChannel);
+                                    ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(SquibChannel);
                                 }
                             }
                             else
@@ -1958,13 +1958,13 @@ namespace RALMEDEX.DASLib.Service
                                     new AnalogInputDASChannel(ConfigData.Modules[modIdx],
                                     (int)DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(modIdx, chIdx));
                                 AnalogChannel.ModuleChannelNumber = chIdx;
-                                ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(AnalogChannel);
+                                ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(AnalogChannel);
                             }
                         }
-                        if (lrg.TestId.Length > 0)
-                            ConfigData.TestID = lrg.TestId;
-                        if (lrg.TestDescription.Length > 0)
-                            ConfigData.Description = lrg.TestDescription;
+                        if (moduleConfig.TestId.Length > 0)
+                            ConfigData.TestID = moduleConfig.TestId;
+                        if (moduleConfig.TestDescription.Length > 0)
+                            ConfigData.Description = moduleConfig.TestDescription;
                     }
                 }
                 if (ConfigData.Modules != null)
