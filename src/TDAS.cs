@@ -3003,7 +3003,7 @@ namespace RALMEDEX.DASLib.Service
         Object CallbackLock = new Object();
         DateTime lastUpdate = DateTime.MinValue;
 
-        List<UInt64> _timeStamples = new List<ulong>();
+        List<UInt64> _timeStamps = new List<ulong>();
         List<short[][]> _dataSamples = new List<short[][]>();
         const int MIN_CALLBACK_UPDATE_TIME = 40;
         /// <summary>
@@ -3046,8 +3046,8 @@ namespace RALMEDEX.DASLib.Service
                         {
                             // The timestamp field is in seconds and is turned into a sample
                             // number. For example, 0.25 s at 10000 Hz gives 2500.
-                            UInt64 timesamp = Convert.ToUInt64(double.Parse(splits[1]) * _sampleRate);
-                            _timeStamples.Add(timesamp);
+                            UInt64 timeStamp = Convert.ToUInt64(double.Parse(splits[1]) * _sampleRate);
+                            _timeStamps.Add(timeStamp);
                             for (int channel = 0; channel < numChannels; ++channel)
                             {
                                 // Channels that are missing or fail to parse keep 32767, the
@@ -3064,9 +3064,9 @@ namespace RALMEDEX.DASLib.Service
                 // frequency.
                 if ((DateTime.Now.Subtract(lastUpdate)).TotalMilliseconds > MIN_CALLBACK_UPDATE_TIME)
                 {
-                    _packet.info.NewData(_dataSamples, _timeStamples);
+                    _packet.info.NewData(_dataSamples, _timeStamps);
                     _dataSamples.Clear();
-                    _timeStamples.Clear();
+                    _timeStamps.Clear();
                     lastUpdate = DateTime.Now;
                 }
             }
@@ -3096,9 +3096,9 @@ namespace RALMEDEX.DASLib.Service
                 while (true)
                 {
                     //now, loop querying the RT data on servicepost
-                    for (int load = 0; load < ConfigData.Modules.Length; load++)
+                    for (int modIdx = 0; modIdx < ConfigData.Modules.Length; modIdx++)
                     {
-                        DASModule mod = ConfigData.Modules[load];
+                        DASModule mod = ConfigData.Modules[modIdx];
                         if (!IsTom(mod))
                         {
                             SingleSample cmd = new SingleSample(this);
@@ -3119,7 +3119,7 @@ namespace RALMEDEX.DASLib.Service
                                 // short.MaxValue.
                                 int channelModule = modChannel / DASInfo.NumberOfBridgeChannels;
                                 int moduleChannel = modChannel % DASInfo.NumberOfBridgeChannels;
-                                if (channelModule != load)
+                                if (channelModule != modIdx)
                                     data[modChannel] = new short[] { short.MaxValue };
                                 else
                                     data[modChannel] = new short[] { cmd.RTData[moduleChannel] };
