@@ -30,7 +30,7 @@ namespace RALMEDEX.DASLib.Service
         internal bool _bExcitationOn;
         /// <summary>
         /// Separator between the GUID, description and CRC fields in a module's stored test config.
-        /// The arm and diagnostics paths write the same character inline.
+        /// The arm, diagnostics and trigger-check setup loads write it too.
         /// </summary>
         private const char SETUPDASREAD_SENTINEL = '\u007F';
         private const double MinBridgeResistanceOhms = 100;
@@ -137,8 +137,8 @@ namespace RALMEDEX.DASLib.Service
                                 // CRC, separated by the same 0x7F separator that
                                 // AsyncQueryDownloadedStatus splits on when reading the setup
                                 // back.
-                                Cmdtomload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), '\u007F',
-                                                           ConfigData.Description, '\u007F', ConfigData.Modules[ii].GetCRC32());
+                                Cmdtomload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), SETUPDASREAD_SENTINEL,
+                                                           ConfigData.Description, SETUPDASREAD_SENTINEL, ConfigData.Modules[ii].GetCRC32());
                                 switch (ConfigData.Modules[ii].RecordingMode)
                                 {
                                     case RecordingMode.TriggerStop:
@@ -174,8 +174,8 @@ namespace RALMEDEX.DASLib.Service
                                 SetupDASLoad Cmdload = new SetupDASLoad(this);
                                 if (DummyArmChannels != null && DummyArmChannels.Count() > 0)
                                     Cmdload.IsDummyArm = true;
-                                Cmdload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), '\u007F',
-                                                           ConfigData.Description, '\u007F', ConfigData.Modules[ii].GetCRC32());
+                                Cmdload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), SETUPDASREAD_SENTINEL,
+                                                           ConfigData.Description, SETUPDASREAD_SENTINEL, ConfigData.Modules[ii].GetCRC32());
                                 Cmdload.ModuleIndex = DASInfo.Modules[ii].ModuleArrayIndex;
                                 switch (ConfigData.Modules[ii].RecordingMode)
                                 {
@@ -817,7 +817,7 @@ namespace RALMEDEX.DASLib.Service
                         tCmdtomload.ArmMode = SetupTOMDASLoad.ARMMode.AutoDisk;
                         tCmdtomload.ModuleIndex = mod.ModuleArrayIndex;
                         tCmdtomload.TestId = "DIAGNOSTICS";
-                        tCmdtomload.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", '\u007F', mod.GetCRC32());
+                        tCmdtomload.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", SETUPDASREAD_SENTINEL, mod.GetCRC32());
                         tCmdtomload.TriggerType = SetupTOMDASLoad.TriggerTypes.Zero;
                         if (DummyArmChannels != null && DummyArmChannels.Count() > 0)
                             tCmdtomload.IsDummyArm = true;
@@ -845,7 +845,7 @@ namespace RALMEDEX.DASLib.Service
                             cmdLoad.SampleRate = Prep_TargetSampleRate;
                             cmdLoad.PreTriggerSeconds = 1;
                             cmdLoad.PostTriggerSeconds = 1;
-                            cmdLoad.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", '\u007F', mod.GetCRC32()); 
+                            cmdLoad.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", SETUPDASREAD_SENTINEL, mod.GetCRC32()); 
                             cmdLoad.TestId = "DIAGNOSTICS";
                             cmdLoad.TriggerType = SetupDASLoad.TriggerTypes.Zero;
                             cmdLoad.HardwareAAFilter = Prep_TargetFilterRate;
@@ -1273,7 +1273,7 @@ namespace RALMEDEX.DASLib.Service
                                     PostADWaitTime = -1,
                                     TriggerType = SetupTOMDASLoad.TriggerTypes.Zero,
                                     TestId = "_TESTTRIG_",
-                                    TestConfig = string.Format("{0}{1}{2}", "TEST", '\u007F', ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
+                                    TestConfig = string.Format("{0}{1}{2}", "TEST", SETUPDASREAD_SENTINEL, ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
                                 }.SyncExecute();
                             }
                             catch (Exception ex)
@@ -1297,7 +1297,7 @@ namespace RALMEDEX.DASLib.Service
                                 PostADWaitTime = -1,
                                 TriggerType = SetupDASLoad.TriggerTypes.Zero,
                                 TestId = "TESTTRIG",
-                                TestConfig = string.Format("{0}{1}{2}", "TEST", '\u007F', ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
+                                TestConfig = string.Format("{0}{1}{2}", "TEST", SETUPDASREAD_SENTINEL, ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
                             }.SyncExecute();
                         }
                     }
