@@ -1058,7 +1058,7 @@ namespace RALMEDEX.DASLib.Service
 
                 //success
                 if (Results != null)
-                    packet.Progress((int)((double)iLoopCount / (double)NumLoops * 100.0));
+                    packet.Progress((int)(iLoopCount / NumLoops * 100.0));
 
                 ChannelDiagnosticsResults = Results;
                 packet.Success();
@@ -1450,7 +1450,7 @@ namespace RALMEDEX.DASLib.Service
                                         // seen.
                                         for (int j = 0; j < post.Length && duration == int.MaxValue; j++)
                                         {
-                                            if ((((double)post[j]) - cmdCpre) * cmdCsf > threshold)
+                                            if ((post[j] - cmdCpre) * cmdCsf > threshold)
                                             {
                                                 start = Math.Min(j, start);
                                             }
@@ -2016,9 +2016,8 @@ namespace RALMEDEX.DASLib.Service
             {
                 // For a proportional sensor, the factor is sensitivity times excitation volts. For
                 // example, 0.5 mV/V/EU at 5 V gives 2.5 mV per EU.
-                double eu_per_mv = Math.Abs(analog.SensitivityMilliVoltsPerEU) *
+                return Math.Abs(analog.SensitivityMilliVoltsPerEU) *
                     (analog.IsProportionalToExcitation ? Sensor.GetExcitationVoltageMagnitudeFromEnum(analog.Excitation) : 1);
-                return eu_per_mv;
             }
             catch (Exception ex)
             {
@@ -2103,8 +2102,7 @@ namespace RALMEDEX.DASLib.Service
                         // The first TOM's switch decides the result: NotSafe passes only when armed
                         // is expected, and Safe passes only when disarmed is expected. With no
                         // TOM, the result is success.
-                        GetTOMSwitch.TomSwitchMode tomsw = cmd2.SwitchMode;
-                        switch (tomsw)
+                        switch (cmd2.SwitchMode)
                         {
                             case GetTOMSwitch.TomSwitchMode.Safe:
                                 if (!armed)
