@@ -226,11 +226,7 @@ namespace RALMEDEX.DASLib.Service
                     if (DASInfo.Modules[ii].TypeOfModule != InfoResult.Module.ModuleType.EMPTYBANK)
                     {
                         // A module that fails to arm fails the rack arm, since it would not record.
-                        try
-                        {
-                            new ModuleArm(this, 60000) { ModuleIndex = ConfigData.Modules[ii].ModuleArrayIndex }.SyncExecute();
-                        }
-                        catch (Exception) { throw; }
+                        new ModuleArm(this, 60000) { ModuleIndex = ConfigData.Modules[ii].ModuleArrayIndex }.SyncExecute();
                     }
                 }
                 Cmdarmload.RackArmMode = ArmSetupLoad.RackArmModes.StopRestart;
@@ -1143,17 +1139,10 @@ namespace RALMEDEX.DASLib.Service
                                 TestSquibChannelRead ts = new TestSquibChannelRead(this);
                                 ts.ChannelIndex = 1 + chIdx / 2;
                                 ts.ModuleIndex = ConfigData.Modules[modIdx].ModuleArrayIndex;
-                                try
-                                {
-                                    ts.SyncExecute();
-                                }
-                                catch (Exception)
-                                {
-                                    // A failed read fails the query, as a failed bridge channel
-                                    // read does, rather than reporting an unexecuted command's
-                                    // default values as measured.
-                                    throw;
-                                }
+                                // A failed read fails the query, as a failed bridge channel
+                                // read does, rather than reporting an unexecuted command's
+                                // default values as measured.
+                                ts.SyncExecute();
                                 ret.NoisePercentFullScale = 100.0 * ts.VoltageStdDevADC / 32768;
                                 ret.FinalOffsetADC = Convert.ToInt16(ts.VoltagePreZero);
                                 ret.ScalefactorMilliVoltsPerADC = ts.VoltageScaleFactorMv;
