@@ -30,7 +30,7 @@ namespace RALMEDEX.DASLib.Service
         internal bool _bExcitationOn;
         /// <summary>
         /// Separator between the GUID, description and CRC fields in a module's stored test config.
-        /// The arm and diagnostics paths write the same character inline.
+        /// The arm, diagnostics and trigger-check setup loads write it too.
         /// </summary>
         private const char SETUPDASREAD_SENTINEL = '\u007F';
         private const double MinBridgeResistanceOhms = 100;
@@ -137,8 +137,8 @@ namespace RALMEDEX.DASLib.Service
                                 // CRC, separated by the same 0x7F separator that
                                 // AsyncQueryDownloadedStatus splits on when reading the setup
                                 // back.
-                                Cmdtomload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), '\u007F',
-                                                           ConfigData.Description, '\u007F', ConfigData.Modules[ii].GetCRC32());
+                                Cmdtomload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), SETUPDASREAD_SENTINEL,
+                                                           ConfigData.Description, SETUPDASREAD_SENTINEL, ConfigData.Modules[ii].GetCRC32());
                                 switch (ConfigData.Modules[ii].RecordingMode)
                                 {
                                     case RecordingMode.TriggerStop:
@@ -174,8 +174,8 @@ namespace RALMEDEX.DASLib.Service
                                 SetupDASLoad Cmdload = new SetupDASLoad(this);
                                 if (DummyArmChannels != null && DummyArmChannels.Count() > 0)
                                     Cmdload.IsDummyArm = true;
-                                Cmdload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), '\u007F',
-                                                           ConfigData.Description, '\u007F', ConfigData.Modules[ii].GetCRC32());
+                                Cmdload.TestConfig = string.Format("{0}{1}{2}{3}{4}", packet.eventGuid.ToString(), SETUPDASREAD_SENTINEL,
+                                                           ConfigData.Description, SETUPDASREAD_SENTINEL, ConfigData.Modules[ii].GetCRC32());
                                 Cmdload.ModuleIndex = DASInfo.Modules[ii].ModuleArrayIndex;
                                 switch (ConfigData.Modules[ii].RecordingMode)
                                 {
@@ -226,11 +226,7 @@ namespace RALMEDEX.DASLib.Service
                     if (DASInfo.Modules[ii].TypeOfModule != InfoResult.Module.ModuleType.EMPTYBANK)
                     {
                         // A module that fails to arm fails the rack arm, since it would not record.
-                        try
-                        {
-                            new ModuleArm(this, 60000) { ModuleIndex = ConfigData.Modules[ii].ModuleArrayIndex }.SyncExecute();
-                        }
-                        catch (Exception) { throw; }
+                        new ModuleArm(this, 60000) { ModuleIndex = ConfigData.Modules[ii].ModuleArrayIndex }.SyncExecute();
                     }
                 }
                 Cmdarmload.RackArmMode = ArmSetupLoad.RackArmModes.StopRestart;
@@ -817,7 +813,7 @@ namespace RALMEDEX.DASLib.Service
                         tCmdtomload.ArmMode = SetupTOMDASLoad.ARMMode.AutoDisk;
                         tCmdtomload.ModuleIndex = mod.ModuleArrayIndex;
                         tCmdtomload.TestId = "DIAGNOSTICS";
-                        tCmdtomload.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", '\u007F', mod.GetCRC32());
+                        tCmdtomload.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", SETUPDASREAD_SENTINEL, mod.GetCRC32());
                         tCmdtomload.TriggerType = SetupTOMDASLoad.TriggerTypes.Zero;
                         if (DummyArmChannels != null && DummyArmChannels.Count() > 0)
                             tCmdtomload.IsDummyArm = true;
@@ -845,7 +841,7 @@ namespace RALMEDEX.DASLib.Service
                             cmdLoad.SampleRate = Prep_TargetSampleRate;
                             cmdLoad.PreTriggerSeconds = 1;
                             cmdLoad.PostTriggerSeconds = 1;
-                            cmdLoad.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", '\u007F', mod.GetCRC32()); 
+                            cmdLoad.TestConfig = string.Format("{0}{1}{2}", "DIAGNOSTICS", SETUPDASREAD_SENTINEL, mod.GetCRC32()); 
                             cmdLoad.TestId = "DIAGNOSTICS";
                             cmdLoad.TriggerType = SetupDASLoad.TriggerTypes.Zero;
                             cmdLoad.HardwareAAFilter = Prep_TargetFilterRate;
@@ -1058,7 +1054,7 @@ namespace RALMEDEX.DASLib.Service
 
                 //success
                 if (Results != null)
-                    packet.Progress((int)((double)iLoopCount / (double)NumLoops * 100.0));
+                    packet.Progress((int)(iLoopCount / NumLoops * 100.0));
 
                 ChannelDiagnosticsResults = Results;
                 packet.Success();
@@ -1111,22 +1107,22 @@ namespace RALMEDEX.DASLib.Service
             //only the post results are supported, the pre results don't exist
             try
             {
-                for (int meow = 0; meow < DASInfo.Modules.Length; meow++)
+                for (int modIdx = 0; modIdx < DASInfo.Modules.Length; modIdx++)
                 {
                     List<DiagnosticsResult> SubResults = new List<DiagnosticsResult>();
-                    for (int woof = 0; woof < DASInfo.Modules[meow].NumberOfChannels; woof++)
+                    for (int chIdx = 0; chIdx < DASInfo.Modules[modIdx].NumberOfChannels; chIdx++)
                     {
                         DiagnosticsResult ret = new DiagnosticsResult();
                         DiagnosticsResult ret2 = null;
-                        ret.DASChannelNumber = DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(DASInfo.Modules[meow].ModuleArrayIndex, woof);
+                        ret.DASChannelNumber = DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(DASInfo.Modules[modIdx].ModuleArrayIndex, chIdx);
 
                         //make sure the channel isn't in config only mode!!
-                        if (ConfigData.Modules[meow].Channels[woof].ConfigurationMode == DASChannel.ConfigMode.Normal)
+                        if (ConfigData.Modules[modIdx].Channels[chIdx].ConfigurationMode == DASChannel.ConfigMode.Normal)
                         {
                             //handle squib channels specially
-                            if (ConfigData.Modules[meow].Channels[woof] is OutputSquibChannel)
+                            if (ConfigData.Modules[modIdx].Channels[chIdx] is OutputSquibChannel)
                             {
-                                OutputSquibChannel sqch = ConfigData.Modules[meow].Channels[woof] as OutputSquibChannel;
+                                OutputSquibChannel sqch = ConfigData.Modules[modIdx].Channels[chIdx] as OutputSquibChannel;
                                 if (sqch.ConfigurationMode != DASChannel.ConfigMode.Normal)
                                     continue;
                                 // Current halves of squib pairs are skipped, because the voltage
@@ -1141,19 +1137,12 @@ namespace RALMEDEX.DASLib.Service
                                 ret2.EventNumber = 1;
                                 //grab the current diag step 1.5 and 3 if we aren't standard
                                 TestSquibChannelRead ts = new TestSquibChannelRead(this);
-                                ts.ChannelIndex = 1 + woof / 2;
-                                ts.ModuleIndex = ConfigData.Modules[meow].ModuleArrayIndex;
-                                try
-                                {
-                                    ts.SyncExecute();
-                                }
-                                catch (Exception)
-                                {
-                                    // A failed read fails the query, as a failed bridge channel
-                                    // read does, rather than reporting an unexecuted command's
-                                    // default values as measured.
-                                    throw;
-                                }
+                                ts.ChannelIndex = 1 + chIdx / 2;
+                                ts.ModuleIndex = ConfigData.Modules[modIdx].ModuleArrayIndex;
+                                // A failed read fails the query, as a failed bridge channel
+                                // read does, rather than reporting an unexecuted command's
+                                // default values as measured.
+                                ts.SyncExecute();
                                 ret.NoisePercentFullScale = 100.0 * ts.VoltageStdDevADC / 32768;
                                 ret.FinalOffsetADC = Convert.ToInt16(ts.VoltagePreZero);
                                 ret.ScalefactorMilliVoltsPerADC = ts.VoltageScaleFactorMv;
@@ -1163,13 +1152,13 @@ namespace RALMEDEX.DASLib.Service
                                 //squib data has 1 bridge channel and 1 num channel
                                 ret2.DASChannelNumber = ret.DASChannelNumber + 1;
                             }
-                            else if (!(ConfigData.Modules[meow].Channels[woof] is OutputTOMDigitalChannel))
+                            else if (!(ConfigData.Modules[modIdx].Channels[chIdx] is OutputTOMDigitalChannel))
                             {
                                 // Digital TOM outputs are not read, yet still get an entry with
                                 // only the channel and event number set.
                                 TestChannelRead ts = new TestChannelRead(this, 4000);
-                                ts.ChannelIndex = woof + 1;
-                                ts.ModuleIndex = ConfigData.Modules[meow].ModuleArrayIndex;
+                                ts.ChannelIndex = chIdx + 1;
+                                ts.ModuleIndex = ConfigData.Modules[modIdx].ModuleArrayIndex;
                                 ts.SyncExecute();
                                 ret.MeasuredExcitationMilliVolts = ts.Excitation * 1000;
                                 double evalue = ts.ZeroStdDevAtGainADC;
@@ -1273,7 +1262,7 @@ namespace RALMEDEX.DASLib.Service
                                     PostADWaitTime = -1,
                                     TriggerType = SetupTOMDASLoad.TriggerTypes.Zero,
                                     TestId = "_TESTTRIG_",
-                                    TestConfig = string.Format("{0}{1}{2}", "TEST", '\u007F', ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
+                                    TestConfig = string.Format("{0}{1}{2}", "TEST", SETUPDASREAD_SENTINEL, ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
                                 }.SyncExecute();
                             }
                             catch (Exception ex)
@@ -1297,7 +1286,7 @@ namespace RALMEDEX.DASLib.Service
                                 PostADWaitTime = -1,
                                 TriggerType = SetupDASLoad.TriggerTypes.Zero,
                                 TestId = "TESTTRIG",
-                                TestConfig = string.Format("{0}{1}{2}", "TEST", '\u007F', ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
+                                TestConfig = string.Format("{0}{1}{2}", "TEST", SETUPDASREAD_SENTINEL, ConfigData.Modules[module.ModuleArrayIndex].GetCRC32())
                             }.SyncExecute();
                         }
                     }
@@ -1450,7 +1439,7 @@ namespace RALMEDEX.DASLib.Service
                                         // seen.
                                         for (int j = 0; j < post.Length && duration == int.MaxValue; j++)
                                         {
-                                            if ((((double)post[j]) - cmdCpre) * cmdCsf > threshold)
+                                            if ((post[j] - cmdCpre) * cmdCsf > threshold)
                                             {
                                                 start = Math.Min(j, start);
                                             }
@@ -1888,7 +1877,7 @@ namespace RALMEDEX.DASLib.Service
                     //keep the attributes set at test run
                     if (DASInfo.Modules[modIdx].TypeOfModule == InfoResult.Module.ModuleType.EMPTYBANK)
                     {
-                        TDASModuleConfig lrg = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
+                        TDASModuleConfig moduleConfig = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
                         //initialize the config to keep pre-test non-settable attributes
                         ConfigData.Modules[modIdx] = new DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
                         ConfigData.Modules[modIdx].Channels = new DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
@@ -1898,12 +1887,12 @@ namespace RALMEDEX.DASLib.Service
                                 new AnalogInputDASChannel(ConfigData.Modules[modIdx],
                                 (int)DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(modIdx, chIdx));
                             ch.ModuleChannelNumber = chIdx;
-                            ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(ch);
+                            ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(ch);
                         }
-                        if (lrg.TestId.Length > 0)
-                            ConfigData.TestID = lrg.TestId;
-                        if (lrg.TestDescription.Length > 0)
-                            ConfigData.Description = lrg.TestDescription;
+                        if (moduleConfig.TestId.Length > 0)
+                            ConfigData.TestID = moduleConfig.TestId;
+                        if (moduleConfig.TestDescription.Length > 0)
+                            ConfigData.Description = moduleConfig.TestDescription;
                     }
                     else //load all the channels from the file
                     {
@@ -1922,7 +1911,7 @@ namespace RALMEDEX.DASLib.Service
                         }
                         catch (Exception e) { APILogger.Log("Failed to retrieve max filter rate - ", e); }
 
-                        TDASModuleConfig lrg = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
+                        TDASModuleConfig moduleConfig = new TDASModuleConfig(DASInfo.Modules[modIdx].SerialNumber + ".xml");
                         //initialize the config to keep pre-test non-settable attributes
                         ConfigData.Modules[modIdx] = new DASModule(DASInfo.Modules[modIdx].ModuleArrayIndex, DASInfo.OwningDAS);
                         ConfigData.Modules[modIdx].Channels = new DASChannel[DASInfo.Modules[modIdx].NumberOfChannels];
@@ -1939,7 +1928,7 @@ namespace RALMEDEX.DASLib.Service
                                         new OutputTOMDigitalChannel(ConfigData.Modules[modIdx],
                                         (int)DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(modIdx, chIdx));
                                     AnalogOutChannel.ModuleChannelNumber = chIdx;
-                                    ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(AnalogOutChannel);
+                                    ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(AnalogOutChannel);
                                 }
                                 else
                                 {
@@ -1949,7 +1938,7 @@ namespace RALMEDEX.DASLib.Service
                                     if (chIdx % 2 != 0) // set odd channels for current
                                         SquibChannel.MeasurementType = OutputSquibChannel.SquibMeasurementType.CURRENT;
                                     SquibChannel.ModuleChannelNumber = chIdx;
-                                    ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(SquibChannel);
+                                    ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(SquibChannel);
                                 }
                             }
                             else
@@ -1958,13 +1947,13 @@ namespace RALMEDEX.DASLib.Service
                                     new AnalogInputDASChannel(ConfigData.Modules[modIdx],
                                     (int)DASInfo.MapModuleArrayIndexAndChannelNum2DASChannel(modIdx, chIdx));
                                 AnalogChannel.ModuleChannelNumber = chIdx;
-                                ConfigData.Modules[modIdx].Channels[chIdx] = lrg.GetChannel(AnalogChannel);
+                                ConfigData.Modules[modIdx].Channels[chIdx] = moduleConfig.GetChannel(AnalogChannel);
                             }
                         }
-                        if (lrg.TestId.Length > 0)
-                            ConfigData.TestID = lrg.TestId;
-                        if (lrg.TestDescription.Length > 0)
-                            ConfigData.Description = lrg.TestDescription;
+                        if (moduleConfig.TestId.Length > 0)
+                            ConfigData.TestID = moduleConfig.TestId;
+                        if (moduleConfig.TestDescription.Length > 0)
+                            ConfigData.Description = moduleConfig.TestDescription;
                     }
                 }
                 if (ConfigData.Modules != null)
@@ -2016,9 +2005,8 @@ namespace RALMEDEX.DASLib.Service
             {
                 // For a proportional sensor, the factor is sensitivity times excitation volts. For
                 // example, 0.5 mV/V/EU at 5 V gives 2.5 mV per EU.
-                double eu_per_mv = Math.Abs(analog.SensitivityMilliVoltsPerEU) *
+                return Math.Abs(analog.SensitivityMilliVoltsPerEU) *
                     (analog.IsProportionalToExcitation ? Sensor.GetExcitationVoltageMagnitudeFromEnum(analog.Excitation) : 1);
-                return eu_per_mv;
             }
             catch (Exception ex)
             {
@@ -2103,8 +2091,7 @@ namespace RALMEDEX.DASLib.Service
                         // The first TOM's switch decides the result: NotSafe passes only when armed
                         // is expected, and Safe passes only when disarmed is expected. With no
                         // TOM, the result is success.
-                        GetTOMSwitch.TomSwitchMode tomsw = cmd2.SwitchMode;
-                        switch (tomsw)
+                        switch (cmd2.SwitchMode)
                         {
                             case GetTOMSwitch.TomSwitchMode.Safe:
                                 if (!armed)
@@ -3003,7 +2990,7 @@ namespace RALMEDEX.DASLib.Service
         Object CallbackLock = new Object();
         DateTime lastUpdate = DateTime.MinValue;
 
-        List<UInt64> _timeStamples = new List<ulong>();
+        List<UInt64> _timeStamps = new List<ulong>();
         List<short[][]> _dataSamples = new List<short[][]>();
         const int MIN_CALLBACK_UPDATE_TIME = 40;
         /// <summary>
@@ -3046,8 +3033,8 @@ namespace RALMEDEX.DASLib.Service
                         {
                             // The timestamp field is in seconds and is turned into a sample
                             // number. For example, 0.25 s at 10000 Hz gives 2500.
-                            UInt64 timesamp = Convert.ToUInt64(double.Parse(splits[1]) * _sampleRate);
-                            _timeStamples.Add(timesamp);
+                            UInt64 timeStamp = Convert.ToUInt64(double.Parse(splits[1]) * _sampleRate);
+                            _timeStamps.Add(timeStamp);
                             for (int channel = 0; channel < numChannels; ++channel)
                             {
                                 // Channels that are missing or fail to parse keep 32767, the
@@ -3064,9 +3051,9 @@ namespace RALMEDEX.DASLib.Service
                 // frequency.
                 if ((DateTime.Now.Subtract(lastUpdate)).TotalMilliseconds > MIN_CALLBACK_UPDATE_TIME)
                 {
-                    _packet.info.NewData(_dataSamples, _timeStamples);
+                    _packet.info.NewData(_dataSamples, _timeStamps);
                     _dataSamples.Clear();
-                    _timeStamples.Clear();
+                    _timeStamps.Clear();
                     lastUpdate = DateTime.Now;
                 }
             }
@@ -3096,9 +3083,9 @@ namespace RALMEDEX.DASLib.Service
                 while (true)
                 {
                     //now, loop querying the RT data on servicepost
-                    for (int load = 0; load < ConfigData.Modules.Length; load++)
+                    for (int modIdx = 0; modIdx < ConfigData.Modules.Length; modIdx++)
                     {
-                        DASModule mod = ConfigData.Modules[load];
+                        DASModule mod = ConfigData.Modules[modIdx];
                         if (!IsTom(mod))
                         {
                             SingleSample cmd = new SingleSample(this);
@@ -3119,7 +3106,7 @@ namespace RALMEDEX.DASLib.Service
                                 // short.MaxValue.
                                 int channelModule = modChannel / DASInfo.NumberOfBridgeChannels;
                                 int moduleChannel = modChannel % DASInfo.NumberOfBridgeChannels;
-                                if (channelModule != load)
+                                if (channelModule != modIdx)
                                     data[modChannel] = new short[] { short.MaxValue };
                                 else
                                     data[modChannel] = new short[] { cmd.RTData[moduleChannel] };
