@@ -910,7 +910,7 @@ namespace RALMEDEX.DASLib.Service
         void AsyncRealTime(object asyncInfo)
         {
             var realTimeInfo = asyncInfo as RealTimeAsyncPacket;
-            var info = realTimeInfo.info as RibeyeServiceAsyncInfo;
+            var info = realTimeInfo.info;
 
             info.Success();
         }
@@ -1029,13 +1029,13 @@ namespace RALMEDEX.DASLib.Service
                 if (this.ConfigData.Modules[0].RecordingMode == RALMEDEX.DAS.Concepts.Test.Module.RecordingMode.Set_LowSpeed_Mode)
                 {
                     arm.TStopMS = 0;
-                    arm.TPostMS = (uint)((float)1000 * this.ConfigData.Modules[0].PostTriggerSeconds);
+                    arm.TPostMS = (uint)(1000 * this.ConfigData.Modules[0].PostTriggerSeconds);
                 } 
                 else
                 {
-                    arm.TStopMS = (uint)((float)1000 * (this.ConfigData.Modules[0].PostTriggerSeconds + this.ConfigData.Modules[0].PreTriggerSeconds));
+                    arm.TStopMS = (uint)(1000 * (this.ConfigData.Modules[0].PostTriggerSeconds + this.ConfigData.Modules[0].PreTriggerSeconds));
 
-                    arm.TPostMS = (uint)((float)1000 * this.ConfigData.Modules[0].PostTriggerSeconds);
+                    arm.TPostMS = (uint)(1000 * this.ConfigData.Modules[0].PostTriggerSeconds);
                 }
                 arm.SyncExecute();
                 info.Success();
@@ -1418,7 +1418,7 @@ namespace RALMEDEX.DASLib.Service
                     for (int LEDnum = 0; LEDnum < qled.NumberOfLEDs; LEDnum++)
                     {
                         DASModule module = new DASModule(LEDnum, this);
-                        module.NumberOfSamples = (ulong)((double)qda.TotalMS / 1000 * 10000);
+                        module.NumberOfSamples = (ulong)(qda.TotalMS / 1000 * 10000);
                         module.TriggerSampleNumbers = new UInt64[1];
                         module.TriggerSampleNumbers[0] = (UInt64)(qda.PreTriggerMS / 1000 * 10000);
                         module.StartRecordSampleNumber = 0;
