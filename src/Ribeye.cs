@@ -1418,9 +1418,9 @@ namespace RALMEDEX.DASLib.Service
                     for (int LEDnum = 0; LEDnum < qled.NumberOfLEDs; LEDnum++)
                     {
                         DASModule module = new DASModule(LEDnum, this);
-                        module.NumberOfSamples = (ulong)(qda.TotalMS / 1000 * 10000);
+                        module.NumberOfSamples = (ulong)(qda.TotalMS / 1000 * RibeyeSampleRate);
                         module.TriggerSampleNumbers = new UInt64[1];
-                        module.TriggerSampleNumbers[0] = (UInt64)(qda.PreTriggerMS / 1000 * 10000);
+                        module.TriggerSampleNumbers[0] = (UInt64)(qda.PreTriggerMS / 1000 * RibeyeSampleRate);
                         module.StartRecordSampleNumber = 0;
                         module.PreTriggerSeconds = qda.PreTriggerMS / 1000;
                         module.PostTriggerSeconds = qda.PostTriggerMS / 1000;
