@@ -41,17 +41,17 @@ namespace RALMEDEX.DASLib.Service
         /// Only SLICE2 over Ethernet or WinUSB carries a requested start. Any other recorder
         /// throws.
         /// </summary>
-        private ulong GetRequestedStartSport()
+        private ulong GetRequestedStartSpot()
         {
             if (base.recorder is SLICE2<EthernetConnection>)
             {
-                return ((base.recorder as SLICE2<EthernetConnection>).WhatToDownload as WhatToDownloadSlice2).RequestedStartSport;
+                return ((base.recorder as SLICE2<EthernetConnection>).WhatToDownload as WhatToDownloadSlice2).RequestedStartSpot;
             }
             if (!(base.recorder is SLICE2<WINUSBConnection>))
             {
                 throw new NotSupportedException("GetRequestedStartSport not supported for " + base.recorder.ConnectString);
             }
-            return ((base.recorder as SLICE2<WINUSBConnection>).WhatToDownload as WhatToDownloadSlice2).RequestedStartSport;
+            return ((base.recorder as SLICE2<WINUSBConnection>).WhatToDownload as WhatToDownloadSlice2).RequestedStartSpot;
         }
 
         private void PushLeftOverData(ushort[] daters)
@@ -89,17 +89,17 @@ namespace RALMEDEX.DASLib.Service
                     this.GetChannelData(i, out report.data[i]);
                 }
             }
-            ulong requestedStartSport = this.GetRequestedStartSport();
+            ulong requestedStartSpot = this.GetRequestedStartSpot();
             // Only when the buffer reaches the requested start is there anything to keep. A buffer
             // that ends before the start leaves nothing to carry over, and after a failed reply
             // the earlier leftover stays in place.
-            if (status == CommandStatus.Success && (ulong) (((long) this.FirstSample) + this._data.Length) >= requestedStartSport)
+            if (status == CommandStatus.Success && (ulong) (((long) this.FirstSample) + this._data.Length) >= requestedStartSpot)
             {
                 // When the buffer starts after the requested start, the whole buffer counts.
                 // Samples after the last whole frame are pushed so the next packet can finish that
                 // frame. Example: 10 samples over 4 channels gives 2 frames, and 2 samples are
                 // carried over.
-                if (this.FirstSample > requestedStartSport)
+                if (this.FirstSample > requestedStartSpot)
                 {
                     int wholeFrames = Convert.ToInt32(Math.Truncate((double) (((double) this._data.Length) / ((double) base.ChannelsDownloaded))));
                     ushort[] daters = new ushort[this._data.Length - (wholeFrames * base.ChannelsDownloaded)];
@@ -114,7 +114,7 @@ namespace RALMEDEX.DASLib.Service
                     // Otherwise, skip the samples before the requested start, then carry over the
                     // tail past the last whole frame. Example: first sample 100, start 103, 20
                     // samples, 4 channels: offset 3, 17 remain, 4 frames, 1 sample carried.
-                    int offset = Convert.ToInt32((ulong) (requestedStartSport - this.FirstSample));
+                    int offset = Convert.ToInt32((ulong) (requestedStartSpot - this.FirstSample));
                     int frames = Convert.ToInt32(Math.Truncate((double) ((((double) this._data.Length) - offset) / ((double) base.ChannelsDownloaded))));
                     ushort[] ar = new ushort[(this._data.Length - offset) - (frames * base.ChannelsDownloaded)];
                     for (int n = 0; n < ar.Length; n++)
@@ -202,16 +202,16 @@ namespace RALMEDEX.DASLib.Service
             }
             // The data ends before the requested start, or right at it, so every channel returns
             // an empty array.
-            if ((ulong) (((long) this.FirstSample) + this._data.Length) <= this.GetRequestedStartSport())
+            if ((ulong) (((long) this.FirstSample) + this._data.Length) <= this.GetRequestedStartSpot())
             {
                 signedADC = new short[0];
             }
             else
             {
                 int offset = 0;
-                if (this.GetRequestedStartSport() > this.FirstSample)
+                if (this.GetRequestedStartSpot() > this.FirstSample)
                 {
-                    offset = Convert.ToInt32((ulong) (this.GetRequestedStartSport() - this.FirstSample));
+                    offset = Convert.ToInt32((ulong) (this.GetRequestedStartSpot() - this.FirstSample));
                 }
                 List<short> list = new List<short>(0x400);
                 Trace.Assert(this._data.Length > offset, string.Format("data length: {0} is less than offset: {1}", this._data.Length, offset));

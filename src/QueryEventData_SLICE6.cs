@@ -54,7 +54,7 @@ namespace RALMEDEX.DASLib.Service
         {
             if (recorder is SLICE2_Base<EthernetConnection>)
             {
-                return (((SLICE2_Base<EthernetConnection>)recorder).WhatToDownload as WhatToDownloadSlice2).RequestedStartSport;
+                return (((SLICE2_Base<EthernetConnection>)recorder).WhatToDownload as WhatToDownloadSlice2).RequestedStartSpot;
             }
             else
             {

@@ -63,15 +63,15 @@ namespace RALMEDEX.DASLib.Service
         /// Only AIR recorders over Ethernet or WinUSB are supported; any other recorder throws
         /// NotSupportedException.
         /// </summary>
-        private UInt64 GetRequestedStartSport()
+        private UInt64 GetRequestedStartSpot()
         {
             if (recorder is TSRAIR<EthernetConnection>)
             {
-                return (((recorder as TSRAIR<EthernetConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSport;
+                return (((recorder as TSRAIR<EthernetConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSpot;
             }
             else if (recorder is TSRAIR<WINUSBConnection>)
             {
-                return (((recorder as TSRAIR<WINUSBConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSport;
+                return (((recorder as TSRAIR<WINUSBConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSpot;
             }
             throw new NotSupportedException("GetRequestedStartSport not supported for " + recorder.ConnectString);
         }
@@ -130,7 +130,7 @@ namespace RALMEDEX.DASLib.Service
                 }
             }
 
-            UInt64 startSample = GetRequestedStartSport();
+            UInt64 startSample = GetRequestedStartSpot();
             // chekc to see if the segment requested intersects with the segment that has just been downloaded.
             if (commandStatus == CommandStatus.Success && (FirstSample + (UInt64)_data.Length) >= startSample)
             {
@@ -247,7 +247,7 @@ namespace RALMEDEX.DASLib.Service
             }
             // if the last sample received is before the actual requested start time, or right
             // at it, then there is no data to return for this channel because it is a partial download
-            if ((UInt64)(_data.Length + (Int64)FirstSample) <= GetRequestedStartSport())
+            if ((UInt64)(_data.Length + (Int64)FirstSample) <= GetRequestedStartSpot())
             {
                 signedADC = new Int16[0];
                 return;
@@ -258,9 +258,9 @@ namespace RALMEDEX.DASLib.Service
             Int32 indexOffset = 0;
             // The part of this packet before the requested start is skipped when a channel is
             // read.
-            if (GetRequestedStartSport() > FirstSample)
+            if (GetRequestedStartSpot() > FirstSample)
             {
-                indexOffset = Convert.ToInt32(GetRequestedStartSport() - FirstSample);
+                indexOffset = Convert.ToInt32(GetRequestedStartSpot() - FirstSample);
             }
 
             UInt16 rawSwapped;

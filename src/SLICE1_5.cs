@@ -262,12 +262,12 @@ namespace RALMEDEX.DASLib.Service
             if (TypeCheck2 != null)
             {
                 WhatToDownloadSlice2 target = TypeCheck2.WhatToDownload as WhatToDownloadSlice2;
-                return target.RequestedStartSport;
+                return target.RequestedStartSpot;
             }
             if (TypeCheck != null)
             {
                 WhatToDownloadSlice2 target = TypeCheck.WhatToDownload as WhatToDownloadSlice2;
-                return target.RequestedStartSport;
+                return target.RequestedStartSpot;
             }
             throw new System.NotSupportedException("SLICE1_5::GetRequestedStartSport not supported for " + recorder.ConnectString);
         }

@@ -576,7 +576,7 @@ namespace RALMEDEX.DASLib.Service
             if (s6 != null)
             {
                 var what = s6.WhatToDownload as WhatToDownloadSlice2;
-                return what.RequestedStartSport;
+                return what.RequestedStartSpot;
             }
             throw new System.NotSupportedException("GetRequestedStartSport not supported for " + recorder.ConnectString);
         }

@@ -12,11 +12,11 @@ namespace RALMEDEX.DASLib.Service
     {
         private readonly ulong _numberOfChannels;
         private readonly int _pageSize;
-        private readonly ulong _requestedStartSport;
+        private readonly ulong _requestedStartSpot;
 
-        public ulong RequestedStartSport
+        public ulong RequestedStartSpot
         {
-            get { return _requestedStartSport; }
+            get { return _requestedStartSpot; }
         }
 
         public WhatToDownloadSlice2(DownloadRequest dr, int numberOfChannels, int pageSize)
@@ -31,7 +31,7 @@ namespace RALMEDEX.DASLib.Service
                 EventNumber = dr.EventNumber;
                 SamplesToSkip = dr.SamplesToSkip;
                 StartSample = dr.StartSample;
-                _requestedStartSport = wtds2._requestedStartSport;
+                _requestedStartSpot = wtds2._requestedStartSpot;
             }
             else
             {
@@ -51,10 +51,10 @@ namespace RALMEDEX.DASLib.Service
                 SamplesToSkip = dr.SamplesToSkip;
                 // The start port is rounded down to a whole page. For example, StartSample 10 with
                 // 4 channels and page size 16 gives 40/16 = 2, so the start is 32, while
-                // RequestedStartSport keeps 40.
+                // RequestedStartSpot keeps 40.
                 var start = Math.Truncate((dr.StartSample*(double) numberOfChannels)/pageSize);
                 StartSample = Convert.ToUInt64(start*pageSize);
-                _requestedStartSport = dr.StartSample*(ulong) numberOfChannels;
+                _requestedStartSpot = dr.StartSample*(ulong) numberOfChannels;
             }
         }
 
