@@ -350,9 +350,9 @@ namespace RALMEDEX.DASLib.Service
             {
               DisablePowerSupply(DASInfo.Modules[i].TypeOfModule, (byte)(i + 1));
             }
-            catch (Exception extweet)
+            catch (Exception ex)
             {
-              APILogger.Log("problem disabling power supply", extweet);
+              APILogger.Log("problem disabling power supply", ex);
             }
           }
         }
