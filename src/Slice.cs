@@ -398,11 +398,11 @@ namespace RALMEDEX.DASLib.Service
         {
             var arm = asyncInfo as ArmPacket;
 
-            bool nowLocked = true;
+            bool unlocked = true;
             try
             {
                 Lock();
-                nowLocked = false;
+                unlocked = false;
                 var reader = new SLICEBaseInputReader(this);
                 // Below 7000 mV (7 V) of input, arming is refused unless testingMode is set. The
                 // reading is taken while holding the lock, before any state on the unit changes.
@@ -410,9 +410,9 @@ namespace RALMEDEX.DASLib.Service
                 {
                     // The lock is released before the error callback, and the return skips every
                     // later step, so the unit keeps its previous event list and attributes.
-                    if(!nowLocked)
+                    if(!unlocked)
                     {
-                        nowLocked = true;
+                        unlocked = true;
                         Release();
                     }
                     arm.Error(string.Format("{0}: Input is less than 7 volts", SerialNumber));
@@ -476,9 +476,9 @@ namespace RALMEDEX.DASLib.Service
                 // armed. Failures up to here, except the optional ones, stop before arming.
                 var armCmd = new Arm(this, arm.ArmNowTimeout);
                 armCmd.SyncExecute();
-                if(!nowLocked)
+                if(!unlocked)
                 {
-                    nowLocked = true;
+                    unlocked = true;
                     Release();
                 }
                 // The lock is released before the success callback is raised.
@@ -486,18 +486,18 @@ namespace RALMEDEX.DASLib.Service
             }
             catch (CanceledException)
             {
-                if(!nowLocked)
+                if(!unlocked)
                 {
-                    nowLocked = true;
+                    unlocked = true;
                     Release();
                 }
                 arm.Cancel();
             }
             catch (CommandException cmdEx)
             {
-                if(!nowLocked)
+                if(!unlocked)
                 {
-                    nowLocked = true;
+                    unlocked = true;
                     Release();
                 }
                 // ErrorOccurred and Disconnected both map to the disconnect message. Every other
@@ -513,9 +513,9 @@ namespace RALMEDEX.DASLib.Service
             }
             catch (Exception ex)
             {
-                if(!nowLocked)
+                if(!unlocked)
                 {
-                    nowLocked = true;
+                    unlocked = true;
                     Release();
                 }
                 // The shorted-trigger case is recognised only by this text in the exception
@@ -531,9 +531,9 @@ namespace RALMEDEX.DASLib.Service
             }
             finally
             {
-                if(!nowLocked)
+                if(!unlocked)
                 {
-                    nowLocked = true;
+                    unlocked = true;
                     Release();
                 }
             }
