@@ -312,30 +312,30 @@ namespace RALMEDEX.DASLib.Service
             // to the device.
             if (this.IsCommandSupported(DASLib.Communication.ProtocolLimited.Commands.InitializeHardwareLines) && DoStrictCheck)
             {
-                RALMEDEX.DASLib.Command.SLICE.InitializeHardwareLines intro = new RALMEDEX.DASLib.Command.SLICE.InitializeHardwareLines(this, 6000);
-                RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute sett = new RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute(this, 120000);
-                RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute strt = new RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute(this, 120000);
+                RALMEDEX.DASLib.Command.SLICE.InitializeHardwareLines initLines = new RALMEDEX.DASLib.Command.SLICE.InitializeHardwareLines(this, 6000);
+                RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute setInvertStart = new RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute(this, 120000);
+                RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute setInvertTrigger = new RALMEDEX.DASLib.Command.SLICE.SetSystemAttribute(this, 120000);
                 try
                 {
                     // Each attribute is queued on its own command object. The two set commands run
                     // before InitializeHardwareLines, so the line inversion is in place when the
                     // lines are initialized.
-                    sett.SetValue(RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SystemAttributes.InvertStart, (byte)(this.InvertStart ? 1 : 0), true );  // size 1B
-                    strt.SetValue(RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SystemAttributes.InvertTrigger, (byte)(this.InvertTrigger ? 1 : 0), true );  // size 1B
-                    sett.SyncExecute();
-                    strt.SyncExecute();
-                    intro.SyncExecute();
+                    setInvertStart.SetValue(RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SystemAttributes.InvertStart, (byte)(this.InvertStart ? 1 : 0), true );  // size 1B
+                    setInvertTrigger.SetValue(RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SystemAttributes.InvertTrigger, (byte)(this.InvertTrigger ? 1 : 0), true );  // size 1B
+                    setInvertStart.SyncExecute();
+                    setInvertTrigger.SyncExecute();
+                    initLines.SyncExecute();
                 }
                 catch (Exception e)
                 {
                     // A failure is mapped to a shorted-line exception only when the initialize
                     // command reports a short. Any other failure, including one from the set
                     // commands, is rethrown.
-                    if (intro.StartRecordShorted)
+                    if (initLines.StartRecordShorted)
                     {
                         throw new StartShortedException(String.Format(DASResource.Strings.StartRecordShorted, this.SerialNumber));
                     }
-                    else if (intro.TriggerInputShorted)
+                    else if (initLines.TriggerInputShorted)
                     {
                         throw new TriggerShortedException(String.Format(DASResource.Strings.TriggerShorted, this.SerialNumber));
                     }
