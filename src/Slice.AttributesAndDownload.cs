@@ -60,16 +60,16 @@ namespace RALMEDEX.DASLib.Service
             {
                 QueryArmAttribute query = new QueryArmAttribute(this) { Key = ArmAndEventAttributes.LevelTriggerT0AdjustmentSamples };
                 query.SyncExecute();
-                int?[] revolvedLevelTriggerT0AdjustmentSamples = query.Value as int?[];
+                int?[] receivedLevelTriggerT0AdjustmentSamples = query.Value as int?[];
                 // Adjustments are reported only for channels whose level trigger fired. A channel
                 // that did not fire gets null, even if the hardware sent a value for it. The flag
                 // array must be at least as long as the adjustment array.
                 bool[] seen = GetLevelTriggerSeen();
-                int?[] returnValue = new int?[revolvedLevelTriggerT0AdjustmentSamples.Length];
+                int?[] returnValue = new int?[receivedLevelTriggerT0AdjustmentSamples.Length];
                 for (int ch = 0; ch < returnValue.Length; ++ch)
                 {
                     returnValue[ch] = (seen[ch])
-                        ? revolvedLevelTriggerT0AdjustmentSamples[ch]
+                        ? receivedLevelTriggerT0AdjustmentSamples[ch]
                         : (int?)null;
                 }
                 return returnValue;
