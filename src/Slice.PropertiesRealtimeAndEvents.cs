@@ -1262,7 +1262,7 @@ namespace RALMEDEX.DASLib.Service
                         actualSampleRate = 10000;
                     }
 
-                    int module_index = 0;
+                    int das_channel_index = 0;
                     for (int modules = 0; modules < nModules; modules++)
                     {
                         DASModule one_module = cd.Modules[modules];
@@ -1310,19 +1310,19 @@ namespace RALMEDEX.DASLib.Service
                             // past the end of the device array falls back to 0 or false.
                             if (ltt0as == null)
                                 one_channel.LevelTriggerT0AdjustmentSamples = 0;
-                            else if (module_index < ltt0as.Length)
-                                one_channel.LevelTriggerT0AdjustmentSamples = ltt0as[module_index];
+                            else if (das_channel_index < ltt0as.Length)
+                                one_channel.LevelTriggerT0AdjustmentSamples = ltt0as[das_channel_index];
                             else
                                 one_channel.LevelTriggerT0AdjustmentSamples = 0;
 
                             if (ltSeen == null)
                                 one_channel.LevelTriggerSeen = false;
-                            else if (module_index < ltSeen.Length)
-                                one_channel.LevelTriggerSeen = ltSeen[module_index];
+                            else if (das_channel_index < ltSeen.Length)
+                                one_channel.LevelTriggerSeen = ltSeen[das_channel_index];
                             else
                                 one_channel.LevelTriggerSeen = false;
 
-                            ++module_index;
+                            ++das_channel_index;
                             progress.Step();
                         }
 
