@@ -56,15 +56,15 @@ namespace RALMEDEX.DASLib.Service
 
         private void PushLeftOverData(ushort[] daters)
         {
-            SLICE2<WINUSBConnection> dasSource = base.recorder as SLICE2<WINUSBConnection>;
-            SLICE2<EthernetConnection> dasFrom = base.recorder as SLICE2<EthernetConnection>;
-            if (dasSource != null)
+            SLICE2<WINUSBConnection> usbSlice2 = base.recorder as SLICE2<WINUSBConnection>;
+            SLICE2<EthernetConnection> ethernetSlice2 = base.recorder as SLICE2<EthernetConnection>;
+            if (usbSlice2 != null)
             {
-                dasSource.PushLeftOverData(daters);
+                usbSlice2.PushLeftOverData(daters);
             }
-            else if (dasFrom != null)
+            else if (ethernetSlice2 != null)
             {
-                dasFrom.PushLeftOverData(daters);
+                ethernetSlice2.PushLeftOverData(daters);
             }
         }
 
