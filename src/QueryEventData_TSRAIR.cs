@@ -81,15 +81,15 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         private void PushLeftOverData(UInt16[] daters)
         {
-            TSRAIR<WINUSBConnection> w = recorder as TSRAIR<WINUSBConnection>;
-            TSRAIR<EthernetConnection> e = recorder as TSRAIR<EthernetConnection>;
-            if (w != null)
+            TSRAIR<WINUSBConnection> usbTsrAir = recorder as TSRAIR<WINUSBConnection>;
+            TSRAIR<EthernetConnection> ethernetTsrAir = recorder as TSRAIR<EthernetConnection>;
+            if (usbTsrAir != null)
             {
-                w.PushLeftOverData(daters);
+                usbTsrAir.PushLeftOverData(daters);
             }
-            else if (e != null)
+            else if (ethernetTsrAir != null)
             {
-                e.PushLeftOverData(daters);
+                ethernetTsrAir.PushLeftOverData(daters);
             }
         }
 
@@ -176,30 +176,30 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         private UInt16[] PopLeftOverData()
         {
-            TSRAIR<WINUSBConnection> ss = recorder as TSRAIR<WINUSBConnection>;
-            TSRAIR<EthernetConnection> sss = recorder as TSRAIR<EthernetConnection>;
-            SLICE6<EthernetConnection> s = recorder as SLICE6<EthernetConnection>;
-            SLICE6DB<EthernetConnection> b = recorder as SLICE6DB<EthernetConnection>;
-            TSRAIR<EthernetConnection> y = recorder as TSRAIR<EthernetConnection>;
-            if (ss != null)
+            TSRAIR<WINUSBConnection> usbTsrAir = recorder as TSRAIR<WINUSBConnection>;
+            TSRAIR<EthernetConnection> ethernetTsrAir = recorder as TSRAIR<EthernetConnection>;
+            SLICE6<EthernetConnection> slice6 = recorder as SLICE6<EthernetConnection>;
+            SLICE6DB<EthernetConnection> slice6DB = recorder as SLICE6DB<EthernetConnection>;
+            TSRAIR<EthernetConnection> tsrAir = recorder as TSRAIR<EthernetConnection>;
+            if (usbTsrAir != null)
             {
-                return ss.PopLeftOverData();
+                return usbTsrAir.PopLeftOverData();
             }
-            else if (sss != null)
+            else if (ethernetTsrAir != null)
             {
-                return sss.PopLeftOverData();
+                return ethernetTsrAir.PopLeftOverData();
             }
-            else if (s != null)
+            else if (slice6 != null)
             {
-                return s.PopLeftOverData();
+                return slice6.PopLeftOverData();
             }
-            else if (b != null)
+            else if (slice6DB != null)
             {
-                return b.PopLeftOverData();
+                return slice6DB.PopLeftOverData();
             }
-            else if (y != null)
+            else if (tsrAir != null)
             {
-                return y.PopLeftOverData();
+                return tsrAir.PopLeftOverData();
             }
             else
             {
@@ -310,12 +310,12 @@ namespace RALMEDEX.DASLib.Service
                 // words of a partial row at the end are not.
                 for (var i = 0; i < _data.Length; ++i)
                 {
-                    Int32 crackedIndex = i % ChannelsDownloaded;
+                    Int32 channelIndex = i % ChannelsDownloaded;
                     // Only swaps the bytes, with no offset, unlike GetChannelData, so these values
                     // differ from those in the report.
                     Int16 signedAdc = (Int16)((0xFF00 & ((UInt16)_data[i] << 8)) | (0xFF & (_data[i] >> 8)));
                     text.Append(signedAdc);
-                    if ((ChannelsDownloaded - 1) == crackedIndex)
+                    if ((ChannelsDownloaded - 1) == channelIndex)
                     {
                         outfile.WriteLine(text.ToString());
                         text.Clear();
@@ -338,21 +338,21 @@ namespace RALMEDEX.DASLib.Service
 
                 for (var i = 0; i < (Int32)_samplesDownloaded; ++i)
                 {
-                    Int32 crackedIndex = i % ChannelsDownloaded;
+                    Int32 channelIndex = i % ChannelsDownloaded;
                     // Starts a record in the last six positions of a frame, and only when 12 words
                     // remain, so reads never go past the end of the array.
                     if (((i % ChannelsDownloaded) >= ChannelsDownloaded - 6) && (i + 12 <= (Int32)_samplesDownloaded))
                     {
                         UInt16 crc = _data[i];
-                        UInt16 wh = _data[i + 1];
+                        UInt16 word3 = _data[i + 1];
 
-                        UInt16 t = _data[i + 2];
-                        UInt16 iam = _data[i + 3];
-                        UInt16 a = _data[i+4];
+                        UInt16 word2 = _data[i + 2];
+                        UInt16 word1 = _data[i + 3];
+                        UInt16 word0 = _data[i+4];
                         // Four 16-bit words are combined from the most significant to the least.
-                        // For example, wh=0, t=0, iam=1, a=2 gives 65538. A top bit in wh
+                        // For example, word3=0, word2=0, word1=1, word0=2 gives 65538. A top bit in word3
                         // overflows the long into a negative value.
-                        long stamp = a + iam * 65536L + t * 65536L * 65536L + wh * 65536L * 65536L * 65536L;
+                        long stamp = word0 + word1 * 65536L + word2 * 65536L * 65536L + word3 * 65536L * 65536L * 65536L;
                         text.Append((i / ChannelsDownloaded).ToString());
                         text.Append(",");
                         text.Append(crc);
