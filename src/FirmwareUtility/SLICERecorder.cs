@@ -1160,14 +1160,14 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
             cmd.LastSample = LastSample;
             cmd.ChannelsDownloaded = TotalChannels;
 
-            ulong useme = 0;
+            ulong samplesCopied = 0;
             adc = null;
 
             // The unit can return fewer samples than asked for, so downloading repeats until the
-            // whole range is filled. Each pass appends at offset useme.
-            while (useme < TotalSamplesTransfered)
+            // whole range is filled. Each pass appends at offset samplesCopied.
+            while (samplesCopied < TotalSamplesTransfered)
             {
-                cmd.FirstSample = FirstSample + useme;
+                cmd.FirstSample = FirstSample + samplesCopied;
                 cmd.SyncExecute();
 
                 ulong samplesRecieved = 0;
@@ -1189,9 +1189,9 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                     // The copy is cut to what is still missing. For example, with 1000 wanted and
                     // 400 per reply, passes at 0 and 400 copy 400 each, and the pass at 800 copies
                     // only 200. Offsets and lengths are in bytes, twice the sample counts.
-                    Buffer.BlockCopy(data, 0, adc[x], (int)(2*(useme)),data.Length>(int)(TotalSamplesTransfered-useme)? (int)(2*(TotalSamplesTransfered-useme)):2*data.Length);
+                    Buffer.BlockCopy(data, 0, adc[x], (int)(2*(samplesCopied)),data.Length>(int)(TotalSamplesTransfered-samplesCopied)? (int)(2*(TotalSamplesTransfered-samplesCopied)):2*data.Length);
                 }
-                useme += samplesRecieved;
+                samplesCopied += samplesRecieved;
             }
 
         }
