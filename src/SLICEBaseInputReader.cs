@@ -104,13 +104,13 @@ namespace RALMEDEX.DASLib.Service
 
         private void DisableBackupPower()
         {
-            var enableBackupPowerSwitchCommand
+            var disableBackupPowerSwitchCommand
                      = new SetSwitchImmediate(comm)
                      {
                          Switch = (byte)DASBaseCommand.Switches.m_SW_ACTIVATE_EXT_BATT,
                          Setting = (byte)DASBaseCommand.SwitchState.SW_OPEN
                      };
-            enableBackupPowerSwitchCommand.SyncExecute();
+            disableBackupPowerSwitchCommand.SyncExecute();
         }
     }
 }
