@@ -165,10 +165,8 @@ namespace RALMEDEX.DASLib.Service
                 if (ChannelActions[i].RemoveOffset)
                 {
                     rawChannelList[arrayIndex] = (byte)ChannelActions[i].DASChannelNumber;
-                    zeroTarget[arrayIndex] = 0;
-                    // The tolerance reuses MIN_CALLBACK_UPDATE_TIME, so changing that constant
-                    // also changes the zeroing tolerance.
-                    targetTolerance[arrayIndex] = MIN_CALLBACK_UPDATE_TIME;
+                    zeroTarget[arrayIndex] = ZeroTargetValue;
+                    targetTolerance[arrayIndex] = TargetToleranceValue;
                     ++arrayIndex;
                 }
             }
