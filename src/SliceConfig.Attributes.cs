@@ -554,9 +554,7 @@ namespace RALMEDEX.DASLib.Service
                     cmd.Key = ArmAndEventAttributes.EVENT_FAULT_FLAGS;
                     cmd.SyncExecute();
                     // should come back a number
-                    var faultFlags = cmd.Value;
-
-                    return (UInt16)faultFlags;
+                    return (UInt16)cmd.Value;
                 }
                 else
                 {
@@ -578,9 +576,7 @@ namespace RALMEDEX.DASLib.Service
                     cmd.Key = ArmAndEventAttributes.EVENT_ARM_ATTEMPTS;
                     cmd.SyncExecute();
                     // should come back a number
-                    var faultFlags = cmd.Value;
-
-                    return (byte)faultFlags;
+                    return (byte)cmd.Value;
                 }
                 else
                 {
