@@ -454,27 +454,27 @@ namespace RALMEDEX.DASLib.Service
 
         private void SetArmAttribute(AttributeTypes.ArmAndEventAttributes key, RecordingMode value)
         {
-            SetArmAttribute((AttributeTypes.ArmAndEventAttributes)key, (byte)value, true);
+            SetArmAttribute(key, (byte)value, true);
         }
 
         private void SetArmAttribute(AttributeTypes.ArmAndEventAttributes key, uint value)
         {
-            SetArmAttribute((AttributeTypes.ArmAndEventAttributes)key, (UInt32)value, true);
+            SetArmAttribute(key, value, true);
         }
 
         private void SetArmAttribute(AttributeTypes.ArmAndEventAttributes key, float value)
         {
-            SetArmAttribute((AttributeTypes.ArmAndEventAttributes)key, (float)value, true);
+            SetArmAttribute(key, value, true);
         }
 
         private void SetArmAttribute(AttributeTypes.ArmAndEventAttributes key, string value)
         {
-            SetArmAttribute((AttributeTypes.ArmAndEventAttributes)key, (string)value, true);
+            SetArmAttribute(key, value, true);
         }
 
         private void SetArmAttribute(AttributeTypes.ArmAndEventAttributes key, ulong value)
         {
-            SetArmAttribute((AttributeTypes.ArmAndEventAttributes)key, (ulong)value, true);
+            SetArmAttribute(key, value, true);
         }
 
         private void GetArmAttribute(AttributeTypes.ArmAndEventAttributes key, out RecordingMode value)

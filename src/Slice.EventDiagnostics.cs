@@ -328,7 +328,7 @@ namespace RALMEDEX.DASLib.Service
                             results[idx].FinalOffsetADC = offsetAfterRemove[idx];
                             // A zero offset-after-removal falls back to the FinalOffsets value for
                             // that channel, when one exists at that index.
-                            if ((int?)(results[idx].FinalOffsetADC) == 0 && offsetOperation != null)
+                            if (results[idx].FinalOffsetADC == 0 && offsetOperation != null)
                             {
                                 if (idx < offsetOperation.Length)
                                     results[idx].FinalOffsetADC = offsetOperation[idx];

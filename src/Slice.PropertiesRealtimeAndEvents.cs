@@ -213,7 +213,7 @@ namespace RALMEDEX.DASLib.Service
             get
             {
                 // AutoArmStatus only wraps _AutoArmStatus and does no checking of its own.
-                return _AutoArmStatus; ;
+                return _AutoArmStatus;
             }
             set
             {

@@ -201,7 +201,7 @@ namespace RALMEDEX.DASLib.Service
             }
 
             var cmd = new Command.SLICE.RetrieveSampleAverage(this);
-            cmd.DeviceID = (byte)0x00;
+            cmd.DeviceID = 0;
             // Samples to average is one thirtieth of the armed sample rate, truncated to ushort;
             // at 30000 samples per second that gives 1000 samples, and any rate below 30 truncates
             // to 0 and is raised to 1 below.
@@ -234,7 +234,7 @@ namespace RALMEDEX.DASLib.Service
                         // Removed offset in ADC counts is the measured offset converted to counts
                         // minus the final offset; with 12 mV measured at 0.004 mV per count and a
                         // final offset of 50, this gives 3000 - 50 = 2950.
-                        results[i].RemovedOffsetADC = Convert.ToInt32((results[i].MeasuredOffsetMilliVolts.Value/results[i].ScalefactorMilliVoltsPerADC) - (double)results[i].FinalOffsetADC.Value);
+                        results[i].RemovedOffsetADC = Convert.ToInt32((results[i].MeasuredOffsetMilliVolts.Value/results[i].ScalefactorMilliVoltsPerADC) - results[i].FinalOffsetADC.Value);
                     }
                 }
                 catch (Exception)
@@ -255,7 +255,7 @@ namespace RALMEDEX.DASLib.Service
             if (channelCount == 0)
                 return;
             var cmd = new Command.SLICE.MeasureChannelNoiseStatistic(this);
-            cmd.DeviceID = (byte)0;
+            cmd.DeviceID = 0;
             var rawChannelList = new byte[channelCount];
             var useGainOfOne = new bool[channelCount];
             int arrayIndex = 0;
@@ -300,7 +300,7 @@ namespace RALMEDEX.DASLib.Service
             if (channelCount == 0)
                 return;
             var cmd = new Command.SLICE.QueryChannelCalSignalResults(this);
-            cmd.DeviceID = (byte)0;
+            cmd.DeviceID = 0;
             var rawChannelList = new byte[channelCount];
             int arrayIndex = 0;
             for (int i = 0; i < ChannelActions.Length; i++)
@@ -377,7 +377,7 @@ namespace RALMEDEX.DASLib.Service
                 if (channelCount <= 0)
                     return;
                 var cmd = new Command.SLICE.QueryChannelShuntResults(this);
-                cmd.DeviceID = (byte)0;
+                cmd.DeviceID = 0;
                 var rawChannelList = new byte[channelCount];
                 var arrayIndex = 0;
                 for (int i = 0; i < ChannelActions.Length; i++)
@@ -487,7 +487,7 @@ namespace RALMEDEX.DASLib.Service
                 if (channelCount <= 0)
                     return;
                 var cmd = new Command.SLICE.MeasureStackChannelBridgeResistance(this);
-                cmd.DeviceID = (byte)0;
+                cmd.DeviceID = 0;
                 var rawChannelList = new byte[channelCount];
                 var arrayIndex = 0;
                 for (int i = 0; i < ChannelActions.Length; i++)
