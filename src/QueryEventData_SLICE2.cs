@@ -101,7 +101,7 @@ namespace RALMEDEX.DASLib.Service
                 // carried over.
                 if (this.FirstSample > requestedStartSpot)
                 {
-                    int wholeFrames = Convert.ToInt32(Math.Truncate((double) (((double) this._data.Length) / ((double) base.ChannelsDownloaded))));
+                    int wholeFrames = Convert.ToInt32(Math.Truncate(((double) this._data.Length) / ((double) base.ChannelsDownloaded)));
                     ushort[] daters = new ushort[this._data.Length - (wholeFrames * base.ChannelsDownloaded)];
                     for (int k = 0; k < daters.Length; k++)
                     {
@@ -114,8 +114,8 @@ namespace RALMEDEX.DASLib.Service
                     // Otherwise, skip the samples before the requested start, then carry over the
                     // tail past the last whole frame. Example: first sample 100, start 103, 20
                     // samples, 4 channels: offset 3, 17 remain, 4 frames, 1 sample carried.
-                    int offset = Convert.ToInt32((ulong) (requestedStartSpot - this.FirstSample));
-                    int frames = Convert.ToInt32(Math.Truncate((double) ((((double) this._data.Length) - offset) / ((double) base.ChannelsDownloaded))));
+                    int offset = Convert.ToInt32(requestedStartSpot - this.FirstSample);
+                    int frames = Convert.ToInt32(Math.Truncate((((double) this._data.Length) - offset) / ((double) base.ChannelsDownloaded)));
                     ushort[] ar = new ushort[(this._data.Length - offset) - (frames * base.ChannelsDownloaded)];
                     for (int n = 0; n < ar.Length; n++)
                     {
@@ -211,13 +211,13 @@ namespace RALMEDEX.DASLib.Service
                 int offset = 0;
                 if (this.GetRequestedStartSpot() > this.FirstSample)
                 {
-                    offset = Convert.ToInt32((ulong) (this.GetRequestedStartSpot() - this.FirstSample));
+                    offset = Convert.ToInt32(this.GetRequestedStartSpot() - this.FirstSample);
                 }
                 List<short> list = new List<short>(0x400);
                 Trace.Assert(this._data.Length > offset, string.Format("data length: {0} is less than offset: {1}", this._data.Length, offset));
                 // Only whole frames are decoded. A trailing partial frame is left out here, and
                 // WholePackagePost carries it into the next packet.
-                int frameCount = Convert.ToInt32(Math.Truncate((double) ((((double) (this._data.Length - offset)) / ((double) base.ChannelsDownloaded)))));
+                int frameCount = Convert.ToInt32(Math.Truncate(((double) (this._data.Length - offset)) / ((double) base.ChannelsDownloaded)));
                 for (int i = 0; i < frameCount; i++)
                 {
                     ushort rawValue = this._data[((i * base.ChannelsDownloaded) + channel) + offset];
@@ -225,7 +225,7 @@ namespace RALMEDEX.DASLib.Service
                     // bits, turning the offset-binary value into signed. Example: raw 0x0080 swaps
                     // to 0x8000, plus 0x8000 gives 0x0000, so 0. Raw 0x0000 gives 0x8000, read as
                     // -32768.
-                    list.Add((short) ((((((rawValue & 0xff) << 8) | ((rawValue >> 8) & 0xff)) + ((ushort) 0x8000))) & 0xffff));
+                    list.Add((short) ((((((rawValue & 0xff) << 8) | ((rawValue >> 8) & 0xff)) + 0x8000)) & 0xffff));
                 }
                 signedADC = list.ToArray();
             }

@@ -114,7 +114,7 @@ namespace RALMEDEX.DASLib.Service
                 }
                 else
                 {
-                    Int32 iSpot = Convert.ToInt32((ulong)(requestedStartSpot - FirstSample));
+                    Int32 iSpot = Convert.ToInt32(requestedStartSpot - FirstSample);
                     Int32 iComplete = Convert.ToInt32(Math.Truncate(((double)_data.Length - (double)iSpot) / (double)((this.ChannelsDownloaded))));
                     ushort[] dataSaved = new ushort[_data.Length - iSpot - iComplete * this.ChannelsDownloaded];
                     for (int i = 0; i < dataSaved.Length; i++)
@@ -189,7 +189,7 @@ namespace RALMEDEX.DASLib.Service
 
             if (GetRequestedStartSpot() > FirstSample)
             {
-                iSpot = Convert.ToInt32((ulong)(GetRequestedStartSpot() - FirstSample));
+                iSpot = Convert.ToInt32(GetRequestedStartSpot() - FirstSample);
             }
             ushort sd;
             List<Int16> workList = new List<Int16>(1024);
@@ -197,7 +197,7 @@ namespace RALMEDEX.DASLib.Service
             // Only complete rows past the offset are decoded, so a partial row never yields a
             // value for just some of the channels.
             Int32 iLoop = Convert.ToInt32(Math.Truncate((double)(_data.Length-iSpot) / (double)(this.ChannelsDownloaded)));
-            for (Int32 i = 0; i < ((int)iLoop); i++)
+            for (Int32 i = 0; i < iLoop; i++)
             {
 
                 sd = _data[i * this.ChannelsDownloaded + channel+iSpot];
@@ -214,7 +214,7 @@ namespace RALMEDEX.DASLib.Service
             // The output length is the sample count of this packet only. The index plus that count
             // must stay within _data, which also holds the carried-over values.
             data = new ushort[_samplesDownloaded];
-            for (int i = 0; i < (int)data.Length; i++)
+            for (int i = 0; i < data.Length; i++)
             {
                 data[i] = _data[i + index];
             }

@@ -107,7 +107,7 @@ namespace RALMEDEX.DASLib.Service
                 int index = (int)response.Status;
 
                 APILogger.LogString("QueryEventData.WholePackagePost: reporting failure, status==" 
-                    + RALMEDEX.DASLib.Command.CommandPacketBase.StatusLabels[(int) index]
+                    + RALMEDEX.DASLib.Command.CommandPacketBase.StatusLabels[index]
                     + " (0x" + index.ToString("X") + ")");
 
                 commandStatus = CommandStatus.Failure;
@@ -167,7 +167,7 @@ namespace RALMEDEX.DASLib.Service
 
 
             // perform the user's callback
-            return UserCallback((ICommandReport)report);
+            return UserCallback(report);
         }
 
         /// <summary>
@@ -313,7 +313,7 @@ namespace RALMEDEX.DASLib.Service
                     Int32 channelIndex = i % ChannelsDownloaded;
                     // Only swaps the bytes, with no offset, unlike GetChannelData, so these values
                     // differ from those in the report.
-                    Int16 signedAdc = (Int16)((0xFF00 & ((UInt16)_data[i] << 8)) | (0xFF & (_data[i] >> 8)));
+                    Int16 signedAdc = (Int16)((0xFF00 & (_data[i] << 8)) | (0xFF & (_data[i] >> 8)));
                     text.Append(signedAdc);
                     if ((ChannelsDownloaded - 1) == channelIndex)
                     {
