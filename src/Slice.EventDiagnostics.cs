@@ -370,8 +370,8 @@ namespace RALMEDEX.DASLib.Service
                 {
                     queryEvt.Key = ArmAndEventAttributes.NoisePercentFullScale;
                     queryEvt.SyncExecute();
-                    float[] noiseResistance = queryEvt.Value as float[];
-                    if (noiseResistance == null || noiseResistance.Length != results.Length)
+                    float[] noise = queryEvt.Value as float[];
+                    if (noise == null || noise.Length != results.Length)
                     {
                         for (int i = 0; i < results.Length; i++)
                         {
@@ -385,7 +385,7 @@ namespace RALMEDEX.DASLib.Service
                             // Scales the stored noise value by MinBridgeResistanceOhms over 32768
                             // counts, e.g. a minimum of 350 and a value of 100 gives 350 * 100 /
                             // 32768 = 1.068.
-                            results[i].NoisePercentFullScale = (MinBridgeResistanceOhms * noiseResistance[i]) / 32768.0;
+                            results[i].NoisePercentFullScale = (MinBridgeResistanceOhms * noise[i]) / 32768.0;
                         }
                     }
                 }

@@ -586,9 +586,9 @@ namespace RALMEDEX.DASLib.Service
                 setRate.SyncExecute();
 
                 // 1/5 second of data
-                float time1 = (float)samplesPerSecond / 5;
+                float fifthSecondOfSamples = (float)samplesPerSecond / 5;
                 SetArmAttribute setTimeSpan = new SetArmAttribute(this);
-                setTimeSpan.SetValue(AttributeTypes.ArmAndEventAttributes.ArmTimeSpan, time1);
+                setTimeSpan.SetValue(AttributeTypes.ArmAndEventAttributes.ArmTimeSpan, fifthSecondOfSamples);
                 setTimeSpan.SyncExecute();
 
                 // start tha real time activity
