@@ -711,7 +711,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
                 foreach (string ua in uas)
                 {
                     attributes.Add((AttributeTypes.SliceUserAttributes)((ushort)count),              // key
-                                       (object)ua                                 // value
+                                       ua                                         // value
                                       );
                     int position = count;
                     keys.Add(count++);  //add one for the next one
@@ -739,7 +739,7 @@ namespace RALMEDEX.DASLib.Service.FirmwareUtility
             {
                 AttributeTypes.ArmAndEventAttributes CurrentAttribute = (AttributeTypes.ArmAndEventAttributes)key;
                 QueryArmAttribute CurrentAttributeQuery = new QueryArmAttribute(unit);
-                CurrentAttributeQuery.Key = (AttributeTypes.ArmAndEventAttributes)(int)key;
+                CurrentAttributeQuery.Key = (AttributeTypes.ArmAndEventAttributes)key;
                 CurrentAttributeQuery.SyncExecute();
                 attributes.Add(CurrentAttribute, CurrentAttributeQuery.Value);
                 keys.Add((int)key);
