@@ -55,9 +55,9 @@ namespace RALMEDEX.DASLib.Service
                 // The count is cast to int for the array sizes. The loop index is a ushort, so it
                 // only counts correctly up to 65535 events.
                 var eventGuids = new System.Guid[(int)count];
-                var eventDowloaded = new bool[(int)count];
+                var eventDownloaded = new bool[(int)count];
                 var faultFlags = new ushort[(int)count];
-                var armAttemps = new byte[(int)count];
+                var armAttempts = new byte[(int)count];
                 var query = new QueryEventAttribute(this);
                 var eventFaultQuery = new QueryEventAttribute(this);
                 var armAttemptsQuery = new QueryEventAttribute(this);
@@ -77,7 +77,7 @@ namespace RALMEDEX.DASLib.Service
                     // The defaults stay at 0 when the device lacks the needed command or a
                     // per-event query fails.
                     faultFlags[index] = 0;
-                    armAttemps[index] = 0;
+                    armAttempts[index] = 0;
 
                     // Fault flags, download state and arm attempts are only queried on devices
                     // that support DownloadFlags. Arm attempts also need ArmAndEventAttribute.
@@ -98,7 +98,7 @@ namespace RALMEDEX.DASLib.Service
                             // here is logged and leaves the event marked as not downloaded.
                             var config = GetConfigAttributes(this);
                             uint eventConfigSize = 0;
-                            eventDowloaded[index] = config.EventHasBeenDownloaded(index, out eventConfigSize);
+                            eventDownloaded[index] = config.EventHasBeenDownloaded(index, out eventConfigSize);
                         }
                         catch (Exception ex)
                         {
@@ -111,7 +111,7 @@ namespace RALMEDEX.DASLib.Service
                             {
                                 armAttemptsQuery.EventNumber = index;
                                 armAttemptsQuery.SyncExecute();
-                                armAttemps[index] = (byte)armAttemptsQuery.Value;
+                                armAttempts[index] = (byte)armAttemptsQuery.Value;
                             }
                             catch (Exception ex)
                             {
@@ -123,8 +123,8 @@ namespace RALMEDEX.DASLib.Service
 
                 this.EventGuids = eventGuids;
                 this.FaultFlags = faultFlags;
-                this.ArmAttempts = armAttemps;
-                this.EventDownloadedStatus = eventDowloaded;
+                this.ArmAttempts = armAttempts;
+                this.EventDownloadedStatus = eventDownloaded;
             }
             catch (CommandException cx)
             {

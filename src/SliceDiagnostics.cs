@@ -277,10 +277,10 @@ namespace RALMEDEX.DASLib.Service
             {
                 if (ChannelActions[i].MeasureNoise)
                 {
-                    var standardDevation = cmd.StandardDeviation[arrayIndex];
+                    var standardDeviation = cmd.StandardDeviation[arrayIndex];
                     // Noise is the standard deviation as a percentage of 32768 counts; a deviation
                     // of 327.68 counts gives 1%.
-                    var percentNoise      = (100f * standardDevation) / 32768;
+                    var percentNoise      = (100f * standardDeviation) / 32768;
                     results[i].NoisePercentFullScale = percentNoise;
                     ++arrayIndex;
                 }
