@@ -63,15 +63,15 @@ namespace RALMEDEX.DASLib.Service
         /// Only AIR recorders over Ethernet or WinUSB are supported; any other recorder throws
         /// NotSupportedException.
         /// </summary>
-        private UInt64 GetRequestedStartSport()
+        private UInt64 GetRequestedStartSpot()
         {
             if (recorder is TSRAIR<EthernetConnection>)
             {
-                return (((recorder as TSRAIR<EthernetConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSport;
+                return (((recorder as TSRAIR<EthernetConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSpot;
             }
             else if (recorder is TSRAIR<WINUSBConnection>)
             {
-                return (((recorder as TSRAIR<WINUSBConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSport;
+                return (((recorder as TSRAIR<WINUSBConnection>).WhatToDownload) as WhatToDownloadSlice2).RequestedStartSpot;
             }
             throw new NotSupportedException("GetRequestedStartSport not supported for " + recorder.ConnectString);
         }
@@ -81,15 +81,15 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         private void PushLeftOverData(UInt16[] daters)
         {
-            TSRAIR<WINUSBConnection> w = recorder as TSRAIR<WINUSBConnection>;
-            TSRAIR<EthernetConnection> e = recorder as TSRAIR<EthernetConnection>;
-            if (w != null)
+            TSRAIR<WINUSBConnection> usbTsrAir = recorder as TSRAIR<WINUSBConnection>;
+            TSRAIR<EthernetConnection> ethernetTsrAir = recorder as TSRAIR<EthernetConnection>;
+            if (usbTsrAir != null)
             {
-                w.PushLeftOverData(daters);
+                usbTsrAir.PushLeftOverData(daters);
             }
-            else if (e != null)
+            else if (ethernetTsrAir != null)
             {
-                e.PushLeftOverData(daters);
+                ethernetTsrAir.PushLeftOverData(daters);
             }
         }
 
@@ -107,7 +107,7 @@ namespace RALMEDEX.DASLib.Service
                 int index = (int)response.Status;
 
                 APILogger.LogString("QueryEventData.WholePackagePost: reporting failure, status==" 
-                    + RALMEDEX.DASLib.Command.CommandPacketBase.StatusLabels[(int) index]
+                    + RALMEDEX.DASLib.Command.CommandPacketBase.StatusLabels[index]
                     + " (0x" + index.ToString("X") + ")");
 
                 commandStatus = CommandStatus.Failure;
@@ -130,7 +130,7 @@ namespace RALMEDEX.DASLib.Service
                 }
             }
 
-            UInt64 startSample = GetRequestedStartSport();
+            UInt64 startSample = GetRequestedStartSpot();
             // chekc to see if the segment requested intersects with the segment that has just been downloaded.
             if (commandStatus == CommandStatus.Success && (FirstSample + (UInt64)_data.Length) >= startSample)
             {
@@ -167,7 +167,7 @@ namespace RALMEDEX.DASLib.Service
 
 
             // perform the user's callback
-            return UserCallback((ICommandReport)report);
+            return UserCallback(report);
         }
 
         /// <summary>
@@ -176,30 +176,30 @@ namespace RALMEDEX.DASLib.Service
         /// </summary>
         private UInt16[] PopLeftOverData()
         {
-            TSRAIR<WINUSBConnection> ss = recorder as TSRAIR<WINUSBConnection>;
-            TSRAIR<EthernetConnection> sss = recorder as TSRAIR<EthernetConnection>;
-            SLICE6<EthernetConnection> s = recorder as SLICE6<EthernetConnection>;
-            SLICE6DB<EthernetConnection> b = recorder as SLICE6DB<EthernetConnection>;
-            TSRAIR<EthernetConnection> y = recorder as TSRAIR<EthernetConnection>;
-            if (ss != null)
+            TSRAIR<WINUSBConnection> usbTsrAir = recorder as TSRAIR<WINUSBConnection>;
+            TSRAIR<EthernetConnection> ethernetTsrAir = recorder as TSRAIR<EthernetConnection>;
+            SLICE6<EthernetConnection> slice6 = recorder as SLICE6<EthernetConnection>;
+            SLICE6DB<EthernetConnection> slice6DB = recorder as SLICE6DB<EthernetConnection>;
+            TSRAIR<EthernetConnection> tsrAir = recorder as TSRAIR<EthernetConnection>;
+            if (usbTsrAir != null)
             {
-                return ss.PopLeftOverData();
+                return usbTsrAir.PopLeftOverData();
             }
-            else if (sss != null)
+            else if (ethernetTsrAir != null)
             {
-                return sss.PopLeftOverData();
+                return ethernetTsrAir.PopLeftOverData();
             }
-            else if (s != null)
+            else if (slice6 != null)
             {
-                return s.PopLeftOverData();
+                return slice6.PopLeftOverData();
             }
-            else if (b != null)
+            else if (slice6DB != null)
             {
-                return b.PopLeftOverData();
+                return slice6DB.PopLeftOverData();
             }
-            else if (y != null)
+            else if (tsrAir != null)
             {
-                return y.PopLeftOverData();
+                return tsrAir.PopLeftOverData();
             }
             else
             {
@@ -247,7 +247,7 @@ namespace RALMEDEX.DASLib.Service
             }
             // if the last sample received is before the actual requested start time, or right
             // at it, then there is no data to return for this channel because it is a partial download
-            if ((UInt64)(_data.Length + (Int64)FirstSample) <= GetRequestedStartSport())
+            if ((UInt64)(_data.Length + (Int64)FirstSample) <= GetRequestedStartSpot())
             {
                 signedADC = new Int16[0];
                 return;
@@ -258,9 +258,9 @@ namespace RALMEDEX.DASLib.Service
             Int32 indexOffset = 0;
             // The part of this packet before the requested start is skipped when a channel is
             // read.
-            if (GetRequestedStartSport() > FirstSample)
+            if (GetRequestedStartSpot() > FirstSample)
             {
-                indexOffset = Convert.ToInt32(GetRequestedStartSport() - FirstSample);
+                indexOffset = Convert.ToInt32(GetRequestedStartSpot() - FirstSample);
             }
 
             UInt16 rawSwapped;
@@ -310,12 +310,12 @@ namespace RALMEDEX.DASLib.Service
                 // words of a partial row at the end are not.
                 for (var i = 0; i < _data.Length; ++i)
                 {
-                    Int32 crackedIndex = i % ChannelsDownloaded;
+                    Int32 channelIndex = i % ChannelsDownloaded;
                     // Only swaps the bytes, with no offset, unlike GetChannelData, so these values
                     // differ from those in the report.
-                    Int16 signedAdc = (Int16)((0xFF00 & ((UInt16)_data[i] << 8)) | (0xFF & (_data[i] >> 8)));
+                    Int16 signedAdc = (Int16)((0xFF00 & (_data[i] << 8)) | (0xFF & (_data[i] >> 8)));
                     text.Append(signedAdc);
-                    if ((ChannelsDownloaded - 1) == crackedIndex)
+                    if ((ChannelsDownloaded - 1) == channelIndex)
                     {
                         outfile.WriteLine(text.ToString());
                         text.Clear();
@@ -338,21 +338,21 @@ namespace RALMEDEX.DASLib.Service
 
                 for (var i = 0; i < (Int32)_samplesDownloaded; ++i)
                 {
-                    Int32 crackedIndex = i % ChannelsDownloaded;
+                    Int32 channelIndex = i % ChannelsDownloaded;
                     // Starts a record in the last six positions of a frame, and only when 12 words
                     // remain, so reads never go past the end of the array.
                     if (((i % ChannelsDownloaded) >= ChannelsDownloaded - 6) && (i + 12 <= (Int32)_samplesDownloaded))
                     {
                         UInt16 crc = _data[i];
-                        UInt16 wh = _data[i + 1];
+                        UInt16 word3 = _data[i + 1];
 
-                        UInt16 t = _data[i + 2];
-                        UInt16 iam = _data[i + 3];
-                        UInt16 a = _data[i+4];
+                        UInt16 word2 = _data[i + 2];
+                        UInt16 word1 = _data[i + 3];
+                        UInt16 word0 = _data[i+4];
                         // Four 16-bit words are combined from the most significant to the least.
-                        // For example, wh=0, t=0, iam=1, a=2 gives 65538. A top bit in wh
+                        // For example, word3=0, word2=0, word1=1, word0=2 gives 65538. A top bit in word3
                         // overflows the long into a negative value.
-                        long stamp = a + iam * 65536L + t * 65536L * 65536L + wh * 65536L * 65536L * 65536L;
+                        long stamp = word0 + word1 * 65536L + word2 * 65536L * 65536L + word3 * 65536L * 65536L * 65536L;
                         text.Append((i / ChannelsDownloaded).ToString());
                         text.Append(",");
                         text.Append(crc);

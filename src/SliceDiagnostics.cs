@@ -165,10 +165,8 @@ namespace RALMEDEX.DASLib.Service
                 if (ChannelActions[i].RemoveOffset)
                 {
                     rawChannelList[arrayIndex] = (byte)ChannelActions[i].DASChannelNumber;
-                    zeroTarget[arrayIndex] = 0;
-                    // The tolerance reuses MIN_CALLBACK_UPDATE_TIME, so changing that constant
-                    // also changes the zeroing tolerance.
-                    targetTolerance[arrayIndex] = MIN_CALLBACK_UPDATE_TIME;
+                    zeroTarget[arrayIndex] = ZeroTargetValue;
+                    targetTolerance[arrayIndex] = TargetToleranceValue;
                     ++arrayIndex;
                 }
             }
@@ -203,7 +201,7 @@ namespace RALMEDEX.DASLib.Service
             }
 
             var cmd = new Command.SLICE.RetrieveSampleAverage(this);
-            cmd.DeviceID = (byte)0x00;
+            cmd.DeviceID = 0;
             // Samples to average is one thirtieth of the armed sample rate, truncated to ushort;
             // at 30000 samples per second that gives 1000 samples, and any rate below 30 truncates
             // to 0 and is raised to 1 below.
@@ -236,7 +234,7 @@ namespace RALMEDEX.DASLib.Service
                         // Removed offset in ADC counts is the measured offset converted to counts
                         // minus the final offset; with 12 mV measured at 0.004 mV per count and a
                         // final offset of 50, this gives 3000 - 50 = 2950.
-                        results[i].RemovedOffsetADC = Convert.ToInt32((results[i].MeasuredOffsetMilliVolts.Value/results[i].ScalefactorMilliVoltsPerADC) - (double)results[i].FinalOffsetADC.Value);
+                        results[i].RemovedOffsetADC = Convert.ToInt32((results[i].MeasuredOffsetMilliVolts.Value/results[i].ScalefactorMilliVoltsPerADC) - results[i].FinalOffsetADC.Value);
                     }
                 }
                 catch (Exception)
@@ -257,7 +255,7 @@ namespace RALMEDEX.DASLib.Service
             if (channelCount == 0)
                 return;
             var cmd = new Command.SLICE.MeasureChannelNoiseStatistic(this);
-            cmd.DeviceID = (byte)0;
+            cmd.DeviceID = 0;
             var rawChannelList = new byte[channelCount];
             var useGainOfOne = new bool[channelCount];
             int arrayIndex = 0;
@@ -279,10 +277,10 @@ namespace RALMEDEX.DASLib.Service
             {
                 if (ChannelActions[i].MeasureNoise)
                 {
-                    var standardDevation = cmd.StandardDeviation[arrayIndex];
+                    var standardDeviation = cmd.StandardDeviation[arrayIndex];
                     // Noise is the standard deviation as a percentage of 32768 counts; a deviation
                     // of 327.68 counts gives 1%.
-                    var percentNoise      = (100f * standardDevation) / 32768;
+                    var percentNoise      = (100f * standardDeviation) / 32768;
                     results[i].NoisePercentFullScale = percentNoise;
                     ++arrayIndex;
                 }
@@ -302,7 +300,7 @@ namespace RALMEDEX.DASLib.Service
             if (channelCount == 0)
                 return;
             var cmd = new Command.SLICE.QueryChannelCalSignalResults(this);
-            cmd.DeviceID = (byte)0;
+            cmd.DeviceID = 0;
             var rawChannelList = new byte[channelCount];
             int arrayIndex = 0;
             for (int i = 0; i < ChannelActions.Length; i++)
@@ -379,7 +377,7 @@ namespace RALMEDEX.DASLib.Service
                 if (channelCount <= 0)
                     return;
                 var cmd = new Command.SLICE.QueryChannelShuntResults(this);
-                cmd.DeviceID = (byte)0;
+                cmd.DeviceID = 0;
                 var rawChannelList = new byte[channelCount];
                 var arrayIndex = 0;
                 for (int i = 0; i < ChannelActions.Length; i++)
@@ -489,7 +487,7 @@ namespace RALMEDEX.DASLib.Service
                 if (channelCount <= 0)
                     return;
                 var cmd = new Command.SLICE.MeasureStackChannelBridgeResistance(this);
-                cmd.DeviceID = (byte)0;
+                cmd.DeviceID = 0;
                 var rawChannelList = new byte[channelCount];
                 var arrayIndex = 0;
                 for (int i = 0; i < ChannelActions.Length; i++)
