@@ -253,7 +253,7 @@ namespace RALMEDEX.DASLib.Service
         /// The requested start comes from the recorder's download request; recorders other than the
         /// two 1_5 connection types throw.
         /// </summary>
-        private UInt64 GetRequestedStartSport()
+        private UInt64 GetRequestedStartSpot()
         {
             SLICE1_5<WINUSBConnection> TypeCheck = recorder as SLICE1_5<WINUSBConnection>;
             SLICE1_5<EthernetConnection> TypeCheck2 = recorder as SLICE1_5<EthernetConnection>;
@@ -311,13 +311,13 @@ namespace RALMEDEX.DASLib.Service
                 }
             }
 
-            UInt64 requestedStartSport = GetRequestedStartSport();
+            UInt64 requestedStartSpot = GetRequestedStartSpot();
             // Nothing is carried over while this packet ends before the requested start, nor
             // after a failed packet, which leaves the earlier leftover in place.
-            if (Success == RALMEDEX.DASLib.Command.CommandStatus.SUCCESS_BIT && FirstSample + (UInt64)_data.Length >= requestedStartSport)
+            if (Success == RALMEDEX.DASLib.Command.CommandStatus.SUCCESS_BIT && FirstSample + (UInt64)_data.Length >= requestedStartSpot)
             {
 
-                if (FirstSample > requestedStartSport)
+                if (FirstSample > requestedStartSpot)
                 {
                     // Whole frames in the buffer; the remainder after them, fewer than
                     // ChannelsDownloaded values, is kept. Example: 10 values, 3 channels leaves 1.
@@ -333,7 +333,7 @@ namespace RALMEDEX.DASLib.Service
                 {
                     // Frames are counted from the requested start, so the leftover is what remains
                     // after skipping offset values and whole frames.
-                    int offset = Convert.ToInt32(requestedStartSport - FirstSample);
+                    int offset = Convert.ToInt32(requestedStartSpot - FirstSample);
                     int start = Convert.ToInt32(Math.Truncate((_data.Length - offset) / (double)ChannelsDownloaded));
                     UInt16[] leftOverUintData = new UInt16[_data.Length - offset - start * ChannelsDownloaded];
                     for (int i = 0; i < leftOverUintData.Length; i++)
@@ -396,16 +396,16 @@ namespace RALMEDEX.DASLib.Service
             {
                 // An empty array means the whole buffer lies before the requested start, or ends
                 // right at it.
-                if ((unchecked((UInt64)_data.Length) + FirstSample) <= GetRequestedStartSport())
+                if ((unchecked((UInt64)_data.Length) + FirstSample) <= GetRequestedStartSpot())
                 {
                     signedADC = new short[0] {};
                 }
                 else 
                 {
                     int offset = 0;
-                    if (GetRequestedStartSport() > FirstSample)
+                    if (GetRequestedStartSpot() > FirstSample)
                     {
-                        offset = Convert.ToInt32(GetRequestedStartSport() - FirstSample);
+                        offset = Convert.ToInt32(GetRequestedStartSpot() - FirstSample);
                     }
 
                     UInt16 tmp;

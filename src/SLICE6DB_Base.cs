@@ -610,13 +610,13 @@ namespace RALMEDEX.DASLib.Service
             }
 
             //save off any data to the SLICE6 obj so we can pull it from there
-            var _requestedStartSport = GetRequestedStartSpot();
+            var requestedStartSpot = GetRequestedStartSpot();
             // Runs only when this packet reaches the requested start, and only for a good reply.
             // The values after the last complete scan are saved on the recorder and prepended to
             // the next packet.
-            if (retval == CommandStatus.Success && FirstSample + (ulong)_data.Length >= _requestedStartSport)
+            if (retval == CommandStatus.Success && FirstSample + (ulong)_data.Length >= requestedStartSpot)
             {
-                if (FirstSample > _requestedStartSport)
+                if (FirstSample > requestedStartSpot)
                 {
                     // Everything is already past the start. For example, 100 values over 6
                     // channels give 16 full scans, and the 4 values left over are carried forward.
@@ -633,7 +633,7 @@ namespace RALMEDEX.DASLib.Service
                     // Skips values taken before the requested start. For example, FirstSample 10,
                     // start 13, 100 values and 6 channels give a waste of 3, 16 scans, and 1 value
                     // carried forward.
-                    var wasteCount = Convert.ToInt32(_requestedStartSport - FirstSample);
+                    var wasteCount = Convert.ToInt32(requestedStartSpot - FirstSample);
                     var overFlow = Convert.ToInt32(Math.Truncate(((double)_data.Length - wasteCount)/ChannelsDownloaded));
                     var leftOverData = new ushort[_data.Length - wasteCount - (overFlow * ChannelsDownloaded)];
                     for (int i = 0; i < leftOverData.Length; i++)
@@ -691,12 +691,12 @@ namespace RALMEDEX.DASLib.Service
                 return;
             }
             int numberOfGarbageScans = 0;
-            var _requestedStartSport = GetRequestedStartSpot();
-            if (_requestedStartSport > FirstSample)
+            var requestedStartSpot = GetRequestedStartSpot();
+            if (requestedStartSpot > FirstSample)
             {
                 // The offset is counted in values of _data, matching the waste count in
                 // WholePackagePost.
-                numberOfGarbageScans = Convert.ToInt32(_requestedStartSport - FirstSample);
+                numberOfGarbageScans = Convert.ToInt32(requestedStartSpot - FirstSample);
             }
             var bits = new List<short>(1024);
             ushort val;
